@@ -1,0 +1,6 @@
+using System.Collections.Concurrent;
+using System.Security.Principal;
+using Microsoft.Win32;
+using RaldeTix.Infrastructure;
+
+namespace RaldeTix.Services;

@@ -1,0 +1,4 @@
+using Microsoft.Win32;
+using RaldeTix.Infrastructure;
+
+namespace RaldeTix.Services;
