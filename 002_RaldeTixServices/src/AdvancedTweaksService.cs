@@ -56,7 +56,7 @@ public sealed class ShaderCacheCleanupResult
     public List<string> Skipped { get; init; } = new();
 }
 
-public enum ClockEnvironmentAction { CaptureClock, RestoreClock, DisableHpet, RestoreHpet }
+public enum ClockEnvironmentAction { CaptureClock, RestoreClock, DisableHpet, RestoreHpet, DefaultSource = CaptureClock, RestoreSource = RestoreClock }
 public sealed record ClockEnvironmentArgs(ClockEnvironmentAction Action, string Fingerprint, bool Confirmed);
 public sealed record ClockBcdState(string EntryId, string Clock, string Tick, string Inheritance, bool InheritedOverride);
 public sealed record HpetDeviceState(string InstanceId, string Identity, string Name, uint Status, uint Problem)
@@ -72,5 +72,5 @@ public sealed record HpetDeviceState(string InstanceId, string Identity, string 
     /// </summary>
     public bool CanDisable => Problem == 0 && (Status & 0x2000) != 0;
 }
-public sealed record ClockEnvironmentSystem(string Machine, string CpuVendor, string BootId, ClockBcdState Bcd,
+public sealed record ClockEnvironmentSystem(string Machine, string CpuVendor, string BootId, ClockBcdState? Bcd,
     IReadOnlyList<HpetDeviceState> Devices, bool DevicesReadable, string Error);

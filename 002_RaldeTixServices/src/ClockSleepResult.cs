@@ -7,7 +7,7 @@ namespace RaldeTix.Services;
 public sealed record ClockSleepResult
 {
     public bool Custom { get; init; }
-    public bool TargetVerified { get; init; }
+    public bool TargetVerified { get; set; }
     public bool ReleaseConfirmed { get; init; }
     public uint Requested100ns { get; init; }
     public uint Granted100ns { get; init; }
@@ -25,6 +25,13 @@ public sealed record ClockSleepResult
     public double? MinMs { get; init; }
     public double? MaxMs { get; init; }
     public double? Over130Pct { get; init; }
+    /// <summary>
+    /// Requestless Sleep readings of a single-value test in microseconds; -1 marks an unconfirmed
+    /// minimum or maximum.
+    /// </summary>
+    public double MinimumMicro { get; set; }
+    public double MaximumMicro { get; set; }
+    public double AverageMicro { get; set; }
     public DateTimeOffset CompletedUtc { get; init; }
-    public string Message { get; init; } = "";
+    public string Message { get; set; } = "";
 }

@@ -23,5 +23,9 @@ public enum NvSettingKind
 public enum OptimalClockScanMode
 {
     LowestLatency,
-    StableLatency
+    StableLatency,
+    /// <summary>Aliases used by other versions' callers: algorithm 1 and algorithm 2.</summary>
+    LowestTypical = LowestLatency,
+    Sbt4MinimumProduct = StableLatency,
+    Mode2ReportOnly = StableLatency
 }

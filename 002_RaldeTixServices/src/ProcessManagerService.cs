@@ -160,7 +160,7 @@ public sealed class ProcmanStatusSnapshot
 public sealed class ProcmanReconcileResult
 {
     public List<ProcmanReconcileEntry> Entries { get; init; } = [];
-    public string Summary { get; init; } = "";
+    public string Summary { get; set; } = "";
 }
 
 public sealed class ProcmanReconcileEntry

@@ -1,5 +1,3 @@
-using RaldeTix.Interop;
-
 namespace RaldeTix.Services;
 
 public sealed class VcRedistInfo
@@ -10,6 +8,21 @@ public sealed class VcRedistInfo
 }
 
 public sealed record RuntimeGuardLegacyEntry(string Name, string Fingerprint);
+
+public sealed class RuntimeSelectModeArgs
+{
+    public RuntimeGuardMode Mode { get; set; }
+}
+
+public sealed class RuntimeCleanupLegacyArgs
+{
+    public List<RuntimeGuardLegacyEntry> Entries { get; set; } = [];
+}
+
+public sealed class RuntimeUe4RepairArgs
+{
+    public string ExpectedPath { get; set; } = "";
+}
 
 public interface IRuntimeGuardService
 {

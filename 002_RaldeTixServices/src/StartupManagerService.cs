@@ -5,14 +5,14 @@ namespace RaldeTix.Services;
 
 public enum StartupItemScope
 {
-    UserRun,
-    MachineRun,
+    CurrentUser,
+    LocalMachine,
     /// <summary>
-    /// MachineRun32 is the 32-bit machine Run key, kept apart from MachineRun.
+    /// LocalMachine32All is the 32-bit machine Run key, kept apart from LocalMachine.
     /// </summary>
-    MachineRun32,
-    UserFolder,
-    CommonFolder
+    LocalMachine32All,
+    CurrentUserStartupFolder,
+    LocalMachineStartupFolder
 }
 
 public enum StartupItemAction

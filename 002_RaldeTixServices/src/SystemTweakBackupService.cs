@@ -12,7 +12,20 @@ public enum SystemTweak
     MouseAccelerationOff,
     HardwareGpuScheduling,
     WSearchOff,
-    SysMainMemorySupport
+    SysMainMemorySupport,
+    /// <summary>
+    /// ApplicationPreLaunch of MMAgent; SysMain itself is not touched.
+    /// </summary>
+    PrelaunchOptimization,
+    /// <summary>
+    /// Restore-only: the originals saved by the low-memory guide (SysMain, memory compression,
+    /// page combining); it is never applied.
+    /// </summary>
+    LowMemoryLegacyBackup,
+    DisableMouseAcceleration = MouseAccelerationOff,
+    DisableMemoryCompression = MemoryCompression,
+    DisablePageCombining = PageCombining,
+    PrefetchParameters = Prefetch
 }
 
 /// <summary>

@@ -138,3 +138,9 @@ public sealed class Vc14RepairArgs
     /// </summary>
     public Vc14Baseline Baseline { get; set; } = Vc14Baseline.V144;
 }
+
+public sealed class Vc14ForceReplaceArgs
+{
+    public string Fingerprint { get; set; } = "";
+    public Vc14Baseline Baseline { get; set; } = Vc14Baseline.V144;
+}

@@ -10,6 +10,6 @@ internal static class Program
     /// </summary>
     private static Task<int> Main(string[] args)
     {
-        return BackendHost.RunAsync(operations: SystemCommands.Options, args: args);
+        return BackendHost.RunAsync(options: SystemCommands.Options, args: args);
     }
 }

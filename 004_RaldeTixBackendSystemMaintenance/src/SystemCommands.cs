@@ -118,7 +118,7 @@ internal static class SystemCommands
                 var args = c.ArgsAs<GameInstallationArgs>();
                 // Read-only scope. It is disposed when the lambda returns, after Read has
                 // finished.
-                using var _ = GameInstallationScope.Enter(args.Selection, writable: false);
+                using var _ = GameInstallationScope.Enter(args.Selection, requireChoice: false);
                 var copy = GameRecordingModification.CreateDefault();
                 return Task.FromResult(BackendResult.Ok(c.Command, "", copy.Read()));
             },
@@ -131,14 +131,14 @@ internal static class SystemCommands
                 // is nested inside it and is disposed first.
                 using var operation = GameTargetService.Default.BeginOperation();
                 var args = c.ArgsAs<GameRecordingArgs>();
-                using var scope = GameInstallationScope.Enter(args.Selection, writable: true);
+                using var scope = GameInstallationScope.Enter(args.Selection, requireChoice: true);
                 var copy = GameRecordingModification.CreateDefault();
                 return Task.FromResult(Wrap(c.Command, copy.Change(args)));
             },
             ["system.shader.recovery-clean"] = async c =>
             {
                 var args = c.ArgsAs<ShaderRecoveryCleanArgs>();
-                using var scope = GameInstallationScope.Enter(args.Selection, writable: true);
+                using var scope = GameInstallationScope.Enter(args.Selection, requireChoice: true);
                 // Checked after entering the scope, because AllowsSharedCleanup reflects the
                 // selection just entered. A request for game cache only does not need
                 // shared-cleanup permission.
@@ -148,7 +148,7 @@ internal static class SystemCommands
                     args.GameCache, args.NvidiaCache, c.CancellationToken);
                 // The status comes only from result.Success. The full result is serialized into
                 // Outcome with the backend's JSON options.
-                return new BackendResult(result.Success ? "ok" : "failed", c.Command, result.Message, [], Outcome: JsonSerializer.SerializeToElement(result, BackendJson.SerializerOptions));
+                return new BackendResult(result.Success ? "ok" : "failed", c.Command, result.Message, [], false, JsonSerializer.SerializeToElement(result, BackendJson.SerializerOptions));
             },
             ["system.pagefile.status"] = PagefileStatusAsync,
             ["system.pagefile.set"] = PagefileSetAsync,
@@ -389,7 +389,7 @@ internal static class SystemCommands
         foreach (var item in startupBackups.Items)
             items.Add(new ReconcileItem { Id = item.Id, Kind = "startup", State = item.State, HasBackup = true, Detail = item.Detail });
 
-        var clock = ClockEnvironmentInspection.Read(includeCommand: true);
+        var clock = ClockEnvironmentInspection.Read(backupsOnly: true);
         // Ranges from 0 to 2, one for each of the source backup and the HPET backup.
         int clockRecoveryCount = (clock.SourceBackup ? 1 : 0) + (clock.HpetBackup ? 1 : 0);
         // Incomplete when the records cannot be read, or when a backup exists that cannot be
@@ -495,7 +495,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, writable: true);
+            args.Selection, requireChoice: true);
         // Shader cache cleanup is refused unless the selected scope allows shared cleanup, because
         // these caches are not tied to one installation.
         if (!GameInstallationScope.AllowsSharedCleanup)
@@ -600,7 +600,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, writable: false);
+            args.Selection, requireChoice: false);
         var status = await new ShaderService().GetStatusAsync();
         return BackendResult.Ok("system.shader.status", status.DriverAdvice, status);
     }
@@ -609,7 +609,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, writable: false);
+            args.Selection, requireChoice: false);
         var diagnosis = await new ShaderService().DiagnoseAsync();
         return BackendResult.Ok("system.shader.diagnose", diagnosis.Summary, diagnosis);
     }
@@ -618,7 +618,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, writable: true);
+            args.Selection, requireChoice: true);
         return Wrap("system.shader.clear-cache", await new ShaderService().ClearPsoCacheAsync(context.CancellationToken));
     }
 
@@ -659,7 +659,7 @@ internal static class SystemCommands
     /// </summary>
     private static BackendResult Wrap(string code, OperationResult result)
     {
-        if (result.OutcomeUnknown) return BackendResult.PartialResult(code, result.Message, [], result, OutcomeUnknown: true, CleanupRequired: true);
+        if (result.OutcomeUnknown) return BackendResult.PartialResult(code, result.Message, [], result, requiresReview: true, pendingRestore: true);
         return result.Success ? BackendResult.Ok(code, result.Message, result) : BackendResult.Failed(code, result.Message);
     }
 
@@ -924,7 +924,7 @@ internal static class SystemCommands
         if (post.CleanupSucceeded) { _ownsDefenderCleanup = false; _awaitingFirstBatchWrite = false; }
         return post.CleanupSucceeded
             ? BackendResult.Ok(context.Command, post.Remind ? "请重新开启安全防护。" : "安全防护无需恢复提醒。", post)
-            : BackendResult.PartialResult(context.Command, post.Message, Array.Empty<BackendResultItem>(), post, CleanupRequired: true, OutcomeUnknown: true);
+            : BackendResult.PartialResult(context.Command, post.Message, Array.Empty<BackendResultItem>(), post, pendingRestore: true, requiresReview: true);
     }
 
     private static async Task<BackendResult> ProcessesAsync(BackendCommandContext context, bool trim)
@@ -941,10 +941,10 @@ internal static class SystemCommands
         // Nothing completed and no item with an unknown status means cancelled or failed, not
         // partial. An unknown status always leads to a partial result with cleanup required.
         if (report.Completed == 0 && !unknown)
-            return new BackendResult(report.Cancelled ? "cancelled" : "failed", context.Command, message, items, Outcome: JsonSerializer.SerializeToElement(report, BackendJson.SerializerOptions));
+            return new BackendResult(report.Cancelled ? "cancelled" : "failed", context.Command, message, items, false, JsonSerializer.SerializeToElement(report, BackendJson.SerializerOptions));
         // The result is ok only when not cancelled and every item's status is "ok".
         var result = report.Cancelled || !report.Items.All(p => p.Status == "ok")
-            ? BackendResult.PartialResult(context.Command, message, items, report, CleanupRequired: unknown)
+            ? BackendResult.PartialResult(context.Command, message, items, report, pendingRestore: unknown)
             : BackendResult.Ok(context.Command, message, report);
         return result;
     }

@@ -9,7 +9,7 @@ internal enum CcdDetectionSource
     Unknown
 }
 
-internal readonly record struct CpuDomain(int Group, ulong Mask, int CacheSizeBytes = 0);
+public readonly record struct CpuDomain(int Group, ulong Mask, int CacheSizeBytes = 0);
 
 /// <summary>
 /// 纯函数：把 CPU 集合边界转换为 CCD。系统拓扑优先，L3 作兜底。

@@ -403,7 +403,7 @@ internal static class ProcmanCommands
 
     private static async Task<BackendResult> RestoreAllAsync(BackendCommandContext context)
     {
-        context.ReportProgress("正在还原通用进程控制…", command: "procman.restore-all");
+        context.ReportProgress("正在还原通用进程控制…", stage: "procman.restore-all");
         OperationResult result = await RestoreEverythingAsync();
         return result.Success
             ? BackendResult.Ok(context.Command, result.Message, result)
@@ -424,7 +424,7 @@ internal static class ProcmanCommands
     private static async Task<BackendResult> RecoverAsync(BackendCommandContext context)
     {
         ProcmanRecoverArgs args = context.ArgsAs<ProcmanRecoverArgs>();
-        context.ReportProgress("正在按记录还原通用进程控制…", command: "procman.recover");
+        context.ReportProgress("正在按记录还原通用进程控制…", stage: "procman.recover");
         // CCD is reverted first, and engine recovery still runs even if the CCD revert failed. An
         // empty or null scope is reported back as "all".
         OperationResult ccd = await Ccd.RevertAllAsync();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RaldeTix.Contracts;
 
 namespace RaldeTix.AgentBridge;
 

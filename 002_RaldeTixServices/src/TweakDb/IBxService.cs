@@ -6,9 +6,9 @@ public enum BxState
 {
     /// <summary>
     /// Mixed covers a group whose members disagree; NotApplicable covers items absent on this
-    /// system.
+    /// system; Uncertain covers a state that could not be read. Applied is another name for On.
     /// </summary>
-    Off, On, Mixed, Unknown, NotApplicable
+    Off, On, Mixed, Unknown, NotApplicable, Uncertain, Applied = On
 }
 
 public interface IBxService
@@ -27,7 +27,7 @@ public interface IBxService
     Task InvalidateTaskCacheAsync();
     Task<OperationResult> ApplyItemAsync(BxItem item, bool turnOn);
     Task<OperationResult> ApplyServiceGroupAsync(BxServiceGroup group, bool turnOn);
-    Task<BxGearInfo> GetGearInfoAsync(BxItem item);
+    Task<BxGearInfo?> GetGearInfoAsync(BxItem item);
     /// <summary>
     /// gearIndex selects one of the gears reported by GetGearInfoAsync.
     /// </summary>

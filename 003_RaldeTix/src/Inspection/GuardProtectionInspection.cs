@@ -90,7 +90,7 @@ internal sealed class GuardProtectionInspection
     /// value, ForeignMarker included, feeds the hash, so any change to the entry changes the
     /// fingerprint.
     /// </summary>
-    private static string Fingerprint(string name, GuardRegistryValue value) =>
+    internal static string Fingerprint(string name, GuardRegistryValue value) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { Name = name.ToLowerInvariant(), value }))));
 
     // Fail-soft: an unreadable state file must not abort inspection; continue with an empty record and report it.

@@ -42,7 +42,7 @@ public static class PendulumGlobalInspection
         var record = System.Text.Json.JsonSerializer.Deserialize<PendulumGlobalRecord>(File.ReadAllText(RecordPath)) ?? throw new IOException("全局精度设置记录为空。");
         // Id must be a 32-digit GUID with no hyphens, Original must be 0 or 1, and WrittenBootId
         // must be non-blank; anything else throws instead of returning a partial record.
-        var invalid = !Guid.TryParseExact(record.Id, "N", out _) || record.Original is not (0 or 1) || string.IsNullOrWhiteSpace(record.WrittenBootId);
+        var invalid = !Guid.TryParseExact(record.Id, "N", out _) || record.Original.Value is not (0 or 1) || string.IsNullOrWhiteSpace(record.WrittenBootId);
         if (invalid) throw new IOException("全局精度设置记录损坏。"); return record;
     }
     public static PendulumGlobalStatus Read() => ClockEnvironmentInspection.Decorate(ReadCore());

@@ -4,9 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
-using RaldeTix.Contracts;
 using RaldeTix.Services;
-using RaldeTix.Shared;
 using Microsoft.Win32;
 using ZstdSharp;
 

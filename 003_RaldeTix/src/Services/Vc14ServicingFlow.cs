@@ -13,7 +13,10 @@ internal sealed record Vc14MsiEnumeration(uint ReturnCode, string ProductCode, u
 
 /// <summary>MSI 查询没有完成时携带结构化诊断，不能折叠为空报告。</summary>
 internal sealed class Vc14MsiStateException(string message, Vc14MsiStateDiagnostic diagnostic) : IOException(message)
-{ internal Vc14MsiStateDiagnostic Diagnostic { get; } = diagnostic; }
+{
+    internal Vc14MsiStateException(Vc14MsiStateDiagnostic diagnostic) : this(diagnostic.Summary, diagnostic) { }
+    internal Vc14MsiStateDiagnostic Diagnostic { get; } = diagnostic;
+}
 
 /// <summary>
 /// Caches one diagnostic per normalized product code for the session, capped at MaximumProducts,

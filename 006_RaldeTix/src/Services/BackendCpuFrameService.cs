@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Management;
 using System.Runtime;
-using RaldeTix.Contracts;
 using RaldeTix.Inspection;
 using RaldeTix.Services.Backends;
 using Microsoft.UI.Dispatching;
@@ -393,9 +392,10 @@ internal sealed partial class GameObservationState : IDisposable
             Unavailable(ex.Message);
         } finally {
             // Both tasks are cancelled and awaited before _connecting is reset, so a new connect
-            // never overlaps tasks still running from the old one.
+            // never overlaps tasks still running from the old one. Their failures were reported
+            // above, so awaiting them here must not throw past the reset.
             lifetime.Cancel();
-            await Task.WhenAll(observe, automation).ConfigureAwait(false);
+            try { await Task.WhenAll(observe, automation).ConfigureAwait(false); } catch { }
             Interlocked.Exchange(ref _connecting, 0);
         }
     }
@@ -551,5 +551,51 @@ internal sealed class GameProcessMonitor : IDisposable {
         _service.StatusUpdated -= OnStatusUpdated;
         _service.ConnectionEnded -= OnConnectionEnded;
         GameTargetService.Default.Changed -= OnTargetChanged;
+    }
+}
+
+internal sealed partial class GameObservationState
+{
+    /// <summary>True while a fresh cpuframe snapshot carries a current Delta Force observation.</summary>
+    internal bool HasBackendObservation => ReadDelta(Latest, _clock()) is not null;
+}
+
+/// <summary>
+/// The shared cpuframe backend session: forwards its pushed status snapshots, reports when the
+/// connection ends, and starts frame automation when frame mode is on.
+/// </summary>
+internal sealed class BackendCpuFrameService {
+    private static readonly Lazy<BackendCpuFrameService> Lazy = new(() => new BackendCpuFrameService());
+    private readonly BackendCaller _caller = new("cpuframe");
+    internal static BackendCpuFrameService Instance => Lazy.Value;
+    internal event Action<CpuFrameStatusSnapshot>? StatusUpdated;
+    internal event Action? ConnectionEnded;
+    internal string AutomationError { get; private set; } = "";
+
+    /// <summary>Returns when the backend connection closes; cancellation only detaches.</summary>
+    internal async Task EnsureObservationAsync(CancellationToken token) {
+        await _caller.WarmAsync(token);
+        var client = _caller.SharedClient ?? throw new InvalidOperationException("CPU/帧格后端未连接。");
+        void OnStatus(RaldeTix.Backends.BackendStatus status) {
+            if (status.State == RaldeTix.Backends.BackendMessages.StateStopped || status.Data is not { } data) return;
+            try { StatusUpdated?.Invoke(RaldeTix.Backends.BackendJson.Deserialize<CpuFrameStatusSnapshot>(data)); }
+            catch (Exception ex) { Log.Warn("CPU/帧格状态无法解析：" + ex.Message); }
+        }
+        client.StatusReceived += OnStatus;
+        try { await client.Closed.WaitAsync(token); }
+        finally { client.StatusReceived -= OnStatus; }
+        ConnectionEnded?.Invoke();
+    }
+
+    /// <summary>Starts the backend monitor when frame mode is active; the failure stays readable.</summary>
+    internal async Task EnsureMonitorAsync(CancellationToken token) {
+        if (!AppSettingsStore.Read().FrameModeActive) return;
+        try {
+            var result = await _caller.InvokeAsync("cpuframe.monitor.start", null, null, token);
+            AutomationError = result.Status == "ok" ? "" : "帧格自动执行未启动：" + result.Message;
+        } catch (Exception ex) when (!token.IsCancellationRequested) {
+            AutomationError = "帧格自动执行未启动：" + ex.Message;
+            throw;
+        }
     }
 }

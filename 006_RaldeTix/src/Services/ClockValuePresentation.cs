@@ -1,4 +1,3 @@
-using RaldeTix.Contracts;
 
 namespace RaldeTix.Services;
 

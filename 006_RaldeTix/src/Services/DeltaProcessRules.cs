@@ -20,7 +20,7 @@ internal static class DeltaProcessRules
     }
 
     internal static string FindTarget(IEnumerable<string> roots,
-        IEnumerable<Contracts.ProcmanRuleEntry> saved, Func<string, bool>? exists = null)
+        IEnumerable<ProcmanRuleEntry> saved, Func<string, bool>? exists = null)
     {
         exists ??= File.Exists;
         // Each root is probed directly and under a DeltaForce subfolder; the first existing file

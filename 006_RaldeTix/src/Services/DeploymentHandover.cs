@@ -108,7 +108,7 @@ internal sealed class DeploymentHandover : IDisposable
                 {
                     if (VolatileCpuStateMayRemain(volatileCpu))
                         throw new InvalidOperationException("原 CPU 执行者已退出，但游戏仍在运行，内存中的优先级/EcoQoS 原值可能已丢失。请先退出游戏再卸载，记录保留。");
-                    var outcome = await BackendRecovery.RestoreAsync(volatileCpu);
+                    var outcome = await BackendRecovery.RestoreAsync(volatileCpu, "all");
                     if (!outcome.Verified) throw new InvalidOperationException(outcome.Message);
                 });
             }
@@ -168,7 +168,7 @@ internal sealed class DeploymentHandover : IDisposable
         var caller = new BackendCaller(module);
         try
         {
-            var outcome = BackendResults.RequireData(await caller.InvokeReconcileAsync(BackendModules.RecoverCommand(module), new RecoverArgs { Scope = scope }), "卸载恢复");
+            var outcome = BackendResults.RequireData<RecoverOutcome>(await caller.InvokeReconcileAsync(BackendModules.RecoverCommand(module)!, new RecoverArgs { Scope = scope }), "卸载恢复");
             // For cpuframe, any recovery scope still marked Available means recovery is
             // incomplete.
             if (outcome.Success && outcome.Verified && outcome.Scope == scope && outcome.VerifiedSnapshot is { Complete: true } snapshot && snapshot.Module == module &&

@@ -17,7 +17,7 @@ internal static class OfflineRestoreHandover
             var sw = Stopwatch.StartNew();
             // Polls every 50 ms until the helper lease is free or the timeout elapses;
             // cancellation throws and lands in the catch.
-            while (sw.Elapsed < timeout) { token.ThrowIfCancellationRequested(); ownedHelper = OfflineModeHelperInstanceLease.TryAcquire(store, ref helperError); if (ownedHelper is not null) break; await Task.Delay(TimeSpan.FromMilliseconds(50), token); }
+            while (sw.Elapsed < timeout) { token.ThrowIfCancellationRequested(); ownedHelper = OfflineModeHelperInstanceLease.TryAcquire(store, out helperError); if (ownedHelper is not null) break; await Task.Delay(TimeSpan.FromMilliseconds(50), token); }
             if (ownedHelper is null) return (RaldeTix.Models.OperationResult.Fail("恢复后助手锁未排空，未更新模式状态。"), null);
             // The helper lease is taken before the operation lock, mirroring the reverse release
             // order in Leases.Dispose.

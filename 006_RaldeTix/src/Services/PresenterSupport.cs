@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using RaldeTix.Inspection;
 using RaldeTix.Services.TweakDb;
-using RaldeTix.UpdateCore;
 
 namespace RaldeTix.Services;
 

@@ -223,7 +223,7 @@ internal static class BackendReviewFlow
                             // Power-preserve is sent as a full "all" restore with the listed
                             // backups to be replaced. Every other choice passes its own id and no
                             // replacements.
-                            var outcome = await BackendRecovery.RestoreAsync(review, scope.Id == "power-preserve" ? "all" : scope.Id, powerReplacements: scope.Id == "power-preserve" ? powerBackups : null);
+                            var outcome = await BackendRecovery.RestoreAsync(review, scope.Id == "power-preserve" ? "all" : scope.Id, confirmedPower: scope.Id == "power-preserve" ? powerBackups : null);
                             // The startup recovery flags are cleared only after a verified
                             // cpuframe restore. An unverified result leaves both in place.
                             if (outcome.Verified && review.Module == "cpuframe")

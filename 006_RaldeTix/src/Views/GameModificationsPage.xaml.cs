@@ -278,7 +278,7 @@ public sealed partial class GameModificationsPage : Page
             {
                 // The selection is entered again inside the worker delegate, so the path lookup
                 // below resolves the chosen installation there as well.
-                using var threadScope = GameInstallationScope.Enter(selection, allowGlobalFallback: true);
+                using var threadScope = GameInstallationScope.Enter(selection);
                 if (ServiceLocator.GameTarget.IsCustom)
                     return OperationResult.Fail("此功能仅适用于三角洲，当前已开启“不玩三角洲辣”模式。");
                 var exePaths = GameCompatibilityService.ResolveGameExePaths();

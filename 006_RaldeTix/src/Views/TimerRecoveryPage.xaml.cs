@@ -56,7 +56,7 @@ public sealed partial class TimerRecoveryPage : Page
         if (await dialog.ShowWithBackendRecoveryAsync(false, _owner) != ContentDialogResult.Primary) return;
         var response = await _caller.InvokeAsync("system.timer.recover", new RaldeTix.Services.TimerRecoveryArgs(selected.Fingerprint, false), cancellationToken: default);
         // A response without data becomes a failed result carrying the response message.
-        var result = response.Data is { } data ? RaldeTix.Backends.BackendJson.Deserialize<RaldeTix.Services.OperationResult>(data) : OperationResult.Fail(response.Message);
+        var result = response.Data is { } data ? RaldeTix.Backends.BackendJson.Deserialize<RaldeTix.Models.OperationResult>(data) : OperationResult.Fail(response.Message);
         ResultText.Text = result.Message;
         await RefreshAsync();
     });

@@ -4,7 +4,6 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using RaldeTix.Contracts;
 using RaldeTix.Services;
 
 namespace RaldeTix.Backends;

@@ -1,5 +1,4 @@
 using System.IO;
-using RaldeTix.Contracts;
 using RaldeTix.Inspection;
 
 namespace RaldeTix.Services;

@@ -8,7 +8,7 @@ internal static class LowMemoryRepairEngine
         LowMemoryApplyArgs args, CancellationToken token)
     {
         if (!Enum.IsDefined(args.Action)) return OperationResult.Fail("未知的低内存配置项。");
-        if (args.RestorePrefetch && args.Action != LowMemoryAction.DisablePrefetch)
+        if (args.RestorePrefetch && args.Action != LowMemoryAction.Prefetch)
             return OperationResult.Fail("此入口仅支持恢复预读取原始配置。");
         token.ThrowIfCancellationRequested();
         // The blocker is checked here and again just before applying, because the awaited read and
@@ -33,7 +33,7 @@ internal static class LowMemoryRepairEngine
                 : await env.ApplyAsync(args.Action);
             // For prefetch, a failed restore or an unknown outcome is reported as unconfirmed,
             // with the backup kept and a reboot required, instead of as a plain failure.
-            if (!applied.Success) return args.Action == LowMemoryAction.DisablePrefetch && (args.RestorePrefetch || applied.OutcomeUnknown)
+            if (!applied.Success) return args.Action == LowMemoryAction.Prefetch && (args.RestorePrefetch || applied.OutcomeUnknown)
                 ? Unconfirmed(applied.Message) : applied;
             var verified = await env.ReadAsync();
             if (!verified.IsLowCapacity || !verified.CanCheckTarget(args.Action) ||
@@ -86,11 +86,11 @@ public static class LowMemoryRepair
         }
         public Task<LowMemoryStatus> ReadAsync() => LowMemoryInspection.ReadAsync();
         public bool HasPrefetchBackup() =>
-            new SystemTweakInspection().GetBackedUpTweaks().Contains(SystemTweak.SystemMemoryPolicies);
+            new SystemTweakInspection().GetBackedUpTweaks().Contains(SystemTweak.PrelaunchOptimization);
         public Task<OperationResult> RestorePrefetchAsync() =>
-            new SystemTweakService().RestoreAsync(SystemTweak.SystemMemoryPolicies);
-        public Task<OperationResult> ApplyAsync(LowMemoryAction action) => action == LowMemoryAction.DisablePrefetch
-            ? new SystemTweakService().DisableAsync(SystemTweak.SystemMemoryPolicies)
+            new SystemTweakService().RestoreAsync(SystemTweak.PrelaunchOptimization);
+        public Task<OperationResult> ApplyAsync(LowMemoryAction action) => action == LowMemoryAction.Prefetch
+            ? new SystemTweakService().DisableAsync(SystemTweak.PrelaunchOptimization)
             : new SystemTweakService().EnableMemorySupportAsync(action);
     }
 }

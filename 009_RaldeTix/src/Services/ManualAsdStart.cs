@@ -9,12 +9,12 @@ public static class ManualAsdStart
     public static Task<ManualAsdSession> RunAsync(ManualAsdStartArgs args, CancellationToken token) =>
         Task.Run(() => {
             using var target = GameTargetService.Default.BeginOperation();
-            using var installation = GameInstallationScope.Enter(args.Selection, requireExplicit: true);
+            using var installation = GameInstallationScope.Enter(args.Selection, requireChoice: true);
             if (args.Selection is null || !GameInstallationScope.AllowsSharedCleanup)
                 throw new InvalidOperationException("手动 ASD 判定需要选择全部安装目录并确认系统共享缓存清理。");
             return Run(ManualAsdStore.Default, ManualAsdInspection.ReadContext, DeltaForceLocator.IsGameRunning,
-                (context, cancellation) => ShaderCacheCleanup.CleanMixedRoots(context.PsoPaths,
-                    [context.SystemRoot], DeltaForceLocator.IsGameRunning, cancellation), token, args.ExpectedContextId);
+                (context, cancellation) => CleanupService.ClearCaches([.. context.PsoPaths, context.SystemRoot],
+                    null, cancellation), token, args.ExpectedContextId);
         }, token);
 
     internal static ManualAsdSession Run(ManualAsdStore store, Func<ManualAsdContext> readContext,

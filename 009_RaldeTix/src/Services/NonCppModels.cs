@@ -1,5 +1,3 @@
-using RaldeTix.Contracts;
-
 namespace RaldeTix.Services;
 
 /// <summary>

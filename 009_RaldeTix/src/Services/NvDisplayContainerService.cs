@@ -160,7 +160,7 @@ public static class NvDisplayContainerService
                 return OperationResult.Fail("另一显示容器操作尚未结束，请关闭旧开关或等待完成。");
             try
             {
-                using var scm = new NvContainerScm(controlPermission: true);
+                using var scm = new NvContainerScm(writable: true);
                 return Commit(scm, new NvContainerRegistryBackup(), args, PinTrusted, GameExited);
             }
             finally { gate.ReleaseMutex(); }

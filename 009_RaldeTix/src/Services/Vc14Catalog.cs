@@ -24,7 +24,7 @@ static class Vc14Catalog
     [DllImport("msi.dll")] static extern uint MsiCloseHandle(uint handle);
     [DllImport("msi.dll",CharSet=CharSet.Unicode)] static extern uint MsiGetSummaryInformationW(uint db,string path,uint update,out uint summary);
     [DllImport("msi.dll",CharSet=CharSet.Unicode)] static extern uint MsiSummaryInfoGetPropertyW(uint summary,uint property,out uint type,out int number,out System.Runtime.InteropServices.ComTypes.FILETIME time,StringBuilder value,ref uint length);
-    internal static readonly (string arch,string role,string code)[] Families =
+    internal static readonly (string Architecture,string Role,string UpgradeCode)[] Families =
     {
         ("x64","Minimum","{36F68A90-239C-34DF-B58C-64B30153CE35}"),
         ("x64","Additional","{9B0BAA88-E15F-3A1F-ACC0-B206E9DDF71C}"),

@@ -33,6 +33,25 @@ static class Vc14BundleIdentity
         return id.ToString("B");
     }
     /// <summary>
+    /// Reads the signed identity of one cached or bundled vc_redist package: hash, embedded
+    /// BundleId, version and display name. Verified needs the Microsoft signature for this
+    /// architecture and a BundleId equal to the expected client; read failures give an unverified
+    /// proof with the reason, never an exception.
+    /// </summary>
+    internal static Vc14BundleProof Read(string path,string client,string arch)
+    {
+        try
+        {
+            using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
+            var sha=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream));stream.Position=0;var id=ReadId(stream);
+            var info=System.Diagnostics.FileVersionInfo.GetVersionInfo(path);var version=info.FileVersion??"";var name=info.FileDescription??"";
+            bool signed=Vc14PackageTrust.Verify(path,version,arch),same=SameId(id,client);
+            return new(path,sha,id,version,arch,signed&&same,signed?same?"微软签名与内置 BundleId 核验通过":"内置 BundleId 与引用不符："+id:"微软签名、版本或架构未通过核验",name);
+        }
+        catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or BadImageFormatException or InvalidOperationException)
+        {return new(path,"",client,"",arch,false,"包装身份读取失败："+ex.Message);}
+    }
+    /// <summary>
     /// Comparison is by parsed GUID, so braces and letter case do not matter; an empty GUID never
     /// matches.
     /// </summary>

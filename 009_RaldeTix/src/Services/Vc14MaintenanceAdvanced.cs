@@ -44,11 +44,11 @@ public static class Vc14Maintenance
     public static Task<Vc14Scan> ScanAsync() => Task.Run(() => { var scan = Vc14Catalog.Scan(); Vc14Diagnostics.Save(scan); return scan; });
     public static Task<Vc14ReinstallPreview> PreviewAsync(Vc14RepairMode mode = Vc14RepairMode.Repair, bool allowTemporaryInstaller = false, Vc14Baseline baseline = Vc14Baseline.Experimental14)
         => Vc14BaselineOption.IsSupported(baseline)
-            ? Task.Run(() => Vc14Reinstall.Preview(new(allowTemporaryInstaller, baseline, null, null, null), mode))
+            ? Task.Run(() => Vc14Reinstall.Preview(new Vc14ReinstallEnvironment(allowTemporaryInstaller, baseline, null, null, null), mode))
             : Task.FromResult(new Vc14ReinstallPreview(new([], [], ["未知的 14.x 安装基线。"]), [], "", false, "未知的 14.x 安装基线。") { Baseline = baseline });
     public static Task<OperationResult> RepairAsync(string fingerprint, IProgress<string>? progress, CancellationToken token, Vc14RepairMode mode = Vc14RepairMode.Repair, bool allowTemporaryInstaller = false, Vc14Baseline baseline = Vc14Baseline.Experimental14)
         => Vc14BaselineOption.IsSupported(baseline)
-            ? Task.Run(() => RuntimeGuardProtection.Exclusive(() => { using var linked = CancellationTokenSource.CreateLinkedTokenSource(token); linked.CancelAfter(TimeSpan.FromMinutes(40)); return Vc14Reinstall.RunAsync(new(allowTemporaryInstaller, baseline, null, null, null), fingerprint, progress, linked.Token, mode).GetAwaiter().GetResult(); }), token)
+            ? Task.Run(() => RuntimeGuardProtection.Exclusive(() => { using var linked = CancellationTokenSource.CreateLinkedTokenSource(token); linked.CancelAfter(TimeSpan.FromMinutes(40)); return Vc14Reinstall.RunAsync(new Vc14ReinstallEnvironment(allowTemporaryInstaller, baseline, null, null, null), fingerprint, progress, linked.Token, mode).GetAwaiter().GetResult(); }), token)
             : Task.FromResult(OperationResult.Fail("未知的 14.x 安装基线，未执行修复。"));
     public static Task<OperationResult> RestoreTemporaryInstallerAsync() => Task.Run(() => RuntimeGuardProtection.Exclusive(() => new SafeInstallerEngine(new SafeInstallerWindowsPlatform(), new SafeInstallerFileStore(AppDataPaths.Root)).Restore()));
 }

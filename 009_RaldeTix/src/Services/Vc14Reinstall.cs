@@ -273,9 +273,9 @@ public static class Vc14Reinstall
                 }
                 if (item.Kind == "msi")
                 {
-                    var after = environment.Scan();
-                    environment.Trace("remove-postcheck", after);
-                    if (after.Issues.Count > 0 || after.Products.Any(p => p.Code.Equals(item.Key, StringComparison.OrdinalIgnoreCase)))
+                    var removed = environment.Scan();
+                    environment.Trace("remove-postcheck", removed);
+                    if (removed.Issues.Count > 0 || removed.Products.Any(p => p.Code.Equals(item.Key, StringComparison.OrdinalIgnoreCase)))
                         return Fail("卸载进程返回成功，但 MSI 组件仍在或状态无法确认，已停止后续卸载和安装：" + item.Name);
                 }
             }
@@ -330,7 +330,7 @@ public static class Vc14Reinstall
                     return Fail("安装器已返回成功，但 " + architecture + " 的 " + baseline.Label + " 组件未确认装齐，已停止后续安装。若旧包装登记仍存在，安装器可能跳过组件，请核对日志后重试。");
             }
             var after = environment.Scan();
-            if (after.Issues.Count != 0 || after.Products.Count != 4 || !Vc14Catalog.Families.All(f => after.Products.Count(p => p.Architecture == f.arch && p.Role == f.role && Vc14Catalog.SameVersion(p.Version, baseline.Version)) == 1))
+            if (after.Issues.Count != 0 || after.Products.Count != 4 || !Vc14Catalog.Families.All(f => after.Products.Count(p => p.Architecture == f.Architecture && p.Role == f.Role && Vc14Catalog.SameVersion(p.Version, baseline.Version)) == 1))
                 return Fail("安装后未确认 x64/x86 的四个 " + baseline.Label + " 基线组件，不能报告修复成功。");
 
             var fileRecovery = await Vc14FileRecovery.RunAsync(environment, progress, token);
@@ -340,7 +340,7 @@ public static class Vc14Reinstall
 
             after = environment.Scan();
             if (after.Issues.Count != 0 || after.Products.Count != 4
-                || Vc14Catalog.Families.Any(f => after.Products.Count(p => p.Architecture == f.arch && p.Role == f.role && Vc14Catalog.SameVersion(p.Version, baseline.Version)) != 1))
+                || Vc14Catalog.Families.Any(f => after.Products.Count(p => p.Architecture == f.Architecture && p.Role == f.Role && Vc14Catalog.SameVersion(p.Version, baseline.Version)) != 1))
                 return Fail("文件恢复后的 " + baseline.Label + " 组件身份已变化，保留待安装记录。");
             environment.Trace("verified-after", after);
             environment.CompletePendingInstall();

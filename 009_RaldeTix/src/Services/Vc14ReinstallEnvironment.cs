@@ -202,7 +202,7 @@ internal sealed class Vc14ReinstallEnvironment : IVc14ReinstallEnvironment
         using var owner = Process.GetCurrentProcess();
         var id = Guid.NewGuid().ToString("D");
         string? bootId = WindowsBootIdentity.Read();
-        object Record(string stage, int pid, long ticks) => new { id, stage, processId = pid, processStartTicks = ticks, filename = info.FileName, daemonProcessId = owner.Id, daemonProcessStartTicks = owner.StartTime.ToUniversalTime().Ticks, recordedAt = DateTimeOffset.UtcNow, operationToken = bootId };
+        object Record(string stage, int pid, long ticks) => new { Id = id, Stage = stage, Pid = pid, StartTicks = ticks, Executable = info.FileName, OwnerPid = owner.Id, OwnerStartTicks = owner.StartTime.ToUniversalTime().Ticks, CreatedUtc = DateTimeOffset.UtcNow, BootId = bootId };
         // The record is written as "prepared" before launch so that a crash between start and the
         // "running" write still leaves evidence behind. The "running" record keeps the process id
         // and start ticks, and the boot id, so a later check can tell the same process from one

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using RaldeTix.Contracts.Enums;
-using RaldeTix.Contracts.Records;
 
 namespace RaldeTix.Services;
 

@@ -2,15 +2,13 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using RaldeTix.Product;
-using RaldeTix.Recognition;
 using Microsoft.Win32;
 
 namespace RaldeTix.Services;
 
 internal static class Vc14ResidueCleanup
 {
-    private const string LegacyUninstallTemplate = "rundll32.exe advpack.dll,LaunchINFSection vcred14_{ARCH}.inf,Uninstall";
+    internal const string LegacyUninstallTemplate = "rundll32.exe advpack.dll,LaunchINFSection vcred14_{ARCH}.inf,Uninstall";
     private static readonly IReadOnlyDictionary<string, (string KeyName, string InfBase)> LegacyPackages = new Dictionary<string, (string, string)>
     {
         ["x64"] = ("vcredist14_x64", "vcred14_x64"),

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using RaldeTix.Contracts;
 
 namespace RaldeTix.Services;
 

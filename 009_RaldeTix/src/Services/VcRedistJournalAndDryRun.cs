@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using RaldeTix.Contracts;
 using RaldeTix.Services;
 
 namespace RaldeTix.Services;

@@ -1,5 +1,3 @@
-using RaldeTix.Contracts;
-using RaldeTix.Shared;
 using RaldeTix.Inspection;
 
 namespace RaldeTix.Services;
@@ -35,7 +33,7 @@ public sealed class StartupItemEngine
                 // The fingerprint covers both the live entry and any saved backup, so the action
                 // runs only on the exact state the user confirmed.
                 if (StartupItemInspection.Fingerprint(args.Id, current, backup) != args.Fingerprint) return OperationResult.Fail("启动登记或原始备份已变化，请刷新后重新确认。");
-                if (args.Action == StartupItemAction.KeepConflict)
+                if (args.Action == StartupItemAction.KeepCurrent)
                 {
                     if (backup == null || current == null || current.SameContent(backup.Original)) return OperationResult.Fail("当前没有需要保留的冲突登记。");
                     CheckGate(token);
@@ -147,13 +145,13 @@ public static class StartupItemService
         public StartupItemOriginal? Read(StartupItemScope scope, string name) => StartupItemInspection.ReadTarget(scope, name);
         public void Remove(StartupItemOriginal original)
         {
-            if (original.Scope is StartupItemScope.UserStartupFolder or StartupItemScope.MachineStartupFolder)
+            if (original.Scope is StartupItemScope.CurrentUserStartupFolder or StartupItemScope.LocalMachineStartupFolder)
                 StartupShortcutFiles.Remove(StartupItemInspection.ShortcutPath(original.Scope, original.Name), original);
             else StartupRunRegistration.Apply(original, false);
         }
         public void Create(StartupItemOriginal original)
         {
-            if (original.Scope is StartupItemScope.UserStartupFolder or StartupItemScope.MachineStartupFolder)
+            if (original.Scope is StartupItemScope.CurrentUserStartupFolder or StartupItemScope.LocalMachineStartupFolder)
                 StartupShortcutFiles.Create(StartupItemInspection.ShortcutPath(original.Scope, original.Name), original);
             else StartupRunRegistration.Apply(original, true);
         }

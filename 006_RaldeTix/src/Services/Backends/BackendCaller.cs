@@ -95,8 +95,8 @@ internal sealed class BackendCaller : IAsyncDisposable
     /// Per-module serialized operation.
     /// </summary>
     public async Task<BackendResult> InvokeAsync(
-        string command, object? args, IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        string command, object? args = null, IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         BackendOperationGate.Check();
         await PageBackendSessions.WaitGateAsync(_gate, _owner, cancellationToken, ModuleId);
@@ -119,12 +119,15 @@ internal sealed class BackendCaller : IAsyncDisposable
         }
     }
 
+    public Task<BackendResult> InvokeAsync(string command, object? args, CancellationToken ct) =>
+        InvokeAsync(command, args, null, ct);
+
     /// <summary>
     /// 此方法只接受模块声明的核对/恢复命令。
     /// </summary>
     public async Task<BackendResult> InvokeReconcileAsync(
-        string command, object? args, IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        string command, object? args, IProgress<string>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         BackendOperationGate.Check();
         // Besides the module's declared reconcile and recover commands, only these two fixed

@@ -1,4 +1,3 @@
-using RaldeTix.Contracts;
 using RaldeTix.Backends;
 
 namespace RaldeTix.Services.Backends;

@@ -73,7 +73,7 @@ internal sealed class BackendRuntimeGuardService : IRuntimeGuardService
     public System.Threading.Tasks.Task<RuntimeGuardStatus> GetStatusAsync()
         => new RaldeTix.Inspection.RuntimeGuardInspection().GetStatusAsync();
 
-    public System.Threading.Tasks.Task<Vc14Scan> Scan14Async() => RaldeTix.Inspection.InspectionScheduler.Run(RaldeTix.Inspection.Vc14CatalogInspection.Scan);
+    public System.Threading.Tasks.Task<Vc14Scan> Scan14Async() => RaldeTix.Inspection.InspectionScheduler.Run(Vc14CatalogInspection.Scan);
 
     public async System.Threading.Tasks.Task<RuntimeFileUseScan> ScanFileUseAsync(
         CancellationToken token, RuntimeFileUseScope scope = RuntimeFileUseScope.AllPatched)

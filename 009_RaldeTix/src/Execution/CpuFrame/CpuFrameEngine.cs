@@ -411,9 +411,9 @@ public sealed class CpuFrameEngine : IDisposable
             {
                 using var process = Process.GetProcessById(identity.Id);
                 if (!GameTargetService.Default.Matches(process, identity)) continue;
-                // wait: false skips a process whose property gate is busy this tick. It is retried
-                // on the next tick rather than blocking the monitor.
-                using var protectedProperties = ProcessPropertyGate.TryEnterGame(identity.Id, "priority", wait: false);
+                // A process whose property is owned by process management (or whose gate cannot be
+                // entered) is skipped this tick and retried on the next one.
+                using var protectedProperties = ProcessPropertyGate.TryEnterGame(identity.Id, "priority", restoring: false);
                 if (protectedProperties is null) continue;
                 // The same PID with a different start time is a new process. The stale original is
                 // dropped, so the new process's own class is recorded instead.
@@ -513,9 +513,9 @@ public sealed class CpuFrameEngine : IDisposable
                     continue;
                 }
                 if (!GameTargetService.Default.Matches(process, prior.Identity)) continue;
-                // Restore waits for the property gate (wait: true), unlike apply, so a busy gate
-                // does not leave the class raised.
-                using var protectedProperties = ProcessPropertyGate.TryEnterGame(pid, "priority", wait: true);
+                // Restore enters the gate with restoring: true, unlike apply, so the game claim on
+                // the property is handed back along with the class.
+                using var protectedProperties = ProcessPropertyGate.TryEnterGame(pid, "priority", restoring: true);
                 if (protectedProperties is null) continue;
                 // The saved class is written back only if the process is still High. A class
                 // changed by someone else since then is left as it is.

@@ -85,6 +85,8 @@ namespace RaldeTix.Execution.OptimalClock
             DpcProcessVerified = false,
             GlobalVerifiedUtc = null,
             RequestlessMilliseconds = null,
+            VerifiedTarget = 0,
+            LastSleepMicro = null,
             Mode = OptimalClockMode.Unknown,
             HasError = false,
             UpdatedUtc = DateTimeOffset.UtcNow
@@ -219,6 +221,8 @@ namespace RaldeTix.Execution.OptimalClock
                         DpcProcessVerified = _holder.DpcAssisted,
                         GlobalVerifiedUtc = _lastVerification,
                         RequestlessMilliseconds = effect,
+                        VerifiedTarget = resolution100ns,
+                        LastSleepMicro = effect * 1000,
                         Mode = OptimalClockMode.Global,
                         Message = $"{(_holder.DpcAssisted ? "DPC基底1ms配合候选请求；" : "")}已全局锁定钟摆计划 {resolution100ns / 10000.0:0.0000} ms（系统当前 {confirmed / 10000.0:0.0000} ms，无请求进程实测 {(effect.HasValue ? $"{effect.Value:0.##} ms" : "不可用")}）"
                     };
@@ -240,6 +244,60 @@ namespace RaldeTix.Execution.OptimalClock
                 }
             }
         }
+        /// <summary>Applies a single-value test: the custom flag sets the lower bound before the request.</summary>
+        internal bool Apply(uint resolution100ns, bool custom, RaldeTix.Services.GameTarget target)
+        {
+            lock (_gate)
+            {
+                CustomResolution = custom;
+                PendulumDiagnosticLog.Emit(_diagnostics, "single-value-target", new { resolution100ns, custom, target.DisplayName });
+                return Apply(resolution100ns, true);
+            }
+        }
+
+        /// <summary>
+        /// Keeps the requested value held on each supervision tick: a missing, different or failed
+        /// hold is applied again (after any retry delay), an existing hold is checked by readback and
+        /// re-verified by an independent requestless measurement once per VerificationInterval. A
+        /// lost hold is replaced by a fresh request only when replaceExpectedDisplayRequest is set.
+        /// </summary>
+        internal bool Ensure(bool supported, uint resolution100ns, bool replaceExpectedDisplayRequest = false)
+        {
+            lock (_gate)
+            {
+                if (_holder.DpcAssisted) return EnsureDpcAssisted(resolution100ns, supported);
+                if (!_state.Holding || !_state.Enabled || _state.HasError || _state.Resolution100ns != resolution100ns)
+                    return _clock() >= _retryAfter && Apply(resolution100ns, supported);
+                uint confirmed = _currentResolution();
+                _observe?.Invoke(resolution100ns, confirmed);
+                bool held = _holder.Holding && confirmed > 0 && (_holder.DpcProcess ? DpcProcessHolder.DpcReadbackAccepted(confirmed)
+                    : _holder.KernelRequest ? KernelReadbackAccepted(resolution100ns, _holder.Granted100ns, confirmed)
+                    : confirmed <= resolution100ns + ResolutionTolerance100ns);
+                if (!held)
+                {
+                    PendulumDiagnosticLog.Emit(_diagnostics, "hold-lost", new { requested = resolution100ns, current = confirmed, replaceExpectedDisplayRequest });
+                    if (replaceExpectedDisplayRequest && Stop()) return Apply(resolution100ns, supported);
+                    _state = _state with { HasError = true, VerifiedGlobal = false, Current100ns = confirmed, Message = $"钟摆计划持有已失效：系统当前 {confirmed / 10000.0:0.0000} ms", UpdatedUtc = _clock() };
+                    return false;
+                }
+                if (_state.Mode == OptimalClockMode.Global && _clock() - _lastVerification >= VerificationInterval)
+                {
+                    double? effect = MeasureEffect(resolution100ns);
+                    if (!EffectIsConfirmed(resolution100ns, effect))
+                    {
+                        bool released = Stop();
+                        _retryAfter = _clock() + VerificationInterval;
+                        if (released) _state = IdleState() with { Supported = true, HasError = true, Resolution100ns = resolution100ns, Current100ns = confirmed, RequestlessMilliseconds = effect, Message = "定期复验未通过：无请求进程未确认全局生效，已释放请求，一分钟后再核对。" };
+                        return false;
+                    }
+                    _lastVerification = _clock();
+                    _state = _state with { RequestlessMilliseconds = effect, LastSleepMicro = effect * 1000, GlobalVerifiedUtc = _lastVerification };
+                }
+                _state = _state with { Current100ns = confirmed, UpdatedUtc = _clock() };
+                return true;
+            }
+        }
+
         internal bool Stop()
         {
             lock (_gate)
@@ -322,7 +380,7 @@ namespace RaldeTix.Execution.OptimalClock
                     if (!EffectIsConfirmed(requested, effect))
                         throw new IOException("DPC辅助锁定的独立等待复验未通过。");
                     _lastVerification = _clock();
-                    _state = _state with { RequestlessMilliseconds = effect, GlobalVerifiedUtc = _lastVerification };
+                    _state = _state with { RequestlessMilliseconds = effect, LastSleepMicro = effect * 1000, GlobalVerifiedUtc = _lastVerification };
                 }
                 _observe?.Invoke(requested, confirmed);
                 _state = _state with { Current100ns = confirmed, Holding = true, Enabled = true, DpcProcessVerified = true, VerifiedGlobal = true, HasError = false, UpdatedUtc = _clock() };
@@ -393,6 +451,7 @@ namespace RaldeTix.Execution.OptimalClock
                     Granted100ns = 0,
                     Current100ns = confirmed,
                     DpcProcessVerified = true,
+                    VerifiedTarget = requested,
                     Mode = OptimalClockMode.DpcProcess,
                     UpdatedUtc = _clock(),
                     Message = $"自备 DPC 已常驻；原版目标 1.0000ms，当前 {confirmed / 10000.0:0.0000}ms。进程与服务已核对，未验证 Sleep 或游戏效果。"
@@ -467,6 +526,7 @@ namespace RaldeTix.Execution.OptimalClock
                     Granted100ns = _holder.Granted100ns,
                     Current100ns = confirmed,
                     KernelResolutionVerified = true,
+                    VerifiedTarget = requested,
                     VerifiedGlobal = false,
                     RequestlessMilliseconds = null,
                     Mode = OptimalClockMode.KernelResolution,

@@ -11,6 +11,11 @@ internal interface IOptimalClockTimerPolicyApi
 
 internal enum OptimalClockMode { Unknown, Global, Self, KernelResolution, DpcProcess }
 
-public enum OptimalClockScanKind { LowestLatency, StableLatency }
+/// <summary>
+/// The later names are aliases that callers from other versions use: Simple and
+/// DpcCombinedAssisted run algorithm 1 (LowestLatency), Sbt2ReadOnly runs algorithm 2
+/// (StableLatency).
+/// </summary>
+public enum OptimalClockScanKind { LowestLatency, StableLatency, Simple = LowestLatency, DpcCombinedAssisted = LowestLatency, Sbt2ReadOnly = StableLatency }
 
-internal enum WakeVerdict { Shortlist, Recommend, Keep, Inconclusive }
+internal enum WakeVerdict { Shortlist, Recommend, Keep, Inconclusive, SameOrInconclusive, Same = Keep }

@@ -29,6 +29,14 @@ internal sealed record OptimalClockState
 
     public double? RequestlessMilliseconds { get; init; }
 
+    /// <summary>
+    /// The request confirmed by the last successful apply, and the requestless Sleep measured for
+    /// it in microseconds; both are cleared when nothing is held.
+    /// </summary>
+    public uint VerifiedTarget { get; init; }
+
+    public double? LastSleepMicro { get; init; }
+
     public OptimalClockMode Mode { get; init; }
 
     /// <summary>

@@ -212,8 +212,8 @@ internal sealed class FrameGameTimerIgnore
                         if (!actual.SameTimerBit(original))
                         {
                             string? owner = lease.Owner; if (owner is not "system" and not "game" && owner != _capability) throw new IOException("进程管理手动/规则设置优先，请先解除该属性的接管");
-                            var applied = new FrameTimerPowerState(saved.AppliedControl, saved.AppliedState);
-                            if (!actual.SameTimerBit(applied)) throw new IOException("当前值与本功能写入值不符，未覆盖外部变更");
+                            var written = new FrameTimerPowerState(saved.AppliedControl, saved.AppliedState);
+                            if (!actual.SameTimerBit(written)) throw new IOException("当前值与本功能写入值不符，未覆盖外部变更");
                             h.Write(actual.Restore(original));
                             var after = h.Read(); if (!after.SameTimerBit(original)) throw new IOException("原值恢复回读不符");
                         }

@@ -1,4 +1,3 @@
-using RaldeTix.Contracts;
 using RaldeTix.Services;
 using RaldeTix.Execution;
 using RaldeTix.Execution.OptimalClock;

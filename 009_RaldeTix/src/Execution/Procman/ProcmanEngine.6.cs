@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Security.Principal;
-using RaldeTix.Contracts;
 using RaldeTix.Execution.OptimalClock;
 using RaldeTix.Inspection;
 using RaldeTix.Services;

@@ -538,7 +538,7 @@ public sealed partial class ProcmanEngine : IDisposable
             try
             {
                 report = await Task.Run(() => CompareWakeTechniques(measurement, dpc, localToken,
-                    OptimalClockScanOptions.DefaultLoadThreads, reference, name), localToken)
+                    OptimalClockScanOptions.DefaultLoadThreads, reference, name, quick), localToken)
                     .ConfigureAwait(false);
                 // Comparison data is prepared again before the stable-sample pass because the
                 // first pass may have consumed it.

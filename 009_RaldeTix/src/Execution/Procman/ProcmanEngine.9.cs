@@ -1,26 +1,9 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using RaldeTix.Contracts;
-using RaldeTix.Domain;
-using RaldeTix.Execution.ApplicationHosting;
-using RaldeTix.Execution.AppxAutomation;
-using RaldeTix.Execution.GameOptimizer;
-using RaldeTix.Execution.Integration.Shell;
-using RaldeTix.Execution.Localization;
-using RaldeTix.Execution.Licensing;
-using RaldeTix.Execution.Peripherals;
 using RaldeTix.Execution.OptimalClock;
-using RaldeTix.Execution.Reversibility;
 using RaldeTix.Inspection;
 using RaldeTix.Services;
-using RaldeTix.State;
-using RaldeTix.Platform.Windows;
-using RaldeTix.Platform.Windows.AlpcNetworkHandles;
-using RaldeTix.Platform.Windows.BootPowerSetupRecovery;
-using RaldeTix.Platform.Windows.Diagnostics;
-using RaldeTix.Platform.Windows.WmiLocalPolicies;
-using RaldeTix.Shared;
 using Microsoft.Win32;
 
 namespace RaldeTix.Execution.Procman;

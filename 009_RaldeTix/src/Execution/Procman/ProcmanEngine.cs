@@ -1,4 +1,3 @@
-using RaldeTix.Contracts;
 using RaldeTix.Services;
 using RaldeTix.Inspection;
 using RaldeTix.Execution.OptimalClock;
@@ -29,7 +28,7 @@ public sealed partial class ProcmanEngine : IDisposable
     private FrameNvidiaGpuShare _frameNvidiaGpuShare = null!;
     private DateTime _lastNvidiaGpuTick = DateTime.MinValue;
     private DateTime _lastFramePriorityTick = DateTime.MinValue;
-    private readonly FrameGameTimerIgnore _frameTimerIgnore = new();
+    private readonly FrameGameTimerIgnore _frameTimerIgnore;
     private DateTime _lastFrameTimerIgnoreTick = DateTime.MinValue;
     FrameTimerPolicyResult? _frameTimerPolicyResult;
     TimerPolicyObservation? _frameTimerObservation;
@@ -350,18 +349,18 @@ public sealed partial class ProcmanEngine : IDisposable
                 "本轮已处理；下一轮沿用用户设置的最短间隔，不因无明显效果或快速回涨额外延长。";
         }
     }
-    private readonly OptimalClockController _optimalClock = new();
-    private readonly IOptimalClockHolderApi _optimalClockHolder = new LibreClockHolder();
+    private readonly OptimalClockController _optimalClock;
+    private readonly IOptimalClockHolderApi _optimalClockHolder;
     private readonly PendulumClockHistory _pendulumHistory = new();
     private readonly PendulumDiagnosticLog _pendulumLog = new();
-    private readonly IOptimalClockMeasurementApi _optimalClockMeasurement = new NaturalClockMeasurement();
+    private readonly IOptimalClockMeasurementApi _optimalClockMeasurement;
     private DateTime _lastOptimalClockTick = DateTime.MinValue;
     private bool _optimalClockScanInProgress;
     internal Func<bool>? ClockGameRunningForTests { get; set; }
     private bool ClockGameRunning => ClockGameRunningForTests?.Invoke() ??
         GameTargetService.Default.IsRunning() || DeltaForceLocator.IsGameRunning();
     IDisposable? _clockEnvironmentHold;
-    private readonly FrameGameTimerIgnore _timerIgnoreList = new();
+    private readonly FrameGameTimerIgnore _timerIgnoreList;
     private DateTime _lastTimerIgnoreListTick = DateTime.MinValue;
     private bool _automaticMemoryActive;
     private DateTime? _lastAutomaticCheck;

@@ -193,7 +193,7 @@ internal sealed class CppReinstallEnvironment : ICppReinstallEnvironment, IOffic
     public async Task<RuntimeStepResult> RemoveAsync(RuntimeUnifiedUninstallPlan plan, TimeSpan timeout, IProgress<string>? progress, CancellationToken token)
     {
         var blocker = await new RuntimeGuardService().RepairProtectionBlockerAsync();
-        if (blocker is not null) return new(-1, blocker, RequiresAdministrator: true);
+        if (blocker is not null) return new(-1, blocker);
         foreach (var product in plan.Products)
         {
             var current = ReadProduct(product);

@@ -1,4 +1,3 @@
-using RaldeTix.Shared;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -127,7 +126,7 @@ internal sealed class RuntimeBetaRepairEnvironment(RuntimeGuardService service, 
         Vc14StepResult result = await environment.InstallAsync(arch, progress, deadline.Token); if (!result.Success || result.Reboot) return new(result.ExitCode, result.Detail, result.Unknown, false, true, false, false);
         // Each family for this architecture must appear exactly once at the baseline version; zero
         // or duplicate matches fail the step.
-        Vc14Scan scan = environment.Scan(); bool ok = scan.Issues.Count == 0 && Vc14Catalog.Families.Where(f => f.Arch == arch).All(f => scan.Products.Count(p => p.Architecture == arch && p.Role == f.Role && Vc14Catalog.SameVersion(p.Version, info.Version)) == 1);
+        Vc14Scan scan = environment.Scan(); bool ok = scan.Issues.Count == 0 && Vc14Catalog.Families.Where(f => f.Architecture == arch).All(f => scan.Products.Count(p => p.Architecture == arch && p.Role == f.Role && Vc14Catalog.SameVersion(p.Version, info.Version)) == 1);
         return new(result.ExitCode, result.Detail + (ok ? "\n" + info.Label + " 组件复检通过。" : "\n" + info.Label + " MSI 组件未装齐，已停止。"), result.Unknown, false, ok, false, false);
     }
 }

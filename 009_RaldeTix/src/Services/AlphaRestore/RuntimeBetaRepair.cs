@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using RaldeTix.Contracts;
 using Microsoft.Win32;
 
 namespace RaldeTix.Services.AlphaRestore;

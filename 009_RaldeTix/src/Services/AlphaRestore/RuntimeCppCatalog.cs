@@ -264,7 +264,7 @@ internal sealed class OfficialCppInstaller(IOfficialCppEnvironment environment,
         {
             var msi = package.Files.Single(f => f.Path.EndsWith(".msi", StringComparison.Ordinal));
             start = RuntimeMsiInstaller.BuildCommand(OfficialCppCatalog.Resolve(root, msi.Path),
-                repair, log, required: true);
+                repair, log, forceSameVersion: true);
             start.WorkingDirectory = Path.GetDirectoryName(start.FileName);
             return start;
         }

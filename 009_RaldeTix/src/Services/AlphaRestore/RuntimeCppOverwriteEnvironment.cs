@@ -11,8 +11,8 @@ internal sealed class RuntimeCppOverwriteEnvironment(RuntimeRepairDiagnostics di
     /// <summary>
     /// verifyHashes is not consulted; hashes are always verified.
     /// </summary>
-    internal static void VerifyCppPayload(string root, CancellationToken token,
-        bool verifyHashes) => OfficialCppCatalog.VerifyAll(root, token);
+    internal static void VerifyCppPayload(string root, CancellationToken token = default,
+        bool verifyHashes = true) => OfficialCppCatalog.VerifyAll(root, token);
     public Task<RuntimeStepResult> RepairCppAsync(RuntimeRepairStep step, TimeSpan timeout,
         IProgress<string>? progress, CancellationToken token,
         string? expectedPlanFingerprint = null)

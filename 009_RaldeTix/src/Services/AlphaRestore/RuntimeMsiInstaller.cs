@@ -37,7 +37,7 @@ internal sealed class RuntimeMsiInstaller(IRuntimeMsiInstallBackend backend, Run
             if (skipHealthyInstalled && action == "repair" &&
                 Normalize(Version.Parse(before.Version)) >= Normalize(Version.Parse(package.Version)) &&
                 _backend.VerifyFiles(package).Success)
-                return new RuntimeStepResult(0, "已有同一版本且关键 DLL 复核通过，未重复安装。", false, true, true, successful: true);
+                return new RuntimeStepResult(0, "已有同一版本且关键 DLL 复核通过，未重复安装。", false, true, true);
             // The second pass exists only for the version-conflict retry below, which re-reads the
             // product and switches from install to repair or retain-newer.
             for (var attempt = 0; attempt < 2; attempt++)
@@ -49,12 +49,12 @@ internal sealed class RuntimeMsiInstaller(IRuntimeMsiInstallBackend backend, Run
                 if (action == "retain-newer")
                 {
                     var kept = _backend.VerifyFiles(package);
-                    return new RuntimeStepResult(0, "已安装较新产品，保留版本；" + kept.Message, false, kept.Success, kept.Success, successful: kept.Success);
+                    return new RuntimeStepResult(0, "已安装较新产品，保留版本；" + kept.Message, false, kept.Success, kept.Success);
                 }
                 // All attempts share one time budget. The retry gets only what the first attempt
                 // left, and no attempt starts once the budget is spent.
                 var remaining = timeout - watch.Elapsed;
-                if (remaining <= TimeSpan.Zero) return new RuntimeStepResult(null, "MSI 步骤预算已耗尽，未启动新的尝试。", false, successful: false);
+                if (remaining <= TimeSpan.Zero) return new RuntimeStepResult(null, "MSI 步骤预算已耗尽，未启动新的尝试。", false);
                 // The retry writes a separate ".retry.log" so the first attempt's log is kept for
                 // diagnostics.
                 var currentLog = attempt == 0 ? logPath : Path.ChangeExtension(logPath, ".retry.log");
@@ -97,14 +97,14 @@ internal sealed class RuntimeMsiInstaller(IRuntimeMsiInstallBackend backend, Run
             }
             // Reached only if the loop runs out, that is, when the retry continued into a second
             // attempt that did not return.
-            return new RuntimeStepResult(1638, "同一产品修复仍发生冲突，已停止后续步骤。", false, successful: false);
+            return new RuntimeStepResult(1638, "同一产品修复仍发生冲突，已停止后续步骤。", false);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception exception)
         {
             // With no attempt yet, the failure came from reading or validating identity, so
             // nothing was installed.
-            if (last is null) return new RuntimeStepResult(null, "MSI 身份无法确认，未启动安装：" + exception.Message, false, successful: false);
+            if (last is null) return new RuntimeStepResult(null, "MSI 身份无法确认，未启动安装：" + exception.Message, false);
             return last with { PostcheckPassed = false, Details = last.Details + "\nMSI 身份/文件复核失败：" + exception.Message };
         }
     }

@@ -1,5 +1,3 @@
-using RaldeTix.Contracts.Execution;
-
 namespace RaldeTix.Services.AlphaRestore;
 
 internal sealed record RuntimePackageResult(

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using RaldeTix.Contracts;
 namespace RaldeTix.Services.AlphaRestore;
 internal sealed class RuntimeStrongRepairEnvironment:IRuntimeStrongRepairEnvironment
 {
@@ -19,7 +18,7 @@ internal sealed class RuntimeStrongRepairEnvironment:IRuntimeStrongRepairEnviron
  /// </summary>
  public Task<RuntimeSystemRestartState> ReadRestartStateAsync(CancellationToken token){token.ThrowIfCancellationRequested(); using var baseKey=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);using var a=baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");using var b=baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootInProgress");using var c=baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");using var d=baseKey.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");var raw=d?.GetValue("PendingFileRenameOperations") as string[]??[];var pending=Enumerable.Range(0,(raw.Length+1)/2).Select(i=>raw[i*2]+"\n"+(i*2+1<raw.Length?raw[i*2+1]:"")).ToArray(); return Task.FromResult(new RuntimeSystemRestartState(a!=null||b!=null,c!=null,pending));}
  public Task<IReadOnlyList<RuntimeSystemProbe>> ProbeAsync(CancellationToken token)=>RuntimeSystemProbeProcess.ProbeAsync(token);
- internal static IReadOnlyList<RuntimeSystemProbe> ProbeInProcess(CancellationToken token)
+ internal static IReadOnlyList<RuntimeSystemProbe> ProbeInProcess(CancellationToken token = default)
  { var list=new List<RuntimeSystemProbe>(); foreach(var arch in new[]{"x64","x86"}){token.ThrowIfCancellationRequested();var root=arch=="x64"?Environment.SystemDirectory:Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"SysWOW64");list.Add(ProbeUcrt(Path.Combine(root,"ucrtbase.dll"),arch));}
    // 0x800 restricts the search to the system directory, so a runtime copy beside the app cannot
    // satisfy the probe. Each loaded module is freed even when the export lookup fails.
@@ -38,7 +37,7 @@ internal sealed class RuntimeStrongRepairEnvironment:IRuntimeStrongRepairEnviron
  /// forced to English and given a log path inside the diagnostics directory.
  /// </summary>
  internal static ProcessStartInfo Command(RuntimeSystemRepairStep step,string directory)
- { var psi=new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,step==RuntimeSystemRepairStep.ImageRepair?"Dism.exe":"sfc.exe")){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true}; if(step==RuntimeSystemRepairStep.ImageRepair) foreach(var a in new[]{"/Online","/Cleanup-Image","/RestoreHealth","/NoRestart","/English","/LogPath:"+Path.Combine(directory,"strong-dism.log")}) psi.ArgumentList.Add(a); else if(step==RuntimeSystemRepairStep.SystemFiles){psi.ArgumentList.Add("/scannow");psi.StandardOutputEncoding=System.Text.Encoding.Unicode;psi.StandardErrorEncoding=System.Text.Encoding.Unicode;}else throw new ArgumentOutOfRangeException(nameof(step)); return psi;
+ { var psi=new ProcessStartInfo(Path.Combine(Environment.SystemDirectory,step==RuntimeSystemRepairStep.Dism?"Dism.exe":"sfc.exe")){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true}; if(step==RuntimeSystemRepairStep.Dism) foreach(var a in new[]{"/Online","/Cleanup-Image","/RestoreHealth","/NoRestart","/English","/LogPath:"+Path.Combine(directory,"strong-dism.log")}) psi.ArgumentList.Add(a); else if(step==RuntimeSystemRepairStep.SystemFiles){psi.ArgumentList.Add("/scannow");psi.StandardOutputEncoding=System.Text.Encoding.Unicode;psi.StandardErrorEncoding=System.Text.Encoding.Unicode;}else throw new ArgumentOutOfRangeException(nameof(step)); return psi;
  }
  internal static bool SfcSummaryPassed(string output)
  {

@@ -49,7 +49,7 @@ public static class RuntimeSystemProbeProcess
             var reply=JsonSerializer.Deserialize<Reply>(await output) ?? throw new InvalidDataException("独立探测结果为空。");
             // The reply must list exactly the x64 contract files plus ucrtbase for both
             // architectures, compared after sorting so order does not matter.
-            var expected=RuntimeStrongRepairEnvironment.Contracts.Select(c=>"x64/"+c.OriginalName).Concat(["x64/ucrtbase.dll","x86/ucrtbase.dll"]).Order().ToArray();
+            var expected=RuntimeStrongRepairEnvironment.Contracts.Select(c=>"x64/"+c.File).Concat(["x64/ucrtbase.dll","x86/ucrtbase.dll"]).Order().ToArray();
             // Nonce, child PID and a PID different from ours tie the answer to this particular
             // child launch.
             if(reply.Schema!=1||reply.Nonce!=nonce||reply.Pid!=child.Id||reply.Pid==Environment.ProcessId||reply.Architecture!="x64"||reply.Probes is null||!reply.Probes.Select(p=>p.Name).Order().SequenceEqual(expected)) throw new InvalidDataException("独立探测的身份、架构或项目不完整。");

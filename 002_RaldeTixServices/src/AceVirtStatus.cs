@@ -1,0 +1,9 @@
+namespace RaldeTix.Services;
+
+public enum AceVirtStatus
+{
+    Pass,
+    Warn,
+    Fail,
+    Unknown
+}

@@ -1,0 +1,7 @@
+namespace RaldeTix.Services;
+
+public enum UpdateChannel
+{
+    Public,
+    Internal
+}

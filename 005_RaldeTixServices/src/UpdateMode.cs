@@ -1,0 +1,7 @@
+namespace RaldeTix.Services;
+
+public enum UpdateMode
+{
+    Patch,
+    FullUpdate
+}

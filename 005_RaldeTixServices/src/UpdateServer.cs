@@ -1,0 +1,10 @@
+namespace RaldeTix.Services;
+
+/// <summary>
+/// SelfHosted is the default server.
+/// </summary>
+public enum UpdateServer
+{
+    SelfHosted,
+    Github
+}

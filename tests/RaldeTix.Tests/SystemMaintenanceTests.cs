@@ -1,0 +1,195 @@
+using System.Text.Json;
+using Microsoft.Win32;
+using RaldeTix.Backend.SystemMaintenance;
+using RaldeTix.Backends;
+using RaldeTix.Services;
+using RaldeTix.Services.TweakDb;
+using Xunit;
+
+namespace RaldeTix.Tests;
+
+/// <summary>The system backend's command table, its input refusals and the rules of its services that run off Windows.</summary>
+public sealed class SystemMaintenanceTests
+{
+    private static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raldetix-tests", Guid.NewGuid().ToString("N"))).FullName;
+
+    private static Task<BackendResult> Invoke(string command, object args) =>
+        SystemCommands.Options.Handlers[command](new BackendCommandContext(command,
+            JsonSerializer.SerializeToElement(args, BackendJson.SerializerOptions), Guid.NewGuid(), Guid.NewGuid(), CancellationToken.None, _ => { }));
+
+    private static void WriteCatalog(string root, string items)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(root, "Assets", "TweakDb")).FullName;
+        File.WriteAllText(Path.Combine(dir, "catalog.json"), """
+            { "sections": [ { "id": "s", "title": "S", "jsonFile": "s.json" }, { "id": "plain", "title": "P" } ],
+              "serviceGroups": [ { "id": "g", "name": "G", "services": [ "Svc", "User_*" ] } ] }
+            """);
+        File.WriteAllText(Path.Combine(dir, "s.json"), items);
+        BxCatalog.ConfigureAssetRoot(root);
+    }
+
+    [Fact]
+    public async Task Command_table_matches_the_module_and_describe_lists_it()
+    {
+        var module = BackendModules.Require("system");
+        Assert.Equal(64, module.Commands.Count);
+        Assert.Equal(module.Commands.Order(), SystemCommands.Options.Handlers.Keys.Order());
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try { Assert.Equal(0, await BackendHost.RunAsync(SystemCommands.Options, ["--describe"])); }
+        finally { Console.SetOut(console); }
+        Assert.Contains("backend: system", output.ToString());
+        Assert.Contains("commands=" + string.Join(",", module.Commands.Order(StringComparer.Ordinal)), output.ToString());
+    }
+
+    [Fact]
+    public async Task Handlers_refuse_invalid_input_before_any_change()
+    {
+        _ = SystemCommands.Options;
+        WriteCatalog(TempDir(), """[ { "name": "A", "tweaks": [ { "path": "HKCU\\K", "key": "V", "on": "1", "off": "0" } ] } ]""");
+        foreach (var (command, args) in new (string, object)[]
+        {
+            ("system.tweaks.apply", new { tweak = 999 }),
+            ("system.recover", new { scope = " " }),
+            ("system.pagefile.set", new { driveLetter = "C", minMb = 0, maxMb = 10 }),
+            ("system.pagefile.set", new { driveLetter = "CD", minMb = 1024, maxMb = 2048 }),
+            ("system.advanced.apply", new { groupId = "" }),
+            ("system.bx.status", new { items = Array.Empty<object>() }),
+            ("system.bx.status", new { items = new[] { new { sectionId = "s", name = "A" }, new { sectionId = "s", name = "伪造" } } }),
+            ("system.bx.apply", new { sectionId = "s", name = "伪造", turnOn = true }),
+            ("system.bx.gear.apply", new { sectionId = "s", name = "A", gearIndex = 0 }),
+            ("system.bx.service-group.apply", new { groupId = "nope", turnOn = true }),
+            ("system.bx.cache.invalidate", new { what = "disk" }),
+            ("system.defender.preflight", new { items = Array.Empty<object>() }),
+            ("system.power.set-scheme", new { schemeGuid = "" }),
+            ("system.optimize.run", new { }),
+        })
+            Assert.Equal(BackendItemStatuses.Failed, (await Invoke(command, args)).Status);
+    }
+
+    [Fact]
+    public void Catalogue_is_validated_and_the_shipped_one_parses()
+    {
+        WriteCatalog(TempDir(), """
+            [ { "sectionId": "other", "name": "G", "gears": [ "a", "b" ], "minBuild": 22000, "ssdOnly": true,
+                "tweaks": [ { "path": "HKLM\\K", "key": "V", "on": "1", "off": "0", "gears": [ "0", "4294967295" ] } ] } ]
+            """);
+        var item = BxCatalog.FindItem("s", "G")!;
+        Assert.Equal("s", item.SectionId);
+        Assert.Null(BxCatalog.FindItem("other", "G"));
+        Assert.Null(BxCatalog.Database.GetValueOrDefault("plain"));
+        Assert.NotNull(BxCatalog.FindServiceGroup("g"));
+        Assert.NotNull(BxCatalog.GetUnavailableReason(item, 19045, false));
+        Assert.NotNull(BxCatalog.GetUnavailableReason(item, 22631, null));
+        Assert.Null(BxCatalog.GetUnavailableReason(item, 22631, false));
+        WriteCatalog(TempDir(), """[ { "name": "Bad", "gears": [ "a" ], "tweaks": [ { "path": "HKLM\\K", "key": "V", "on": "x" } ] } ]""");
+        Assert.Throws<InvalidDataException>(() => BxCatalog.Database);
+        WriteCatalog(TempDir(), """[ { "name": "Bad", "tweaks": [ { "path": "SOFTWARE\\K", "key": "V", "on": "1" } ] } ]""");
+        Assert.Throws<InvalidDataException>(() => BxCatalog.Database);
+        BxCatalog.ConfigureAssetRoot(AppContext.BaseDirectory);
+        Assert.NotEmpty(BxCatalog.Database["system"]);
+        Assert.Contains(BxCatalog.Database["security"], DefenderGuard.IsSecurityItem);
+    }
+
+    [Fact]
+    public void Bx_states_gears_and_service_patterns()
+    {
+        var tweaks = new List<BxTweak> { new() { On = "1", Off = null }, new() { On = "0", Off = "1" } };
+        Assert.Equal(BxState.On, BxService.Evaluate(tweaks, ["1", "0"]));
+        Assert.Equal(BxState.Off, BxService.Evaluate(tweaks, [null, "1"]));
+        Assert.Equal(BxState.Unknown, BxService.Evaluate(tweaks, ["1", "1"]));
+        var group = new BxServiceGroup { Id = "g", Services = ["Svc", "User_*"] };
+        Assert.Equal(["Svc", "User_1a2b"], BxService.Match(group, ["User_", "User_1a2b", "svcx", "Svc"]));
+    }
+
+    [Fact]
+    public void Tweak_backups_are_read_back_per_tweak_and_restored_only_from_a_record()
+    {
+        AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
+        var store = TweakBackupStore.Default;
+        store.SaveStrict(new RegistryValueBackup { Hive = "State", KeyPath = "MMAgent", ValueName = "PageCombining", ValueKind = RegistryValueKind.String, Data = "1" });
+        store.SaveStrict(new RegistryValueBackup { Hive = "Service", KeyPath = "WSearch", ValueName = "Start", ValueKind = RegistryValueKind.String, Data = "2|1|1" });
+        store.SaveStrict(new RegistryValueBackup { Hive = "State", KeyPath = "LowMemory", ValueName = "SysMain", ValueKind = RegistryValueKind.String, Data = "{}" });
+        Assert.Equal([SystemTweak.PageCombining, SystemTweak.WSearchOff, SystemTweak.LowMemoryLegacyBackup], new SystemTweakService(store).GetBackedUpTweaks().Order());
+        Assert.Equal(new ServiceControl.ServiceState(true, 2, true, true), ServiceControl.ParseBackup(store.GetStrict("Service", "WSearch", "Start")!));
+        Assert.True(new SystemTweakService(store).RestoreAsync(SystemTweak.Prefetch).Result.IsSkipped);
+        Assert.False(new SystemTweakService(store).DisableAsync(SystemTweak.LowMemoryLegacyBackup).Result.Success);
+        var pagefile = new PagefileService(store);
+        Assert.False(pagefile.HasOriginalBackup);
+        Assert.True(pagefile.RestoreOriginalAsync().Result.IsSkipped);
+        Assert.Equal("虚拟内存：C: 1024–4096 MB。", PagefileService.Describe([@"c:\pagefile.sys 1024 4096"]).Summary);
+        Assert.True(PagefileService.Describe([@"?:\pagefile.sys"]).AutomaticManaged);
+    }
+
+    [Fact]
+    public void Intel_pcore_record_round_trips_and_an_unfinished_one_needs_review()
+    {
+        AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
+        var setting = PowerService.IntelPcoreTargets[0].Setting.ToString();
+        PowerService.WriteIntelRecord(PowerService.IntelPcoreRecordPath, new(Guid.NewGuid().ToString(), [new(setting, 5, 4)], false));
+        var item = Assert.Single(new PowerService().GetIntelPcoreRecoveryItems());
+        Assert.Equal("待核对", item.State);
+        Assert.Contains("原交流 5/电池 4", item.Detail);
+        PowerService.WriteIntelRecord(PowerService.IntelPcoreRecordPath, new(Guid.NewGuid().ToString(), [new(Guid.NewGuid().ToString(), 5, 4)], true));
+        Assert.Throws<InvalidDataException>(() => new PowerService().GetIntelPcoreRecoveryItems());
+    }
+
+    [Fact]
+    public void Game_recording_component_is_backed_up_replaced_and_restored_byte_for_byte()
+    {
+        var root = TempDir();
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Binaries", "Win64")).FullName, "GfeSDK.dll");
+        File.WriteAllBytes(file, [1, 2, 3, 4]);
+        var mod = new GameRecordingModification([root], Path.Combine(TempDir(), "store"));
+        var item = Assert.Single(mod.Read().Items);
+        Assert.True(item.CanApply);
+        Assert.False(mod.Change(new GameRecordingArgs { InstallationRoot = root, ComponentId = item.ComponentId, ExpectedFingerprint = "stale" }).Success);
+        Assert.True(mod.Change(new GameRecordingArgs { InstallationRoot = root, ComponentId = item.ComponentId, ExpectedFingerprint = item.Fingerprint }).Success);
+        var replaced = mod.Read();
+        Assert.Equal(1, replaced.RecordCount);
+        Assert.True(replaced.Items[0] is { IsManaged: true, CanRestore: true });
+        Assert.Equal(0, new FileInfo(file).Length);
+        Assert.True(mod.RestoreAll().Success);
+        Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(file));
+        Assert.Equal(0, mod.Read().RecordCount);
+    }
+
+    [Fact]
+    public void Cache_cleanup_keeps_directories_and_skips_links()
+    {
+        var cache = TempDir();
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(cache, "sub")).FullName, "a.bin"), new byte[2048]);
+        var outside = TempDir();
+        File.WriteAllText(Path.Combine(outside, "keep.txt"), "x");
+        Directory.CreateSymbolicLink(Path.Combine(cache, "link"), outside);
+        var result = CleanupService.ClearCaches([cache], null, CancellationToken.None);
+        Assert.Equal(1, result.DeletedFiles);
+        Assert.Equal(1, result.SkippedLinks);
+        Assert.True(result.Partial);
+        Assert.Contains(result.Skipped, s => s.Contains("链接"));
+        Assert.True(File.Exists(Path.Combine(outside, "keep.txt")));
+        Assert.True(Directory.Exists(cache));
+    }
+
+    [Fact]
+    public async Task Process_maintenance_reports_exited_and_cancelled_targets()
+    {
+        var gone = new BackgroundProcessDto(int.MaxValue - 1, 0, "/x", "x", 1, "后台应用");
+        var report = await new ProcessMaintenanceService().ApplyAsync(new ProcessMaintenanceArgs { Processes = [gone] }, true, CancellationToken.None, _ => { });
+        Assert.Equal(BackendItemStatuses.Exited, Assert.Single(report.Items).Status);
+        var cancelled = await new ProcessMaintenanceService().ApplyAsync(new ProcessMaintenanceArgs { Processes = [gone, gone] }, false, new CancellationToken(true), _ => { });
+        Assert.True(cancelled.Cancelled);
+        Assert.All(cancelled.Items, i => Assert.Equal(BackendItemStatuses.Cancelled, i.Status));
+    }
+
+    [Fact]
+    public void Nvidia_driver_version_and_branch()
+    {
+        Assert.Equal("562.05", ShaderService.NvidiaVersion("32.0.15.6205"));
+        Assert.Equal("", ShaderService.NvidiaVersion("bad"));
+        Assert.Equal(ShaderDriverState.ProblemSeries, ShaderService.Classify("596.02"));
+        Assert.Equal(ShaderDriverState.TooOld, ShaderService.Classify("472.12"));
+        Assert.Equal(ShaderDriverState.Ok, ShaderService.Classify("621.05"));
+    }
+}
