@@ -21,11 +21,7 @@ public enum SystemTweak
     /// Restore-only: the originals saved by the low-memory guide (SysMain, memory compression,
     /// page combining); it is never applied.
     /// </summary>
-    LowMemoryLegacyBackup,
-    DisableMouseAcceleration = MouseAccelerationOff,
-    DisableMemoryCompression = MemoryCompression,
-    DisablePageCombining = PageCombining,
-    PrefetchParameters = Prefetch
+    LowMemoryLegacyBackup
 }
 
 /// <summary>

@@ -1006,10 +1006,10 @@ internal static class SystemCommands
             var tweaks = new SystemTweakService();
             // The tweak is applied only when its status is found and not yet optimized. Otherwise
             // this step adds neither an applied entry nor a failure.
-            var status = (await tweaks.GetStatusesAsync()).FirstOrDefault(s => s.Tweak == SystemTweak.DisableMouseAcceleration);
+            var status = (await tweaks.GetStatusesAsync()).FirstOrDefault(s => s.Tweak == SystemTweak.MouseAccelerationOff);
             if (status is not null && !status.IsOptimized)
             {
-                var r = await tweaks.DisableAsync(SystemTweak.DisableMouseAcceleration);
+                var r = await tweaks.DisableAsync(SystemTweak.MouseAccelerationOff);
                 if (r.Success) report.AppliedSteps.Add("鼠标加速已关闭");
                 else failures.Add("鼠标加速：" + r.Message);
             }

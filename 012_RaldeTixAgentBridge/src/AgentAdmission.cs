@@ -11,7 +11,7 @@ public static class AgentAdmission{
   if(tweak==SystemTweak.LowMemoryLegacyBackup) throw new InvalidOperationException("该标识仅用于原备份恢复，请使用低内存引导操作。");
   // The size test only applies when totalBytes is known and nonzero; null or 0 skips it, so those
   // two tweaks stay open when memory size is unknown.
-  if(totalBytes is>0 and<=16UL*1024*1024*1024 && tweak is SystemTweak.DisableMemoryCompression or SystemTweak.DisablePageCombining) throw new InvalidOperationException("16GB及以下内存不开放关闭内存压缩或分页合并，请使用低内存配置引导。");
+  if(totalBytes is>0 and<=16UL*1024*1024*1024 && tweak is SystemTweak.MemoryCompression or SystemTweak.PageCombining) throw new InvalidOperationException("16GB及以下内存不开放关闭内存压缩或分页合并，请使用低内存配置引导。");
  }
  public static void Check(AgentAction action,bool enabled,bool maintaining,bool elevated,bool? deltaRunning){
   if(!enabled||maintaining) throw new InvalidOperationException("MCP 已关闭或主程序正在维护，未接收新操作。");

@@ -119,7 +119,7 @@ public sealed partial class LowMemoryRecoveryPage : Page
             try
             {
                 var backups = new RaldeTix.Inspection.SystemTweakInspection().GetBackedUpTweaks();
-                return (true, backups.Contains(SystemTweak.PrefetchParameters), "");
+                return (true, backups.Contains(SystemTweak.Prefetch), "");
             }
             catch (Exception ex)
             {
