@@ -118,7 +118,7 @@ internal static class SystemCommands
                 var args = c.ArgsAs<GameInstallationArgs>();
                 // Read-only scope. It is disposed when the lambda returns, after Read has
                 // finished.
-                using var _ = GameInstallationScope.Enter(args.Selection, requireChoice: false);
+                using var _ = GameInstallationScope.Enter(args.Selection, writable: false);
                 var copy = GameRecordingModification.CreateDefault();
                 return Task.FromResult(BackendResult.Ok(c.Command, "", copy.Read()));
             },
@@ -131,14 +131,14 @@ internal static class SystemCommands
                 // is nested inside it and is disposed first.
                 using var operation = GameTargetService.Default.BeginOperation();
                 var args = c.ArgsAs<GameRecordingArgs>();
-                using var scope = GameInstallationScope.Enter(args.Selection, requireChoice: true);
+                using var scope = GameInstallationScope.Enter(args.Selection, writable: true);
                 var copy = GameRecordingModification.CreateDefault();
                 return Task.FromResult(Wrap(c.Command, copy.Change(args)));
             },
             ["system.shader.recovery-clean"] = async c =>
             {
                 var args = c.ArgsAs<ShaderRecoveryCleanArgs>();
-                using var scope = GameInstallationScope.Enter(args.Selection, requireChoice: true);
+                using var scope = GameInstallationScope.Enter(args.Selection, writable: true);
                 // Checked after entering the scope, because AllowsSharedCleanup reflects the
                 // selection just entered. A request for game cache only does not need
                 // shared-cleanup permission.
@@ -495,7 +495,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, requireChoice: true);
+            args.Selection, writable: true);
         // Shader cache cleanup is refused unless the selected scope allows shared cleanup, because
         // these caches are not tied to one installation.
         if (!GameInstallationScope.AllowsSharedCleanup)
@@ -600,7 +600,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, requireChoice: false);
+            args.Selection, writable: false);
         var status = await new ShaderService().GetStatusAsync();
         return BackendResult.Ok("system.shader.status", status.DriverAdvice, status);
     }
@@ -609,7 +609,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, requireChoice: false);
+            args.Selection, writable: false);
         var diagnosis = await new ShaderService().DiagnoseAsync();
         return BackendResult.Ok("system.shader.diagnose", diagnosis.Summary, diagnosis);
     }
@@ -618,7 +618,7 @@ internal static class SystemCommands
     {
         var args = context.ArgsAs<GameInstallationArgs>();
         using var scope = GameInstallationScope.Enter(
-            args.Selection, requireChoice: true);
+            args.Selection, writable: true);
         return Wrap("system.shader.clear-cache", await new ShaderService().ClearPsoCacheAsync(context.CancellationToken));
     }
 

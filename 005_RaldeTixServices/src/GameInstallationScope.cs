@@ -101,7 +101,7 @@ public sealed class GameInstallationScope : IDisposable
         };
 
     public static GameInstallationScope Enter(
-        GameInstallationSelection? selection, bool requireChoice = false,
+        GameInstallationSelection? selection, bool writable = false,
         IEnumerable<string>? inventory = null)
     {
         var known = inventory is null ? ReadInventory() : NormalizeInventory(inventory);
@@ -109,7 +109,7 @@ public sealed class GameInstallationScope : IDisposable
         {
             // With several installs and no selection, a choice is required before acting;
             // otherwise every root is used with confirmation.
-            if (requireChoice && known.Length > 1)
+            if (writable && known.Length > 1)
                 throw new InvalidOperationException(
                     "识别到多个三角洲安装目录，请先选择一个目录或全部目录，再执行操作。");
             selection = Select(known, null, all: true, sharedConfirmed: true);

@@ -9,7 +9,7 @@ public static class ManualAsdStart
     public static Task<ManualAsdSession> RunAsync(ManualAsdStartArgs args, CancellationToken token) =>
         Task.Run(() => {
             using var target = GameTargetService.Default.BeginOperation();
-            using var installation = GameInstallationScope.Enter(args.Selection, requireChoice: true);
+            using var installation = GameInstallationScope.Enter(args.Selection, writable: true);
             if (args.Selection is null || !GameInstallationScope.AllowsSharedCleanup)
                 throw new InvalidOperationException("手动 ASD 判定需要选择全部安装目录并确认系统共享缓存清理。");
             return Run(ManualAsdStore.Default, ManualAsdInspection.ReadContext, DeltaForceLocator.IsGameRunning,
