@@ -173,10 +173,3 @@ public sealed class GameRecordingModification
         return ok ? OperationResult.Ok(string.Join("；", messages)) : OperationResult.Fail(string.Join("；", messages));
     }
 }
-
-/// <summary>进程内的录制组件服务，直接经 GameRecordingModification 读写。</summary>
-public sealed class GameRecordingService : IGameRecordingService
-{
-    public Task<GameRecordingSnapshot> GetStatusAsync() => Task.Run(() => GameRecordingModification.CreateDefault().Read());
-    public Task<OperationResult> ChangeAsync(GameRecordingArgs args) => Task.Run(() => GameRecordingModification.CreateDefault().Change(args));
-}

@@ -7,8 +7,7 @@ namespace RaldeTix.Services;
 /// </summary>
 public static class SystemProcess
 {
-    public static async Task<(int Code, string StandardOutput, string StandardError)> RunAsync(
-        string fileName, string arguments, TimeSpan? timeout = null, CancellationToken token = default)
+    public static async Task<(int Code, string StandardOutput, string StandardError)> RunAsync(string fileName, string arguments)
     {
         var info = new ProcessStartInfo(fileName, arguments)
         {
@@ -19,8 +18,7 @@ public static class SystemProcess
         using var process = Process.Start(info) ?? throw new InvalidOperationException("无法启动 " + fileName);
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
-        using var limit = CancellationTokenSource.CreateLinkedTokenSource(token);
-        limit.CancelAfter(timeout ?? TimeSpan.FromMinutes(2));
+        using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         try { await process.WaitForExitAsync(limit.Token); }
         catch (OperationCanceledException)
         {
@@ -33,8 +31,8 @@ public static class SystemProcess
     /// <summary>
     /// 运行一段 PowerShell 脚本；脚本经 -EncodedCommand 传入，避免引号转义问题。输出按 UTF-8 读取。
     /// </summary>
-    public static Task<(int Code, string StandardOutput, string StandardError)> PowerShellAsync(string script, TimeSpan? timeout = null)
+    public static Task<(int Code, string StandardOutput, string StandardError)> PowerShellAsync(string script)
         => RunAsync(Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe"),
             "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(
-                System.Text.Encoding.Unicode.GetBytes("[Console]::OutputEncoding=[Text.Encoding]::UTF8; " + script)), timeout);
+                System.Text.Encoding.Unicode.GetBytes("[Console]::OutputEncoding=[Text.Encoding]::UTF8; " + script)));
 }

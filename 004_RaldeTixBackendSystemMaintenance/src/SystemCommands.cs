@@ -147,7 +147,7 @@ internal static class SystemCommands
                 var result = await ShaderRecoveryCleanup.RunAsync(
                     args.GameCache, args.NvidiaCache, c.CancellationToken);
                 // The status comes only from result.Success. The full result is serialized into
-                // Outcome with the backend's JSON options.
+                // Data with the backend's JSON options.
                 return new BackendResult(result.Success ? "ok" : "failed", c.Command, result.Message, [], false, JsonSerializer.SerializeToElement(result, BackendJson.SerializerOptions));
             },
             ["system.pagefile.status"] = PagefileStatusAsync,

@@ -1,10 +1,11 @@
 namespace RaldeTix.Services;
 
 /// <summary>
-/// SelfHosted is the default server.
+/// SelfHosted is the default server; Automatic tries GitHub first, then the self-hosted server.
 /// </summary>
 public enum UpdateServer
 {
     SelfHosted,
-    Github
+    Github,
+    Automatic
 }

@@ -55,7 +55,8 @@ public static class AgentCatalog{
   if(depth>12) throw new InvalidOperationException("MCP 参数类型递归过深。");
   Type? nullable=Nullable.GetUnderlyingType(original);Type t=nullable??original;
   JsonObject schema;
-  if(t.IsEnum)schema=new(){["type"]="string",["enum"]=new JsonArray(Enum.GetNames(t).Select(s=>JsonValue.Create(s)! as JsonNode).ToArray())};
+  // One name per value: the names other versions gave the same member are neither listed nor accepted.
+  if(t.IsEnum)schema=new(){["type"]="string",["enum"]=new JsonArray(Enum.GetNames(t).Where(n=>Enum.Parse(t,n).ToString()==n).Select(s=>JsonValue.Create(s)! as JsonNode).ToArray())};
   else if(t==typeof(string)||t==typeof(Guid)||t==typeof(DateTimeOffset))schema=new(){["type"]="string",["maxLength"]=8192};
   else if(t==typeof(bool))schema=new(){["type"]="boolean"};
   else if(t.IsPrimitive||t==typeof(decimal))schema=new(){["type"]=t==typeof(float)||t==typeof(double)||t==typeof(decimal)?"number":"integer"};

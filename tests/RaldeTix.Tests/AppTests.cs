@@ -128,5 +128,21 @@ public sealed class AppTests
         Assert.True(UpdateService.CompareVersions(new Version(1, 10), beta) > 0);
         Assert.False(UpdateService.TryParseVersion("1.2-rc", out _));
         Assert.True(UpdateChannelPolicy.IsNewerBeta(new UpdateCheckResult(true, new UpdateManifest { Version = "Beta1.3", DisplayVersion = "Beta1.3" }), beta));
+        // Automatic prefers the internal list on the internal channel; the fixed server accepts only its own host.
+        var config = new UpdateConfig { ManifestUrls = ["https://github.com/m"], InternalManifestUrls = ["https://github.com/i"] };
+        Assert.Equal(["https://github.com/i"], UpdateServerPolicy.ManifestSources(config, new AppSettings { UpdateServer = UpdateServer.Automatic, UpdateChannel = UpdateChannel.Internal }));
+        var selfHosted = Assert.Single(UpdateServerPolicy.ManifestSources(config, new AppSettings()));
+        Assert.True(UpdateServerPolicy.Allows(UpdateServer.SelfHosted, selfHosted) && !UpdateServerPolicy.Allows(UpdateServer.SelfHosted, "https://github.com/i"));
+    }
+
+    [Fact]
+    public void OperationResult_SentAsResultDataIsReadBackWhole()
+    {
+        var sent = new OperationResult { Success = true, Message = "已完成", IsPartial = true, RequiresReboot = true, DiagnosticsDirectory = @"C:\d" };
+        var read = BackendResults.Map(BackendResult.Ok("system.tweaks.apply", "ok", sent), "优化");
+        Assert.Equal((true, "已完成", true, true, @"C:\d"), (read.Success, read.Message, read.IsPartial, read.RequiresReboot, read.DiagnosticsDirectory));
+        // A failed status wins over the data it carries.
+        var failed = new BackendResult("failed", "c", "坏", [], false, System.Text.Json.JsonSerializer.SerializeToElement(sent, BackendJson.SerializerOptions));
+        Assert.False(BackendResults.Map(failed, "优化").Success);
     }
 }

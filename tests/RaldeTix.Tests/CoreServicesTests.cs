@@ -150,6 +150,18 @@ public sealed class CoreServicesTests
     }
 
     [Fact]
+    public void Emergency_policy_pauses_a_listed_write_but_never_a_read_or_restore_and_needs_a_valid_signature()
+    {
+        var decision = new EmergencyPolicyDecision([new("p1", 3, "public", DateTimeOffset.MaxValue, "暂停", ["system.cleanup.run", "cpuframe.restore", "cpuframe.status"])]);
+        Assert.Contains("p1", decision.BlockReason("system.cleanup.run"));
+        Assert.Null(decision.BlockReason("cpuframe.restore") ?? decision.BlockReason("cpuframe.status"));
+        byte[] Envelope(string keyId) => System.Text.Encoding.UTF8.GetBytes(
+            $$"""{"keyId":"{{keyId}}","payload":"e30=","signature":"{{Convert.ToBase64String(new byte[64])}}"}""");
+        Assert.Contains("不受信任", Assert.Throws<InvalidDataException>(() => EmergencyPolicyVerifier.Verify(Envelope("other"), "public", DateTimeOffset.UtcNow)).Message);
+        Assert.Contains("签名无效", Assert.Throws<InvalidDataException>(() => EmergencyPolicyVerifier.Verify(Envelope(EmergencyPolicyTrust.KeyId), "public", DateTimeOffset.UtcNow)).Message);
+    }
+
+    [Fact]
     public async Task Game_target_is_not_switched_while_a_restore_failure_is_registered()
     {
         GameTargetService.Default.SetRestoreFailure("测试恢复", true);

@@ -10,9 +10,26 @@ namespace RaldeTix.Tests;
 
 public sealed class ProcmanTests
 {
-    // The engine binds its journal paths when its type is first used, so the data root is isolated
-    // before any test of this class touches it, as BackendHost does for an isolated backend.
-    static ProcmanTests() => AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
+    // The engine binds its journal paths when its type is first used, so the host isolates the data
+    // root through its own variables (with --describe) before any test of this class touches it.
+    private static readonly Guid Isolated = Guid.NewGuid();
+    private static readonly (int Exit, string Output) Described;
+
+    static ProcmanTests()
+    {
+        Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ROOT", Path.GetTempPath());
+        Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ID", Isolated.ToString());
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try { Described = (BackendHost.RunAsync(ProcmanCommands.Options, ["--describe"]).GetAwaiter().GetResult(), output.ToString()); }
+        finally
+        {
+            Console.SetOut(console);
+            Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ROOT", null);
+            Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ID", null);
+        }
+    }
 
     private static Task<BackendResult> Invoke(string command, object args) =>
         ProcmanCommands.Options.Handlers[command](new BackendCommandContext(command,
@@ -21,17 +38,13 @@ public sealed class ProcmanTests
     private static readonly ProcessIdentityArgs Unverifiable = new() { Pid = 0, StartTimeUtcTicks = 0, ExecutablePath = "C:\\gone.exe" };
 
     [Fact]
-    public async Task Command_table_matches_the_module_and_describe_lists_it()
+    public void Command_table_matches_the_module_and_describe_lists_it()
     {
         var module = BackendModules.Require("procman");
         Assert.Equal(module.Commands.Order(), ProcmanCommands.Options.Handlers.Keys.Order());
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try { Assert.Equal(0, await BackendHost.RunAsync(ProcmanCommands.Options, ["--describe"])); }
-        finally { Console.SetOut(console); }
-        Assert.Contains("backend: procman", output.ToString());
-        Assert.Contains("commands=" + string.Join(",", module.Commands.Order(StringComparer.Ordinal)), output.ToString());
+        Assert.Equal(0, Described.Exit);
+        Assert.Contains("backend: procman", Described.Output);
+        Assert.Contains("commands=" + string.Join(",", module.Commands.Order(StringComparer.Ordinal)), Described.Output);
     }
 
     [Fact]
@@ -40,6 +53,7 @@ public sealed class ProcmanTests
         var path = Path.Combine(Path.GetTempPath(), "game.exe");
         var rule = new ProcmanRuleEntry { ExecutablePath = path, Capability = "priority", Value = "high", Enabled = false };
         Assert.Equal(BackendItemStatuses.Ok, (await Invoke("procman.rules.save", new ProcmanRulesSaveArgs { Rule = rule })).Status);
+        Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), Isolated.ToString("N"), "procman-rules.json")));
         var saved = Assert.Single(BackendJson.Deserialize<ProcmanRulesListResult>((await Invoke("procman.rules.list", new { })).Data!.Value).Rules);
         Assert.Equal("High", saved.Value);
         var delete = new ProcmanRulesDeleteArgs { ExecutablePath = path.ToUpperInvariant(), Capability = "priority" };
@@ -54,10 +68,10 @@ public sealed class ProcmanTests
         Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.ccd.apply", new ProcmanCcdArgs { GameCcdIndex = 2 })).Status);
         var realtime = new ProcmanRuleEntry { ExecutablePath = "C:\\game.exe", Capability = "priority", Value = "RealTime" };
         Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.rules.save", new ProcmanRulesSaveArgs { Rule = realtime })).Status);
-        Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.rules.save", new ProcmanRulesSaveArgs { Rule = new() { ExecutablePath = "C:\\game.exe", Capability = "turbo" } })).Status);
         Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.process.detail", new ProcmanDetailArgs { Identity = Unverifiable })).Status);
         Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.process.set", new ProcmanSetArgs { Identity = Unverifiable, CpuPriority = "High" })).Status);
         Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.process.reset", new ProcmanResetArgs { Identity = Unverifiable })).Status);
+        Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.process.release", new ProcmanReleaseArgs { Identity = Unverifiable })).Status);
         var trim = BackendJson.Deserialize<ProcmanMemoryTrimReport>((await Invoke("procman.memory.trim", new ProcmanMemoryTrimArgs { PreviewId = "stale", Processes = [] })).Data!.Value);
         Assert.Empty(trim.Items);
         Assert.Contains("重新预览", trim.Message);

@@ -10,13 +10,9 @@ public class RuntimeTests
     private const string Bundle144X64 = "{d8bbe9f9-7c5b-42c6-b715-9ee898a2e515}";
 
     [Fact]
-    public void BaselineNamesMapToTheirBaselines()
+    public void BaselineWithoutShippedHashesIsRefused()
     {
-        Assert.Equal(Vc14BaselineOption.Default, Vc14Baseline.V14_50);
-        Assert.Equal(Vc14BaselineOption.Default, Vc14Baseline.Beta14431);
-        Assert.Equal(Vc14Baseline.V142, Vc14Baseline.V438);
-        Assert.Equal(Vc14Baseline.V152, Vc14Baseline.VisualStudio2019_14_52);
-        Assert.Equal("14.44.35211.0", Vc14BaselineInfo.For(Vc14Baseline.Full).Version);
+        Assert.NotEmpty(Vc14BaselineInfo.Default.ExeHashes);
         Assert.Throws<IOException>(() => Vc14BaselineInfo.For(Vc14Baseline.V152).ExeHashes);
     }
 

@@ -48,24 +48,29 @@ public sealed class SystemMaintenanceTests
     {
         _ = SystemCommands.Options;
         WriteCatalog(TempDir(), """[ { "name": "A", "tweaks": [ { "path": "HKCU\\K", "key": "V", "on": "1", "off": "0" } ] } ]""");
-        foreach (var (command, args) in new (string, object)[]
+        foreach (var (command, args, reason) in new (string, object, string)[]
         {
-            ("system.tweaks.apply", new { tweak = 999 }),
-            ("system.recover", new { scope = " " }),
-            ("system.pagefile.set", new { driveLetter = "C", minMb = 0, maxMb = 10 }),
-            ("system.pagefile.set", new { driveLetter = "CD", minMb = 1024, maxMb = 2048 }),
-            ("system.advanced.apply", new { groupId = "" }),
-            ("system.bx.status", new { items = Array.Empty<object>() }),
-            ("system.bx.status", new { items = new[] { new { sectionId = "s", name = "A" }, new { sectionId = "s", name = "伪造" } } }),
-            ("system.bx.apply", new { sectionId = "s", name = "伪造", turnOn = true }),
-            ("system.bx.gear.apply", new { sectionId = "s", name = "A", gearIndex = 0 }),
-            ("system.bx.service-group.apply", new { groupId = "nope", turnOn = true }),
-            ("system.bx.cache.invalidate", new { what = "disk" }),
-            ("system.defender.preflight", new { items = Array.Empty<object>() }),
-            ("system.power.set-scheme", new { schemeGuid = "" }),
-            ("system.optimize.run", new { }),
+            ("system.tweaks.apply", new { tweak = 999 }, "优化项缺失或无效"),
+            ("system.recover", new { scope = " " }, "未知恢复范围"),
+            ("system.pagefile.set", new { driveLetter = "C", minMb = 0, maxMb = 10 }, "虚拟内存大小超出范围"),
+            ("system.pagefile.set", new { driveLetter = "CD", minMb = 1024, maxMb = 2048 }, "单个盘符"),
+            ("system.advanced.apply", new { groupId = "" }, "分组 ID 缺失"),
+            ("system.advanced.apply", new { groupId = "nope" }, "未知的高级优化分组"),
+            ("system.bx.status", new { items = Array.Empty<object>() }, "缺少条目列表"),
+            ("system.bx.status", new { items = new[] { new { sectionId = "s", name = "A" }, new { sectionId = "s", name = "伪造" } } }, "s/伪造"),
+            ("system.bx.apply", new { sectionId = "s", name = "伪造", turnOn = true }, "未知或伪造条目"),
+            ("system.bx.gear.apply", new { sectionId = "s", name = "A", gearIndex = 0 }, "档位下标超出范围"),
+            ("system.bx.service-group.apply", new { groupId = "nope", turnOn = true }, "未知或伪造服务组"),
+            ("system.bx.cache.invalidate", new { what = "disk" }, "未知缓存类型"),
+            ("system.defender.preflight", new { items = Array.Empty<object>() }, "缺少批次条目"),
+            ("system.power.set-scheme", new { schemeGuid = "" }, "缺少 schemeGuid"),
+            ("system.optimize.run", new { }, "未选择任何优化步骤"),
         })
-            Assert.Equal(BackendItemStatuses.Failed, (await Invoke(command, args)).Status);
+        {
+            var result = await Invoke(command, args);
+            Assert.Equal((BackendItemStatuses.Failed, command), (result.Status, result.Code));
+            Assert.Contains(reason, result.Message);
+        }
     }
 
     [Fact]
@@ -88,8 +93,8 @@ public sealed class SystemMaintenanceTests
         WriteCatalog(TempDir(), """[ { "name": "Bad", "tweaks": [ { "path": "SOFTWARE\\K", "key": "V", "on": "1" } ] } ]""");
         Assert.Throws<InvalidDataException>(() => BxCatalog.Database);
         BxCatalog.ConfigureAssetRoot(AppContext.BaseDirectory);
-        Assert.NotEmpty(BxCatalog.Database["system"]);
-        Assert.Contains(BxCatalog.Database["security"], DefenderGuard.IsSecurityItem);
+        Assert.Contains(BxCatalog.Database["system"], DefenderGuard.IsSecurityItem);
+        Assert.NotNull(BxCatalog.FindServiceGroup("xbox"));
     }
 
     [Fact]
@@ -112,6 +117,9 @@ public sealed class SystemMaintenanceTests
         store.SaveStrict(new RegistryValueBackup { Hive = "Service", KeyPath = "WSearch", ValueName = "Start", ValueKind = RegistryValueKind.String, Data = "2|1|1" });
         store.SaveStrict(new RegistryValueBackup { Hive = "State", KeyPath = "LowMemory", ValueName = "SysMain", ValueKind = RegistryValueKind.String, Data = "{}" });
         Assert.Equal([SystemTweak.PageCombining, SystemTweak.WSearchOff, SystemTweak.LowMemoryLegacyBackup], new SystemTweakService(store).GetBackedUpTweaks().Order());
+        // One value has one owner, so restoring one feature never puts back another's original.
+        var deep = SystemTweakService.VbsValues.Concat(SystemTweakService.PrefetchValues).Concat(SystemTweakService.HagsValues).Select(v => TweakBackupStore.MakeId(v.Hive, v.KeyPath, v.ValueName));
+        Assert.Empty(AdvancedTweakService.Groups.SelectMany(g => g.Values).Select(v => TweakBackupStore.MakeId(v.Hive, v.KeyPath, v.ValueName)).Intersect(deep, StringComparer.OrdinalIgnoreCase));
         Assert.Equal(new ServiceControl.ServiceState(true, 2, true, true), ServiceControl.ParseBackup(store.GetStrict("Service", "WSearch", "Start")!));
         Assert.True(new SystemTweakService(store).RestoreAsync(SystemTweak.Prefetch).Result.IsSkipped);
         Assert.False(new SystemTweakService(store).DisableAsync(SystemTweak.LowMemoryLegacyBackup).Result.Success);

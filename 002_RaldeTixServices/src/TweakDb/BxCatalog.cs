@@ -13,14 +13,8 @@ public static class BxCatalog
 
     private static readonly object Gate = new();
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
-    private static string _root = DefaultRoot();
+    private static string _root = AppContext.BaseDirectory;
     private static Catalog? _catalog;
-
-    private static string DefaultRoot()
-    {
-        var dir = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
-        return dir.Name.Equals("Backends", StringComparison.OrdinalIgnoreCase) && dir.Parent is not null ? dir.Parent.FullName : dir.FullName;
-    }
 
     /// <summary>设置程序根目录（其下 Assets\TweakDb）；已读取的目录作废，下次查找时重读。</summary>
     public static void ConfigureAssetRoot(string appRoot)

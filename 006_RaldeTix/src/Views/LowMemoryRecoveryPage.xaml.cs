@@ -119,7 +119,7 @@ public sealed partial class LowMemoryRecoveryPage : Page
             try
             {
                 var backups = new RaldeTix.Inspection.SystemTweakInspection().GetBackedUpTweaks();
-                return (true, backups.Contains(SystemTweak.Prefetch), "");
+                return (true, backups.Contains(SystemTweak.PrelaunchOptimization), "");
             }
             catch (Exception ex)
             {

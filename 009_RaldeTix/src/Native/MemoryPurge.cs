@@ -31,7 +31,7 @@ public static class MemoryPurge
         public nuint ModifiedPageCountPageFile;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct TokenPrivilege
     {
         public uint Count;

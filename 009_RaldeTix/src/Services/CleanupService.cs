@@ -131,10 +131,11 @@ public sealed class CleanupService : ICleanupService
     }
 
     /// <summary>
-    /// 依次清空各缓存目录；三角洲运行时停止，结束后复核剩余文件数。
+    /// 依次清空各缓存目录；三角洲运行时停止，结束后复核剩余文件数。清理期间持有着色器缓存操作互斥。
     /// </summary>
     internal static ShaderCacheCleanupResult ClearCaches(IEnumerable<string> dirs, IProgress<string>? progress, CancellationToken token)
     {
+        using var gate = ShaderCacheOperationGate.Acquire();
         var counter = new ClearCounter();
         var existing = dirs.Where(Directory.Exists).ToList();
         foreach (var dir in existing)

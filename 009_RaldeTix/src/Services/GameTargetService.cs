@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text;
+using RaldeTix.Services.Backends;
 
 namespace RaldeTix.Services;
 
@@ -108,10 +107,12 @@ public sealed class GameTargetService
         if (includeChildren && matched.Count > 0)
         {
             var parents = matched.Select(p => p.Id).ToHashSet();
-            foreach (var (pid, parent) in ParentIds())
+            IReadOnlyList<BackendProcessTree.Entry> snapshot;
+            try { snapshot = BackendNativeProcessSnapshot.Read(); } catch (System.ComponentModel.Win32Exception) { snapshot = []; }
+            foreach (var entry in snapshot)
             {
-                if (!parents.Contains(parent) || parents.Contains(pid)) continue;
-                try { matched.Add(Process.GetProcessById(pid)); } catch (ArgumentException) { }
+                if (!parents.Contains(entry.ParentPid) || parents.Contains(entry.Pid)) continue;
+                try { matched.Add(Process.GetProcessById(entry.Pid)); } catch (ArgumentException) { }
             }
         }
         return [.. matched];
@@ -173,58 +174,5 @@ public sealed class GameTargetService
         }
     }
 
-    private const uint ProcessQueryLimitedInformation = 0x1000;
-    private const uint Th32csSnapProcess = 0x2;
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint OpenProcess(uint access, bool inherit, int pid);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryFullProcessImageNameW(nint process, uint flags, StringBuilder name, ref uint size);
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern nint CreateToolhelp32Snapshot(uint flags, uint pid);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool Process32FirstW(nint snapshot, ref ProcessEntry entry);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool Process32NextW(nint snapshot, ref ProcessEntry entry);
-    [DllImport("kernel32.dll")]
-    private static extern bool CloseHandle(nint handle);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct ProcessEntry
-    {
-        public uint Size, Usage, ProcessId;
-        public nint DefaultHeapId;
-        public uint ModuleId, Threads, ParentProcessId;
-        public int PriorityBase;
-        public uint Flags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string ExeFile;
-    }
-
-    private static string? ImagePath(int pid)
-    {
-        var handle = OpenProcess(ProcessQueryLimitedInformation, false, pid);
-        if (handle == 0) return null;
-        try
-        {
-            var buffer = new StringBuilder(32768);
-            uint size = (uint)buffer.Capacity;
-            return QueryFullProcessImageNameW(handle, 0, buffer, ref size) ? buffer.ToString(0, (int)size) : null;
-        }
-        finally { CloseHandle(handle); }
-    }
-
-    private static List<(int Pid, int Parent)> ParentIds()
-    {
-        var result = new List<(int, int)>();
-        var snapshot = CreateToolhelp32Snapshot(Th32csSnapProcess, 0);
-        if (snapshot == -1) return result;
-        try
-        {
-            var entry = new ProcessEntry { Size = (uint)Marshal.SizeOf<ProcessEntry>() };
-            for (var ok = Process32FirstW(snapshot, ref entry); ok; ok = Process32NextW(snapshot, ref entry))
-                result.Add(((int)entry.ProcessId, (int)entry.ParentProcessId));
-        }
-        finally { CloseHandle(snapshot); }
-        return result;
-    }
+    private static string? ImagePath(int pid) => RaldeTix.Execution.Procman.ProcmanIdentity.TryIdentify(pid)?.ExecutablePath;
 }

@@ -52,7 +52,7 @@ internal static class ServiceControl
         finally { CloseServiceHandle(manager); }
     }
 
-    /// <summary>设置启动类型；禁用时同时停止服务并等待最多 15 秒。</summary>
+    /// <summary>设置启动类型；自动启动时同时设置是否延迟。</summary>
     internal static void SetStart(string name, int start, bool delayed)
     {
         // SERVICE_CHANGE_CONFIG | SERVICE_QUERY_STATUS | SERVICE_STOP | SERVICE_START
@@ -103,9 +103,9 @@ internal static class ServiceControl
         if (store.GetStrict("Service", name, "Start") is not { } backup) return false;
         var original = ParseBackup(backup);
         SetStart(name, original.Start, original.Delayed);
-        if (original.Running) Start(name);
+        if (original.Running) Start(name); else Stop(name);
         var now = Read(name);
-        if (now.Start != original.Start || original.Running && !now.Running) throw new IOException(name + " 服务恢复后复核不一致，备份保留。");
+        if (now.Start != original.Start || now.Running != original.Running) throw new IOException(name + " 服务恢复后复核不一致，备份保留。");
         store.RemoveStrict("Service", name, "Start");
         return true;
     }

@@ -7,7 +7,7 @@ namespace RaldeTix.Services;
 /// 着色器缓存：显卡驱动状态、PSOCache 诊断与清理。读取显卡经 WMI Win32_VideoController；
 /// 清理只作用于当前安装目录范围，系统 D3DSCache 仅在全部目录且实测 NVIDIA 621.xx 时同步清理。
 /// </summary>
-public sealed class ShaderService : IShaderService
+public sealed class ShaderService
 {
     internal sealed record DisplayAdapter(string Name, string PnpDeviceId, string DriverVersionRaw);
 
@@ -70,24 +70,28 @@ public sealed class ShaderService : IShaderService
 
     public Task<ShaderDiagnosis> DiagnoseAsync() => Task.Run(() =>
     {
-        var status = Evaluate(ReadAdapters(), DeltaForceLocator.IsGameRunning());
+        var adapters = ReadAdapters();
+        var status = Evaluate(adapters, DeltaForceLocator.IsGameRunning());
         var details = new List<string> { status.DriverAdvice };
+        var psoDirs = DeltaForceLocator.FindPsoCachePaths().ToList();
         int files = 0;
-        foreach (var dir in DeltaForceLocator.FindPsoCachePaths())
+        foreach (var dir in psoDirs)
         {
             if (!Directory.Exists(dir)) { details.Add(dir + "：不存在（尚未生成或已清理）。"); continue; }
             var count = Directory.EnumerateFiles(dir, "*", new System.IO.EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint }).Count();
             files += count;
             details.Add($"{dir}：{count} 个文件，{CleanupService.Measure(dir) / 1048576d:0.0} MB。");
         }
-        var layout = !status.IsNvidia ? ShaderCacheLayout.Unspecified
-            : ShaderCacheCleanupPolicy.IncludesSystemD3DCache(status.GpuDetectionState, status.DriverVersion) ? ShaderCacheLayout.Asd : ShaderCacheLayout.Legacy;
+        // 621.xx 为 ASD 驱动：仍有本地 PSOCache 时先记为 B 层，再由 D3DSCache 落盘证据判定 ASD 是否已激活。
+        bool asd = status.IsNvidia && ShaderCacheCleanupPolicy.IncludesSystemD3DCache(status.GpuDetectionState, status.DriverVersion);
+        var layout = !status.IsNvidia ? ShaderCacheLayout.Unspecified : asd && files == 0 ? ShaderCacheLayout.Asd : ShaderCacheLayout.Legacy;
         var level = status.GpuDetectionState == ShaderGpuDetectionState.Unknown ? ShaderDiagLevel.Warning
             : !status.IsNvidia ? ShaderDiagLevel.NotApplicable
             : status.DriverState is ShaderDriverState.TooOld or ShaderDriverState.ProblemSeries ? ShaderDiagLevel.AbnormalDriverIssue
             : status.IsGameRunning ? ShaderDiagLevel.Info
+            : asd && files > 0 ? ShaderDiagLevel.B
             : ShaderDiagLevel.Normal;
-        return new ShaderDiagnosis
+        var diagnosis = new ShaderDiagnosis
         {
             Level = level, CacheLayout = layout, IsLayoutUncertain = status.IsNvidia && status.DriverVersion.Length == 0,
             Summary = level switch
@@ -96,14 +100,15 @@ public sealed class ShaderService : IShaderService
                 ShaderDiagLevel.Warning => "显卡信息读取失败，诊断不完整。",
                 ShaderDiagLevel.NotApplicable => "非 NVIDIA 显卡，仅列出本地 PSOCache。",
                 ShaderDiagLevel.Info => "游戏正在运行，缓存仍可能写入。",
+                ShaderDiagLevel.B => $"ASD 驱动下仍有本地 PSOCache（B 层，共 {files} 个文件）。",
                 _ => $"着色器缓存正常（PSOCache 共 {files} 个文件）。",
             },
             Details = details,
             Advice = level == ShaderDiagLevel.AbnormalDriverIssue ? "先更换驱动版本，再清理 PSOCache 并进入游戏重新预热。" : "遇到频繁卡顿时可清理 PSOCache 后重新预热；清理后首局可能卡顿。",
         };
+        var nvidia = adapters?.FirstOrDefault(a => a.PnpDeviceId.Contains("VEN_10DE", StringComparison.OrdinalIgnoreCase));
+        return asd && psoDirs.Count > 0 ? RaldeTix.Inspection.D3dsCacheInspection.Combine(diagnosis, RaldeTix.Inspection.D3dsCacheInspection.Read(psoDirs[0], nvidia?.PnpDeviceId ?? "")) : diagnosis;
     });
-
-    public Task<OperationResult> ClearPsoCacheAsync() => ClearPsoCacheAsync(CancellationToken.None);
 
     /// <summary>
     /// 清理当前范围内各安装的 PSOCache；全部目录且确认共享清理时，实测 NVIDIA 621.xx 再同步清理 D3DSCache。

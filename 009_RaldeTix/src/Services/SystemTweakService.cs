@@ -8,7 +8,7 @@ namespace RaldeTix.Services;
 /// 系统深度优化。每项写入前把原值记入 TweakBackupStore（注册表值、服务状态、MMAgent/BCD 状态），
 /// 恢复只按这些记录写回并复核；没有记录时不猜测默认值。
 /// </summary>
-public sealed class SystemTweakService : ISystemTweakService
+public sealed class SystemTweakService
 {
     private readonly TweakBackupStore _store;
     public SystemTweakService() : this(TweakBackupStore.Default) { }
@@ -25,7 +25,6 @@ public sealed class SystemTweakService : ISystemTweakService
     internal static readonly RegistryTweak[] VbsValues =
     [
         new("HKLM", DeviceGuard, "EnableVirtualizationBasedSecurity", 0, RegistryValueKind.DWord),
-        new("HKLM", DeviceGuard + @"\Scenarios\HypervisorEnforcedCodeIntegrity", "Enabled", 0, RegistryValueKind.DWord),
     ];
     internal static readonly RegistryTweak[] HagsValues =
     [
@@ -53,10 +52,8 @@ public sealed class SystemTweakService : ISystemTweakService
     public IReadOnlyList<SystemTweak> GetBackedUpTweaks()
     {
         var all = _store.GetAllStrict();
-        return Enum.GetValues<SystemTweak>().Distinct().Where(t => all.Any(b => Owns(t, b))).ToList();
+        return Enum.GetValues<SystemTweak>().Where(t => all.Any(b => Owns(t, b))).ToList();
     }
-
-    public Task<IReadOnlyList<SystemTweak>> GetBackedUpTweaksAsync() => Task.FromResult(GetBackedUpTweaks());
 
     /// <summary>读取 MMAgent 的内存压缩、分页合并与应用预启动；读取失败的项为 null。</summary>
     public static async Task<(bool? Compression, bool? PageCombining, bool? PreLaunch)> QueryMmAgentAsync()
@@ -188,7 +185,9 @@ public sealed class SystemTweakService : ISystemTweakService
                     if (tweak == SystemTweak.WSearchOff) ServiceControl.Disable(name, _store);
                     else
                     {
-                        _store.SaveStrict(ServiceControl.Backup(name, ServiceControl.Read(name)));
+                        var state = ServiceControl.Read(name);
+                        if (!state.Exists) return OperationResult.Fail("本机没有 SysMain 服务。");
+                        _store.SaveStrict(ServiceControl.Backup(name, state));
                         ServiceControl.SetStart(name, 2, false);
                         ServiceControl.Start(name);
                     }

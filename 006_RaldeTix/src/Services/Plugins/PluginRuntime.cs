@@ -1,20 +1,12 @@
 // Stand-in: the plugin host (plugin processes, their IPC sessions and the plugin pages) is not
-// part of this build, so no plugin can be started. This runtime keeps the operation block that the
-// update/uninstall handover takes, and drains the (always empty) set of running plugins.
+// part of this build, so no plugin can be started. This runtime hands the update/uninstall
+// handover its operation block and drains the (always empty) set of running plugins.
 namespace RaldeTix.Services;
 
-/// <summary>插件运行时：交接期间阻挡新的插件操作；本版本没有可启动的插件进程。</summary>
+/// <summary>插件运行时：交接期间阻挡新的插件操作；本版本没有可启动的插件进程，阻挡只需释放。</summary>
 internal sealed class PluginRuntime
 {
-    private int _blocks;
-
-    internal bool IsBlocked => Volatile.Read(ref _blocks) > 0;
-
-    internal IDisposable BlockNewOperations()
-    {
-        Interlocked.Increment(ref _blocks);
-        return new Block(this);
-    }
+    internal IDisposable BlockNewOperations() => new Block();
 
     /// <summary>停止脱机模式下仍在运行的旧版插件；返回未能停止者的说明。</summary>
     internal Task<IReadOnlyList<string>> DrainOfflinePluginsAsync(CancellationToken token)
@@ -23,9 +15,8 @@ internal sealed class PluginRuntime
         return Task.FromResult<IReadOnlyList<string>>([]);
     }
 
-    private sealed class Block(PluginRuntime owner) : IDisposable
+    private sealed class Block : IDisposable
     {
-        private PluginRuntime? _owner = owner;
-        public void Dispose() { if (Interlocked.Exchange(ref _owner, null) is { } o) Interlocked.Decrement(ref o._blocks); }
+        public void Dispose() { }
     }
 }
