@@ -16,6 +16,9 @@ internal static class BackendOperationGate
             throw new InvalidOperationException("程序正在交接或核对官方后端，未执行新的后台操作。");
     }
 
+    /// <summary>交接、核对或恢复正阻挡新操作（不计当前流程的控制许可）。</summary>
+    internal static bool Blocked => Volatile.Read(ref _blocks) > 0;
+
     internal static IDisposable BlockNewOperations()
     {
         Interlocked.Increment(ref _blocks);
