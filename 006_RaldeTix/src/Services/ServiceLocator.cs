@@ -12,6 +12,7 @@ internal static class ServiceLocator
     private static readonly Lazy<IShaderService> SharedShader = new(() => new BackendShaderService());
     private static readonly Lazy<ISystemTweakService> SharedSystemTweaks = new(() => new BackendSystemTweakService());
     private static readonly Lazy<GameProcessMonitor> SharedGameMonitor = new(() => new GameProcessMonitor());
+    private static readonly Lazy<IFrameService> SharedFrame = new(() => new FrameService());
 
     internal static IGameRecordingService GameRecording =>
         PageBackendSessions.Service(SharedGameRecording, () => new BackendGameRecordingService(), "gamemods");
@@ -20,6 +21,7 @@ internal static class ServiceLocator
     internal static ISystemTweakService SystemTweaks =>
         PageBackendSessions.Service(SharedSystemTweaks, () => new BackendSystemTweakService(), "system");
     internal static GameProcessMonitor GameMonitor => SharedGameMonitor.Value;
+    internal static IFrameService Frame => SharedFrame.Value;
     internal static GameTargetService GameTarget => GameTargetService.Default;
     internal static PluginManager Plugins { get; } = new();
     internal static PluginRuntime PluginRuntime { get; } = new();

@@ -1,7 +1,98 @@
 using Microsoft.UI.Xaml;
 using CommunityToolkit.Mvvm.ComponentModel;
+using RaldeTix.Services;
+using RaldeTix.Services.Backends;
 
 namespace RaldeTix.ViewModels;
+
+/// <summary>
+/// The main window's state: the route table, navigation through PageBackendSessions and the shell's
+/// notices. A route is the tag of its menu item and the name a page lease is taken for; the pages
+/// that other pages open (shader recovery, startup items, the recovery pages, plugin entries) have no
+/// route of their own and stay in their opener's route, lease included.
+/// </summary>
+public sealed class AppShellVm : ObservableObject
+{
+    /// <summary>The menu routes in menu order; settings is the footer item.</summary>
+    internal static readonly string[] Routes = ["dashboard", "frame", "process", "lab", "pendulum", "system", "runtime", "crash",
+        "shader", "gpu", "nvsettings", "spoof", "ace", "gamemods", "plugins", "settings"];
+    private readonly IPageBackendSessionManager _sessions;
+    private string _resultTitle = "", _resultMessage = "";
+    private bool _resultOpen, _frameRecoveryPending, _exiting;
+    private int _attentionCount;
+
+    /// <summary>post runs an action on the UI thread: the session manager may report from the pool.</summary>
+    internal AppShellVm(IPageBackendSessionManager sessions, Action<Action> post)
+    {
+        _sessions = sessions;
+        sessions.Changed += () => post(SessionChanged);
+    }
+
+    /// <summary>The route shown, the tag of the selected menu item; null before the first navigation.</summary>
+    public string? Route { get; private set; }
+
+    /// <summary>A Beta build leaves the pendulum and the runtime page out; an unknown tag is no route.</summary>
+    internal static bool Enabled(string route) => route switch
+    {
+        "pendulum" => ReleaseFeaturePolicy.PendulumEnabled,
+        "runtime" => ReleaseFeatures.RuntimeUiEnabled,
+        _ => Routes.Contains(route)
+    };
+
+    /// <summary>
+    /// Runs before the page of the route is created, so a restricted page is built inside its new
+    /// lease (pages take PageBackendSessions.Manager.Current when constructed). A page without a route
+    /// (null) and the route already shown keep the current lease.
+    /// </summary>
+    internal bool Enter(string? route)
+    {
+        if (route is null || route == Route) return false;
+        Route = route;
+        _sessions.Navigate(route);
+        SessionChanged();
+        return true;
+    }
+
+    private void SessionChanged() { OnPropertyChanged(nameof(SessionNotice)); OnPropertyChanged(nameof(SessionHeld)); }
+
+    /// <summary>
+    /// The state of the current page's backend session while it admits no work: suspended while the
+    /// game runs or its state is unknown, or a stop still unconfirmed. Empty otherwise.
+    /// </summary>
+    public string SessionNotice => _sessions.Current is { IsAvailable: false } lease ? lease.Status : "";
+    public bool SessionHeld => SessionNotice.Length > 0;
+
+    /// <summary>A logon start stays in the tray only while nothing waits for the user: no unconfirmed backend record and no frame startup recovery.</summary>
+    internal static bool StartsHidden(IReadOnlyList<string> commandLine, AppSettings settings, IReadOnlyList<string> pendingModules) =>
+        StartupPresentation.ShouldStartHidden(commandLine, settings.CloseToTrayEnabled,
+            settings.FrameStartupRecoveryPending || pendingModules.Count > 0);
+
+    /// <summary>Where each found installation takes the launch argument: a Steam library install in Steam's launch options, any other in the launcher's command line.</summary>
+    internal static string GameVersionGuide(IReadOnlyList<string> roots) =>
+        "Steam 版：在 Steam 库中右键三角洲行动 → 属性 → 启动选项，粘贴启动参数。\n" +
+        "启动器版：在游戏启动器的设置中找到「启动命令行」，粘贴启动参数。\n\n" +
+        (roots.Count == 0 ? "未识别到三角洲安装目录。" : "已识别的安装：\n" + string.Join("\n", roots.Select(root =>
+            root + (root.Contains(@"\steamapps\", StringComparison.OrdinalIgnoreCase) ? "（Steam 版）" : "（启动器版）"))));
+
+    public string ResultTitle { get => _resultTitle; private set => SetProperty(ref _resultTitle, value); }
+    public string ResultMessage { get => _resultMessage; private set => SetProperty(ref _resultMessage, value); }
+    public bool ResultOpen { get => _resultOpen; set => SetProperty(ref _resultOpen, value); }
+
+    /// <summary>The outcome of a page operation whose page or dialog is gone.</summary>
+    internal void Report(string title, string message) { ResultTitle = title; ResultMessage = message; ResultOpen = true; }
+
+    public bool FrameRecoveryPending { get => _frameRecoveryPending; private set => SetProperty(ref _frameRecoveryPending, value); }
+    internal void RefreshFrameRecovery(AppSettings settings) => FrameRecoveryPending = settings.FrameStartupRecoveryPending;
+
+    /// <summary>Modules with unconfirmed backend records, shown on the settings item where they are reviewed.</summary>
+    public int AttentionCount { get => _attentionCount; private set { if (SetProperty(ref _attentionCount, value)) OnPropertyChanged(nameof(AttentionVisibility)); } }
+    public Visibility AttentionVisibility => AttentionCount > 0 ? Visibility.Visible : Visibility.Collapsed;
+    internal void RefreshAttention() => AttentionCount = BackendAttention.Snapshot(false).Count;
+
+    /// <summary>True from the exit request on, while the backends are drained.</summary>
+    public bool Exiting { get => _exiting; set { if (SetProperty(ref _exiting, value)) OnPropertyChanged(nameof(ExitingVisibility)); } }
+    public Visibility ExitingVisibility => Exiting ? Visibility.Visible : Visibility.Collapsed;
+}
 
 internal static class ProcessPriorityDisplay
 {

@@ -75,7 +75,7 @@ public sealed partial class ProcessPage : Page, Microsoft.UI.Xaml.Markup.ICompon
                 PrimaryButtonText = "移除总是规则",
                 CloseButtonText = "取消",
                 DefaultButton = ContentDialogButton.Close
-            }.ShowWithBackendRecoveryAsync(showRestart: false) is not ContentDialogResult.Primary) return;
+            }.ShowWithBackendRecoveryAsync() is not ContentDialogResult.Primary) return;
             int removed = 0;
             foreach (var r in rules)
             {
@@ -238,7 +238,7 @@ public sealed partial class ProcessPage : Page, Microsoft.UI.Xaml.Markup.ICompon
             DefaultButton = ContentDialogButton.Close
         };
         // Nothing is sent unless the user explicitly confirms. The default button is cancel.
-        if (await confirm.ShowWithBackendRecoveryAsync(showRestart: false) is not ContentDialogResult.Primary) return;
+        if (await confirm.ShowWithBackendRecoveryAsync() is not ContentDialogResult.Primary) return;
         try
         {
             var r = await BackendProcmanService.Instance.InvokeAsync("procman.rules.save", args);

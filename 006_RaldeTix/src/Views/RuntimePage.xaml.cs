@@ -970,7 +970,7 @@ public sealed partial class RuntimePage : Page
     /// <summary>Opens the backend review flow for runtime operations.</summary>
     private async void ReviewRuntimeOperation_Click(object sender, RoutedEventArgs e)
     {
-        await BackendReviewFlow.RunAsync(XamlRoot, "runtime");
+        await BackendReviewFlow.RunAsync(XamlRoot, ["runtime"]);
         await ViewModel.LoadGuardAsync();
     }
 

@@ -20,7 +20,7 @@ namespace RaldeTix.Views
                 // The button's IsEnabled binding can lag behind the view model, so the state is
                 // checked again here before anything is picked or deleted.
                 if (!ViewModel.CanStartManualAsd) return;
-                var selection = await GameInstallationPicker.PickAsync(XamlRoot, "开始手动 ASD 判定", showSystemTargets: true);
+                var selection = await GameInstallationPicker.PickAsync(XamlRoot, "开始手动 ASD 判定", sharedOnly: true);
                 // A missing selection or one with no roots ends the flow without showing the
                 // confirmation dialog.
                 if (selection == null || selection.Roots.Length == 0) return;
@@ -147,7 +147,7 @@ namespace RaldeTix.Views
         private async Task RefreshSelectedAsync()
         {
             var selection = await GameInstallationPicker.PickAsync(XamlRoot, "刷新着色器状态",
-                showSystemTargets: false);
+                sharedOnly: false);
             // Refresh deletes nothing, so a picked selection goes straight to loading without a
             // confirmation step.
             if (selection == null) return;
@@ -165,7 +165,7 @@ namespace RaldeTix.Views
 
         private async Task ClearSelectedAsync()
         {
-            var selection = await GameInstallationPicker.PickAsync(XamlRoot, "清理旧着色器", showSystemTargets: false);
+            var selection = await GameInstallationPicker.PickAsync(XamlRoot, "清理旧着色器", sharedOnly: false);
             if (selection == null) return;
             var dlg = new ContentDialog
             {
@@ -218,7 +218,7 @@ namespace RaldeTix.Views
 
         private async Task DiagnoseSelectedAsync()
         {
-            var selection = await GameInstallationPicker.PickAsync(XamlRoot, "检测着色器", showSystemTargets: false);
+            var selection = await GameInstallationPicker.PickAsync(XamlRoot, "检测着色器", sharedOnly: false);
             if (selection == null) return;
             using var scope = GameInstallationScope.Enter(selection);
             await ViewModel.DiagnoseAsync();
@@ -229,7 +229,7 @@ namespace RaldeTix.Views
 
         private async Task CleanSystemSelectedAsync()
         {
-            var selection = await GameInstallationPicker.PickAsync(XamlRoot, "清理系统着色器", showSystemTargets: true);
+            var selection = await GameInstallationPicker.PickAsync(XamlRoot, "清理系统着色器", sharedOnly: true);
             if (selection == null) return;
             var dlg = new ContentDialog
             {

@@ -89,7 +89,7 @@ public sealed partial class ShaderRecoveryPage : Page
     private async Task<bool> ConfirmAsync(string title, string message, string button)
     {
         var dialog = new ContentDialog { XamlRoot = XamlRoot, Title = title, Content = message, PrimaryButtonText = button, CloseButtonText = "取消", DefaultButton = ContentDialogButton.Close };
-        return await dialog.ShowWithBackendRecoveryAsync(page: _pageOwner) == ContentDialogResult.Primary;
+        return await dialog.ShowWithBackendRecoveryAsync(pageOwner: _pageOwner) == ContentDialogResult.Primary;
     }
 
     private async Task ApplyAsync(string scope, ComboBox combo)
