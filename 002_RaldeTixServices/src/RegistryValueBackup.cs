@@ -16,4 +16,9 @@ public sealed record RegistryValueBackup
     public RegistryValueKind ValueKind { get; init; }
     public string Data { get; init; } = "";
     public DateTimeOffset CreatedAt { get; init; }
+    /// <summary>
+    /// The features that changed a value more than one of them writes; the record (and its
+    /// original) stays until the last of them reverts.
+    /// </summary>
+    public List<string> Owners { get; init; } = [];
 }

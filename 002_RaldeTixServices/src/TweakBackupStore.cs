@@ -58,15 +58,38 @@ public sealed class TweakBackupStore
 
     /// <summary>
     /// Keeps an existing entry for the same value, so the first captured original wins over a value
-    /// that an earlier apply already changed.
+    /// that an earlier apply already changed; a later owner of that value only joins its Owners.
     /// </summary>
     public void SaveStrict(RegistryValueBackup backup) => Write(entries =>
     {
         backup = backup with { Id = MakeId(backup.Hive, backup.KeyPath, backup.ValueName) };
-        if (entries.Any(e => e.Id.Equals(backup.Id, StringComparison.OrdinalIgnoreCase))) return false;
-        entries.Add(backup);
+        var index = entries.FindIndex(e => e.Id.Equals(backup.Id, StringComparison.OrdinalIgnoreCase));
+        if (index < 0) entries.Add(backup);
+        else if (backup.Owners.Except(entries[index].Owners).Any())
+            entries[index] = entries[index] with { Owners = [.. entries[index].Owners.Union(backup.Owners)] };
+        else return false;
         return true;
     });
+
+    /// <summary>
+    /// Takes one owner off a shared value. Returns the entry when no other owner holds the value, so
+    /// the caller writes its original back and then removes it; returns null when this owner holds
+    /// no entry or another owner still does (the value is then left as it is).
+    /// </summary>
+    public RegistryValueBackup? Release(string hive, string keyPath, string valueName, string owner)
+    {
+        var id = MakeId(hive, keyPath, valueName);
+        RegistryValueBackup? last = null;
+        Write(entries =>
+        {
+            var index = entries.FindIndex(e => e.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
+            if (index < 0 || !entries[index].Owners.Contains(owner)) return false;
+            if (entries[index].Owners.Count == 1) { last = entries[index]; return false; }
+            entries[index] = entries[index] with { Owners = [.. entries[index].Owners.Where(o => o != owner)] };
+            return true;
+        });
+        return last;
+    }
 
     public void Remove(string hive, string keyPath, string valueName)
     {

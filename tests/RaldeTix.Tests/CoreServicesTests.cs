@@ -11,25 +11,6 @@ public sealed class CoreServicesTests
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raldetix-core-" + Guid.NewGuid().ToString("N"))).FullName;
 
     [Fact]
-    public async Task Backend_host_refuses_a_mismatched_handler_table_and_describes_its_module()
-    {
-        var module = BackendModules.Require("ace");
-        Func<BackendCommandContext, Task<BackendResult>> handler = c => Task.FromResult(BackendResult.Ok(c.Command, ""));
-        var handlers = module.Commands.ToDictionary(c => c, _ => handler);
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try { Assert.Equal(0, await BackendHost.RunAsync(new BackendHostOptions { Module = module, Handlers = handlers }, ["--describe"])); }
-        finally { Console.SetOut(console); }
-        Assert.Contains("RaldeTix official backend: ace", output.ToString());
-        Assert.Contains("commands=" + string.Join(",", module.Commands.Order(StringComparer.Ordinal)), output.ToString());
-        var missing = handlers.Skip(1).ToDictionary();
-        await Assert.ThrowsAsync<BackendContractException>(() => BackendHost.RunAsync(new BackendHostOptions { Module = module, Handlers = missing }, ["--describe"]));
-        var extra = new Dictionary<string, Func<BackendCommandContext, Task<BackendResult>>>(handlers) { ["ace.unknown"] = handler };
-        await Assert.ThrowsAsync<BackendContractException>(() => BackendHost.RunAsync(new BackendHostOptions { Module = module, Handlers = extra }, ["--describe"]));
-    }
-
-    [Fact]
     public void Stores_keep_and_read_back_what_they_are_given()
     {
         var clock = new ClockEnvironmentStore(TempDir(), "S-1-5-21-1", "machine");

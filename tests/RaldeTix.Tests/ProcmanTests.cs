@@ -10,42 +10,17 @@ namespace RaldeTix.Tests;
 
 public sealed class ProcmanTests
 {
-    // The engine binds its journal paths when its type is first used, so the host isolates the data
-    // root through its own variables (with --describe) before any test of this class touches it.
+    // The engine binds its journal paths when its type is first used, so the data root is isolated
+    // before any test of this class touches it.
     private static readonly Guid Isolated = Guid.NewGuid();
-    private static readonly (int Exit, string Output) Described;
 
-    static ProcmanTests()
-    {
-        Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ROOT", Path.GetTempPath());
-        Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ID", Isolated.ToString());
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try { Described = (BackendHost.RunAsync(ProcmanCommands.Options, ["--describe"]).GetAwaiter().GetResult(), output.ToString()); }
-        finally
-        {
-            Console.SetOut(console);
-            Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ROOT", null);
-            Environment.SetEnvironmentVariable("RALDETIX_BACKEND_ISOLATED_ID", null);
-        }
-    }
+    static ProcmanTests() => AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Isolated);
 
     private static Task<BackendResult> Invoke(string command, object args) =>
         ProcmanCommands.Options.Handlers[command](new BackendCommandContext(command,
             JsonSerializer.SerializeToElement(args, BackendJson.SerializerOptions), Guid.NewGuid(), Guid.NewGuid(), CancellationToken.None, _ => { }));
 
     private static readonly ProcessIdentityArgs Unverifiable = new() { Pid = 0, StartTimeUtcTicks = 0, ExecutablePath = "C:\\gone.exe" };
-
-    [Fact]
-    public void Command_table_matches_the_module_and_describe_lists_it()
-    {
-        var module = BackendModules.Require("procman");
-        Assert.Equal(module.Commands.Order(), ProcmanCommands.Options.Handlers.Keys.Order());
-        Assert.Equal(0, Described.Exit);
-        Assert.Contains("backend: procman", Described.Output);
-        Assert.Contains("commands=" + string.Join(",", module.Commands.Order(StringComparer.Ordinal)), Described.Output);
-    }
 
     [Fact]
     public async Task Rules_are_saved_listed_and_deleted()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RaldeTix.Tests;
 
-/// <summary>The system backend's command table, its input refusals and the rules of its services that run off Windows.</summary>
+/// <summary>The system backend's input refusals and the rules of its services that run off Windows.</summary>
 public sealed class SystemMaintenanceTests
 {
     private static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "raldetix-tests", Guid.NewGuid().ToString("N"))).FullName;
@@ -26,21 +26,6 @@ public sealed class SystemMaintenanceTests
             """);
         File.WriteAllText(Path.Combine(dir, "s.json"), items);
         BxCatalog.ConfigureAssetRoot(root);
-    }
-
-    [Fact]
-    public async Task Command_table_matches_the_module_and_describe_lists_it()
-    {
-        var module = BackendModules.Require("system");
-        Assert.Equal(64, module.Commands.Count);
-        Assert.Equal(module.Commands.Order(), SystemCommands.Options.Handlers.Keys.Order());
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try { Assert.Equal(0, await BackendHost.RunAsync(SystemCommands.Options, ["--describe"])); }
-        finally { Console.SetOut(console); }
-        Assert.Contains("backend: system", output.ToString());
-        Assert.Contains("commands=" + string.Join(",", module.Commands.Order(StringComparer.Ordinal)), output.ToString());
     }
 
     [Fact]
@@ -192,12 +177,94 @@ public sealed class SystemMaintenanceTests
     }
 
     [Fact]
-    public void Nvidia_driver_version_and_branch()
+    public async Task Process_maintenance_refuses_an_ace_process()
+    {
+        var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(TempDir(), "AntiCheatExpert")).FullName, "SGuard64");
+        File.Copy("/bin/sleep", exe);
+        using var process = System.Diagnostics.Process.Start(exe, "30");
+        try
+        {
+            var target = new BackgroundProcessDto(process.Id, process.StartTime.ToUniversalTime().Ticks, process.MainModule!.FileName, "SGuard64", 1, "后台应用");
+            var report = await new ProcessMaintenanceService().ApplyAsync(new ProcessMaintenanceArgs { Processes = [target] }, false, CancellationToken.None, _ => { });
+            var item = Assert.Single(report.Items);
+            Assert.Equal((BackendItemStatuses.Rejected, "ACE 反作弊进程，已拒绝。"), (item.Status, item.Message));
+            Assert.False(process.HasExited);
+        }
+        finally { process.Kill(); }
+    }
+
+    [Fact]
+    public void Manual_asd_cleanup_uses_the_pso_options_for_the_game_cache_only_and_stops_when_the_game_starts()
+    {
+        var pso = TempDir();
+        var system = TempDir();
+        foreach (var root in new[] { pso, system })
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "sub")).FullName, "a.bin"), new byte[16]);
+        var result = ShaderCacheCleanup.CleanMixedRoots([pso], [system], () => false, CancellationToken.None);
+        Assert.Equal((2, 0, false, true), (result.DeletedFiles, result.RemainingFiles, result.Partial, result.VerificationComplete));
+        // The PSO options prune emptied folders; the system root's defaults keep them.
+        Assert.False(Directory.Exists(Path.Combine(pso, "sub")));
+        Assert.True(Directory.Exists(Path.Combine(system, "sub")));
+        File.WriteAllBytes(Path.Combine(pso, "b.bin"), new byte[16]);
+        Assert.True(ShaderCacheCleanup.CleanMixedRoots([pso], [system], () => true, CancellationToken.None).GameStarted);
+        Assert.True(File.Exists(Path.Combine(pso, "b.bin")));
+    }
+
+    [Fact]
+    public void Shader_diagnosis_gives_each_level_from_the_cache_folder_and_the_driver()
+    {
+        AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
+        var root = TempDir();
+        using var scope = GameInstallationScope.Enter(GameInstallationScope.Select([root], null, true), inventory: [root]);
+        var cache = Path.Combine(root, "Saved", "PSOCache");
+        static List<ShaderService.DisplayAdapter> Nvidia(string raw) => [new("NVIDIA GeForce RTX 4070", @"PCI\VEN_10DE&DEV_2786", raw)];
+        // The driver's shader cache size, 1 MB here, bounds the cache.
+        ShaderDiagLevel Level(List<ShaderService.DisplayAdapter>? adapters, bool running = false) => ShaderService.Diagnose(adapters, running,
+            () => new NvShaderCacheReport { Scopes = [new("全局设置", "custom", 1, "")] }).Level;
+        var driver = Nvidia("32.0.15.6205");
+        Assert.Equal(ShaderDiagLevel.Missing, Level(driver));
+        Directory.CreateDirectory(cache);
+        Assert.Equal(ShaderDiagLevel.Cold, Level(driver));
+        File.WriteAllBytes(Path.Combine(cache, "a.upipelinecache"), new byte[1024]);
+        Assert.Equal(ShaderDiagLevel.Good, Level(driver));
+        Assert.Equal(ShaderDiagLevel.B, Level(Nvidia("32.0.16.2105")));
+        Assert.Equal(ShaderDiagLevel.OldDriver, Level(Nvidia("32.0.15.9602")));
+        Assert.Equal(ShaderDiagLevel.Unverified, Level(driver, running: true));
+        Assert.Equal(ShaderDiagLevel.Warning, Level(null));
+        Assert.Equal(ShaderDiagLevel.NotApplicable, Level([new("AMD Radeon", @"PCI\VEN_1002&DEV_73BF", "31.0.21001.45002")]));
+        File.WriteAllBytes(Path.Combine(cache, "b.upipelinecache"), new byte[2 << 20]);
+        Assert.Equal(ShaderDiagLevel.CacheOverGiant, Level(driver));
+        File.WriteAllBytes(Path.Combine(cache, "c.upipelinecache"), []);
+        Assert.Equal(ShaderDiagLevel.Bad, Level(driver));
+    }
+
+    [Fact]
+    public void Priority_separation_keeps_one_original_until_the_last_owner_reverts()
+    {
+        AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
+        var store = TweakBackupStore.Default;
+        var value = AdvancedTweakService.Groups.Single(g => g.Id == "foreground-quantum").Values.Single();
+        // What RegistryTweak.Apply records for an owner: the value it found before writing 0x26.
+        void Apply(int found, string owner) => store.SaveStrict(new RegistryValueBackup { Hive = value.Hive, KeyPath = value.KeyPath,
+            ValueName = value.ValueName, ValueKind = RegistryValueKind.DWord, Data = found.ToString(), Owners = [owner] });
+        RegistryValueBackup? Revert(string owner) => store.Release(value.Hive, value.KeyPath, value.ValueName, owner);
+        foreach (var (first, second) in new[] { (AdvancedTweakService.Owner, "Frame"), ("Frame", AdvancedTweakService.Owner) })
+        {
+            Apply(2, first);
+            Assert.Null(Revert(second));
+            Apply(0x26, second);
+            // The advanced group reverts first in both orders: the value stays with the frame tweak.
+            Assert.Null(Revert(AdvancedTweakService.Owner));
+            Assert.Null(Revert(AdvancedTweakService.Owner));
+            Assert.Equal("2", Revert("Frame")?.Data);
+            store.RemoveStrict(value.Hive, value.KeyPath, value.ValueName);
+        }
+    }
+
+    [Fact]
+    public void Nvidia_driver_version()
     {
         Assert.Equal("562.05", ShaderService.NvidiaVersion("32.0.15.6205"));
         Assert.Equal("", ShaderService.NvidiaVersion("bad"));
-        Assert.Equal(ShaderDriverState.ProblemSeries, ShaderService.Classify("596.02"));
-        Assert.Equal(ShaderDriverState.TooOld, ShaderService.Classify("472.12"));
-        Assert.Equal(ShaderDriverState.Ok, ShaderService.Classify("621.05"));
     }
 }

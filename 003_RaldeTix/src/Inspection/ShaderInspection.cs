@@ -13,7 +13,8 @@ internal sealed class ShaderInspection(Func<List<ShaderService.DisplayAdapter>?>
     private readonly Func<bool> _gameRunning = gameRunning ?? DeltaForceLocator.IsGameRunning;
 
     public Task<ShaderStatus> GetStatusAsync() => Task.Run(() => ShaderService.Evaluate(_readAdapters(), _gameRunning()));
-    public Task<ShaderDiagnosis> DiagnoseAsync() => new ShaderService().DiagnoseAsync();
+    public Task<ShaderDiagnosis> DiagnoseAsync() =>
+        Task.Run(() => ShaderService.Diagnose(_readAdapters(), _gameRunning(), NvShaderInspection.ReadShaderCacheSizes));
 
     /// <summary>游戏默认使用的显卡：有 NVIDIA 独立显卡时游戏默认使用它（高性能显卡），状态为 DefaultNvidia。</summary>
     public ShaderDriverReading ReadDefaultGameDriver()

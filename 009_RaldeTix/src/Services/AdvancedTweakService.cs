@@ -22,6 +22,9 @@ public sealed class AdvancedTweakService : IAdvancedTweakService
             "后台任务响应变慢。", [new("HKLM", @"SYSTEM\CurrentControlSet\Control\PriorityControl", "Win32PrioritySeparation", 0x26, RegistryValueKind.DWord)], []),
     ];
 
+    /// <summary>高级分组在共用原值记录上的所有者名（前台短时间片与帧格前台优先级共用 Win32PrioritySeparation）。</summary>
+    internal const string Owner = "Advanced";
+
     private readonly TweakBackupStore _store;
     public AdvancedTweakService() : this(TweakBackupStore.Default) { }
     internal AdvancedTweakService(TweakBackupStore store) => _store = store;
@@ -51,7 +54,7 @@ public sealed class AdvancedTweakService : IAdvancedTweakService
         bool attempted = false;
         try
         {
-            foreach (var v in group.Values) { attempted = true; v.Apply(_store); }
+            foreach (var v in group.Values) { attempted = true; v.Apply(_store, Owner); }
             foreach (var s in group.Services) { attempted = true; ServiceControl.Disable(s, _store); }
             return OperationResult.Ok(group.DisplayName + "已应用，原值已备份。", requiresReboot: group.Risk is AdvancedRisk.NeedsRestart or AdvancedRisk.Security);
         }
@@ -68,7 +71,7 @@ public sealed class AdvancedTweakService : IAdvancedTweakService
         if (group is null) return OperationResult.Fail("未知的高级优化分组：" + groupId);
         try
         {
-            int restored = group.Values.Count(v => v.Restore(_store)) + group.Services.Count(s => ServiceControl.Restore(s, _store));
+            int restored = group.Values.Count(v => v.Restore(_store, Owner)) + group.Services.Count(s => ServiceControl.Restore(s, _store));
             return restored == 0 ? OperationResult.Skip(group.DisplayName + "没有本工具的备份，未修改。")
                 : OperationResult.Ok(group.DisplayName + "已按备份还原。", requiresReboot: group.Risk is AdvancedRisk.NeedsRestart or AdvancedRisk.Security);
         }

@@ -30,6 +30,9 @@ public sealed class CleanupService : ICleanupService
         Path.Combine(Local, "Intel", "ShaderCache"),
     ];
 
+    /// <summary>电脑清理与系统着色器缓存清理的选项：解除只读并删除清空的子目录。</summary>
+    private static readonly ShaderCacheCleanupOptions Contents = new(ClearReadOnlyFiles: true, RemoveEmptyDirectories: true);
+
     public Task<List<CleanupTarget>> ScanAsync() => Task.Run(() =>
     {
         var list = new List<CleanupTarget>();
@@ -67,7 +70,7 @@ public sealed class CleanupService : ICleanupService
             if (!Directory.Exists(target.Path)) continue;
             progress?.Report("正在清理：" + target.Name);
             var counter = new ClearCounter();
-            ClearContents(target.Path, counter, () => false, CancellationToken.None);
+            ClearContents(target.Path, counter, () => false, CancellationToken.None, Contents);
             freed += counter.FreedBytes;
             skipped.AddRange(counter.Skipped.Select(s => target.Name + "：" + s));
         }
@@ -88,7 +91,8 @@ public sealed class CleanupService : ICleanupService
     /// <summary>
     /// 删除 dir 之下的内容；遇到链接跳过并记“链接”，删除失败逐项记录。stop 返回真（游戏已启动）或取消时立即停止。
     /// </summary>
-    internal static void ClearContents(string dir, ClearCounter counter, Func<bool> stop, CancellationToken token)
+    internal static void ClearContents(string dir, ClearCounter counter, Func<bool> stop, CancellationToken token,
+        ShaderCacheCleanupOptions options)
     {
         IEnumerable<FileSystemInfo> entries;
         try { entries = new DirectoryInfo(dir).EnumerateFileSystemInfos().ToList(); }
@@ -104,17 +108,20 @@ public sealed class CleanupService : ICleanupService
             }
             if (entry is DirectoryInfo sub)
             {
-                ClearContents(sub.FullName, counter, stop, token);
+                ClearContents(sub.FullName, counter, stop, token, options);
                 if (counter.Cancelled || counter.GameStarted) return;
-                try { sub.Delete(false); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+                if (options.RemoveEmptyDirectories) try { sub.Delete(false); } catch (IOException) { } catch (UnauthorizedAccessException) { }
                 continue;
             }
             var file = (FileInfo)entry;
             try
             {
                 long length = file.Length;
-                if (file.IsReadOnly) file.IsReadOnly = false;
-                file.Delete();
+                if (options.ClearReadOnlyFiles && file.IsReadOnly) file.IsReadOnly = false;
+                // 被占用（共享冲突，Win32 错误 32）的文件按选项稍候重试。
+                for (int attempt = 0; ; attempt++)
+                    try { file.Delete(); break; }
+                    catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32 && attempt < options.SharingViolationRetries) { Thread.Sleep(200); }
                 counter.FreedBytes += length; counter.Deleted++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -134,17 +141,22 @@ public sealed class CleanupService : ICleanupService
     /// 依次清空各缓存目录；三角洲运行时停止，结束后复核剩余文件数。清理期间持有着色器缓存操作互斥。
     /// </summary>
     internal static ShaderCacheCleanupResult ClearCaches(IEnumerable<string> dirs, IProgress<string>? progress, CancellationToken token)
+        => ClearCaches(dirs.Select(dir => (dir, Contents)), DeltaForceLocator.IsGameRunning, progress, token);
+
+    /// <summary>同上，每个目录按自己的清理选项；stop 返回真（游戏已启动）时停止。</summary>
+    internal static ShaderCacheCleanupResult ClearCaches(IEnumerable<(string Dir, ShaderCacheCleanupOptions Options)> roots,
+        Func<bool> stop, IProgress<string>? progress, CancellationToken token)
     {
         using var gate = ShaderCacheOperationGate.Acquire();
         var counter = new ClearCounter();
-        var existing = dirs.Where(Directory.Exists).ToList();
-        foreach (var dir in existing)
+        var existing = roots.Where(root => Directory.Exists(root.Dir)).ToList();
+        foreach (var (dir, options) in existing)
         {
             progress?.Report("正在清理：" + dir);
-            ClearContents(dir, counter, DeltaForceLocator.IsGameRunning, token);
+            ClearContents(dir, counter, stop, token, options);
             if (counter.Cancelled || counter.GameStarted) break;
         }
-        var counts = existing.Select(CountFiles).ToList();
+        var counts = existing.Select(root => CountFiles(root.Dir)).ToList();
         bool verified = counts.All(c => c >= 0);
         int remaining = counts.Where(c => c > 0).Sum();
         double freedMb = Math.Round(counter.FreedBytes / 1048576d, 1);

@@ -13,8 +13,8 @@ public static class ManualAsdStart
             if (args.Selection is null || !GameInstallationScope.AllowsSharedCleanup)
                 throw new InvalidOperationException("手动 ASD 判定需要选择全部安装目录并确认系统共享缓存清理。");
             return Run(ManualAsdStore.Default, ManualAsdInspection.ReadContext, DeltaForceLocator.IsGameRunning,
-                (context, cancellation) => CleanupService.ClearCaches([.. context.PsoPaths, context.SystemRoot],
-                    null, cancellation), token, args.ExpectedContextId);
+                (context, cancellation) => ShaderCacheCleanup.CleanMixedRoots(context.PsoPaths,
+                    [context.SystemRoot], DeltaForceLocator.IsGameRunning, cancellation), token, args.ExpectedContextId);
         }, token);
 
     internal static ManualAsdSession Run(ManualAsdStore store, Func<ManualAsdContext> readContext,

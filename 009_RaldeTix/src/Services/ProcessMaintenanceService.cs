@@ -6,7 +6,7 @@ namespace RaldeTix.Services;
 
 /// <summary>
 /// 后台进程扫描、结束与工作集整理。执行前逐项按 PID、启动时间与映像路径复核身份，
-/// 系统目录内的进程、会话 0 进程、本程序及其后端一律拒绝。
+/// 系统目录内的进程、会话 0 进程、ACE 反作弊进程（ProcmanProcessProtection）、本程序及其后端一律拒绝。
 /// </summary>
 public sealed class ProcessMaintenanceService
 {
@@ -16,9 +16,10 @@ public sealed class ProcessMaintenanceService
 
     private static readonly string WindowsDir = Path.TrimEndingDirectorySeparator(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) + Path.DirectorySeparatorChar;
 
-    /// <summary>系统目录、本程序目录与非交互会话的进程不可操作；返回拒绝原因。</summary>
+    /// <summary>系统目录、ACE 反作弊、本程序目录与非交互会话的进程不可操作；返回拒绝原因。</summary>
     internal static string? RejectReason(string path, int sessionId, int pid)
     {
+        if (ProcmanProcessProtection.IsAceProtected(path)) return "ACE 反作弊进程";
         if (pid == Environment.ProcessId || pid <= 4) return "本程序或系统进程";
         if (sessionId == 0) return "系统服务会话进程";
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path)) return "无法确认映像路径";

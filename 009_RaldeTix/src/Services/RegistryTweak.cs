@@ -24,7 +24,8 @@ internal sealed record RegistryTweak(string Hive, string KeyPath, string ValueNa
         _ => Equals(current?.ToString(), expected?.ToString()),
     };
 
-    internal void Apply(TweakBackupStore store)
+    /// <summary>owner 不为空时，同一值的多个所有者共用一条原值记录（见 TweakBackupStore.Release）。</summary>
+    internal void Apply(TweakBackupStore store, string? owner = null)
     {
         using var key = Root.CreateSubKey(KeyPath, writable: true) ?? throw new IOException("无法打开 " + Hive + "\\" + KeyPath);
         var current = key.GetValue(ValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
@@ -32,16 +33,16 @@ internal sealed record RegistryTweak(string Hive, string KeyPath, string ValueNa
         store.SaveStrict(new RegistryValueBackup
         {
             Hive = Hive, KeyPath = KeyPath, ValueName = ValueName, ValueKind = kind,
-            Data = Encode(current, kind), CreatedAt = DateTimeOffset.Now,
+            Data = Encode(current, kind), CreatedAt = DateTimeOffset.Now, Owners = owner is null ? [] : [owner],
         });
         key.SetValue(ValueName, Value, Kind);
         if (!IsApplied()) throw new IOException($"{ValueName} 写入后复核不一致。");
     }
 
-    /// <summary>没有备份时返回 false（不猜测默认值）；恢复并复核后删除备份。</summary>
-    internal bool Restore(TweakBackupStore store)
+    /// <summary>没有备份（或另一所有者仍在使用该值）时返回 false（不猜测默认值）；恢复并复核后删除备份。</summary>
+    internal bool Restore(TweakBackupStore store, string? owner = null)
     {
-        var backup = store.GetStrict(Hive, KeyPath, ValueName);
+        var backup = owner is null ? store.GetStrict(Hive, KeyPath, ValueName) : store.Release(Hive, KeyPath, ValueName, owner);
         if (backup is null) return false;
         using (var key = Root.CreateSubKey(KeyPath, writable: true) ?? throw new IOException("无法打开 " + Hive + "\\" + KeyPath))
         {
