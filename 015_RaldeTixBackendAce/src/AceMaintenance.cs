@@ -93,7 +93,7 @@ internal static class AceMaintenance
             Advice = core.Advice,
             Games = core.Games,
             Associations = core.Associations,
-            Notes = [.. core.Notes, .. walkNotes.Distinct().Take(32)],
+            Notes = core.Notes.Concat(walkNotes).Distinct().Take(32).ToList(),
             ManuallyAssociatedGameCount = core.ManuallyAssociatedGameCount,
             InstallationScopeLimited = core.InstallationScopeLimited,
             CoreInventoryComplete = core.CoreInventoryComplete,
