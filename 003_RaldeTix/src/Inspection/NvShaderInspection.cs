@@ -46,6 +46,7 @@ public static class NvShaderInspection
     private static readonly object Gate = new();
     private static bool _initialized;
     private static bool _available;
+    private static QueryInterface? _query;
     private static VoidFn? _initialize;
     private static DriverVersionFn? _driverVersion;
     private static CreateSessionFn? _createSession;
@@ -141,7 +142,7 @@ public static class NvShaderInspection
                 return;
             }
 
-            var queryDelegate = (QueryInterface)Marshal.GetDelegateForFunctionPointer(query, typeof(QueryInterface));
+            var queryDelegate = _query = (QueryInterface)Marshal.GetDelegateForFunctionPointer(query, typeof(QueryInterface));
             _initialize = Resolve<VoidFn>(IdNvApiInitialize, 0);
             _driverVersion = Resolve<DriverVersionFn>(0x2926AAAD, 0);
             _createSession = Resolve<CreateSessionFn>(IdDrsCreateSession, 0);
@@ -184,6 +185,21 @@ public static class NvShaderInspection
         catch
         {
             _available = false;
+        }
+    }
+
+    /// <summary>
+    /// 为驱动设置写入方解析另一个 NVAPI 入口；NVAPI 不可用或驱动没有该入口时为 null。
+    /// </summary>
+    internal static T? Resolve<T>(uint id, uint fallbackId = 0) where T : Delegate
+    {
+        lock (Gate)
+        {
+            EnsureInitialized();
+            if (!_available || _query is null) return null;
+            var pointer = _query(id);
+            if (pointer == IntPtr.Zero && fallbackId != 0) pointer = _query(fallbackId);
+            return pointer == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<T>(pointer);
         }
     }
 
@@ -408,7 +424,7 @@ public static class NvShaderInspection
         currentValue = new byte[4100],
     };
 
-    private static NvDrsApplication NewApplication(string appExeName) => new()
+    internal static NvDrsApplication NewApplication(string appExeName) => new()
     {
         version = (uint)(Marshal.SizeOf<NvDrsApplication>() | (1 << 18)),
         isPredefined = 0,

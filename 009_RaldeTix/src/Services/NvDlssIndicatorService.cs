@@ -2,9 +2,9 @@ using RaldeTix.Inspection;
 
 namespace RaldeTix.Services;
 
-internal static class NvDlssIndicatorService
+public static class NvDlssIndicatorService
 {
-    internal static OperationResult Set(bool enabled)
+    public static OperationResult Set(bool enabled)
     {
         if (!ElevationHelper.IsElevated)
             return OperationResult.Fail("当前未以管理员身份运行，无法修改系统设置。请右键程序选择「以管理员身份运行」。");
