@@ -11,6 +11,7 @@ internal static class ServiceLocator
     private static readonly Lazy<IGameRecordingService> SharedGameRecording = new(() => new BackendGameRecordingService());
     private static readonly Lazy<IShaderService> SharedShader = new(() => new BackendShaderService());
     private static readonly Lazy<ISystemTweakService> SharedSystemTweaks = new(() => new BackendSystemTweakService());
+    private static readonly Lazy<INvProfileService> SharedNvProfile = new(() => new BackendNvProfileService());
     private static readonly Lazy<GameProcessMonitor> SharedGameMonitor = new(() => new GameProcessMonitor());
 
     internal static IGameRecordingService GameRecording =>
@@ -19,6 +20,9 @@ internal static class ServiceLocator
         PageBackendSessions.Service(SharedShader, () => new BackendShaderService(), "shader");
     internal static ISystemTweakService SystemTweaks =>
         PageBackendSessions.Service(SharedSystemTweaks, () => new BackendSystemTweakService(), "system");
+    // The shader route's stop drains gpu as well (PageBackendSessions.NoteDrain), so its pages lease this too.
+    internal static INvProfileService NvProfile =>
+        PageBackendSessions.Service(SharedNvProfile, () => new BackendNvProfileService(), "nvsettings", "shader");
     internal static GameProcessMonitor GameMonitor => SharedGameMonitor.Value;
     internal static GameTargetService GameTarget => GameTargetService.Default;
     internal static PluginManager Plugins { get; } = new();
