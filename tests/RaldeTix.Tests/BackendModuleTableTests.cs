@@ -1,4 +1,6 @@
+using RaldeTix.Backend.Ace;
 using RaldeTix.Backend.CpuFrame;
+using RaldeTix.Backend.Gpu;
 using RaldeTix.Backend.Procman;
 using RaldeTix.Backend.SystemMaintenance;
 using RaldeTix.Backends;
@@ -14,6 +16,8 @@ public sealed class BackendModuleTableTests
         ["system"] = () => SystemCommands.Options,
         ["cpuframe"] = () => CpuFrameCommands.Options,
         ["procman"] = () => ProcmanCommands.Options,
+        ["gpu"] = () => GpuCommands.Options,
+        ["ace"] = () => AceCommands.Options,
     };
 
     public static TheoryData<string> Modules => new(Hosts.Keys);
