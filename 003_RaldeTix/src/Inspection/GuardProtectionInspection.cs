@@ -19,6 +19,12 @@ internal sealed class GuardProtectionInspection
     private readonly IGuardFiles _files = new GuardReadFile();
     private readonly IGuardStateStore _store = new GuardReadStore();
 
+    internal GuardProtectionInspection() { }
+
+    /// <summary>Reads through the given registry, files and state store instead of the machine's.</summary>
+    internal GuardProtectionInspection(IGuardRegistry registry, IGuardFiles files, IGuardStateStore store)
+        => (_registry, _files, _store) = (registry, files, store);
+
     internal static readonly string[] Names =
     [
         "vc_redist.x64.exe", "vc_redist.x86.exe", "vc_redist.arm64.exe",
@@ -43,7 +49,7 @@ internal sealed class GuardProtectionInspection
     /// Records saved before the mode was stored count as Full when they hold any IFEO or ACL entry,
     /// and as Runtime otherwise.
     /// </summary>
-    private static RuntimeGuardMode EffectiveMode(GuardProtectionState state) =>
+    internal static RuntimeGuardMode EffectiveMode(GuardProtectionState state) =>
         state.Mode ?? (state.Ifeo.Count > 0 || state.Acls.Count > 0 ? RuntimeGuardMode.Full : RuntimeGuardMode.Runtime);
 
     // Does this IFEO debugger value name taskkill? Robust to path spelling: taskkill.exe under any directory
@@ -184,7 +190,7 @@ internal sealed class GuardProtectionInspection
     }
 
     // only a genuinely ABSENT file — not a DACL denial or any other read failure, where repair must still run
-    private static bool IsMissing(Exception ex) =>
+    internal static bool IsMissing(Exception ex) =>
         ex is FileNotFoundException or DirectoryNotFoundException
         || (ex is Win32Exception w && w.NativeErrorCode is 2 or 3);
 

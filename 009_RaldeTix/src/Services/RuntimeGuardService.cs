@@ -5,12 +5,22 @@ using RaldeTix.Services.AlphaRestore;
 namespace RaldeTix.Services;
 
 /// <summary>
-/// Backend-side runtime service: guard status, repair readiness, the VC++ registration scan and
-/// the full C++ repair run.
+/// Backend-side runtime service: guard status and changes, repair readiness, the VC++ registration
+/// scan and the full C++ repair run.
 /// </summary>
-internal sealed partial class RuntimeGuardService
+public sealed partial class RuntimeGuardService : IRuntimeGuardService
 {
     public Task<RuntimeGuardStatus> GetStatusAsync() => new RuntimeGuardInspection().GetStatusAsync();
+
+    public Task<OperationResult> EnableAsync() => ChangeGuardAsync(guard => guard.Enable());
+    public Task<OperationResult> DisableAsync() => ChangeGuardAsync(guard => guard.Disable());
+    public Task<OperationResult> SelectModeAsync(RuntimeGuardMode mode) => ChangeGuardAsync(guard => guard.SelectMode(mode));
+    public Task<OperationResult> CleanupLegacyIfeoAsync(IReadOnlyList<RuntimeGuardLegacyEntry> confirmedEntries) => ChangeGuardAsync(guard => guard.CleanupLegacy(confirmedEntries));
+    public Task<OperationResult> RepairLegacyUe4AclAsync(string expectedPath) => ChangeGuardAsync(guard => guard.RepairLegacyAcl(expectedPath));
+
+    /// <summary>Guard changes take the same cross-process lock as repairs and uninstalls.</summary>
+    private static Task<OperationResult> ChangeGuardAsync(Func<RuntimeGuardEngine, OperationResult> change) => Task.Run(() =>
+        RuntimeGuardProtection.Exclusive(() => change(new RuntimeGuardEngine(new GuardReadRegistry(), new GuardReadFile(), new GuardReadStore(), new GuardWriter()))));
 
     internal Task<RuntimeRepairEnvironmentReport> CheckRepairEnvironmentAsync(CancellationToken token = default) => RuntimeRepairReadiness.ReadAsync(this, token);
 

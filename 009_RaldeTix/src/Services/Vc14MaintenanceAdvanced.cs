@@ -51,6 +51,12 @@ public static class Vc14Maintenance
             ? Task.Run(() => RuntimeGuardProtection.Exclusive(() => { using var linked = CancellationTokenSource.CreateLinkedTokenSource(token); linked.CancelAfter(TimeSpan.FromMinutes(40)); return Vc14Reinstall.RunAsync(new Vc14ReinstallEnvironment(allowTemporaryInstaller, baseline, null, null, null), fingerprint, progress, linked.Token, mode).GetAwaiter().GetResult(); }), token)
             : Task.FromResult(OperationResult.Fail("未知的 14.x 安装基线，未执行修复。"));
     public static Task<OperationResult> RestoreTemporaryInstallerAsync() => Task.Run(() => RuntimeGuardProtection.Exclusive(() => new SafeInstallerEngine(new SafeInstallerWindowsPlatform(), new SafeInstallerFileStore(AppDataPaths.Root)).Restore()));
+    /// <summary>
+    /// The residue stage alone: leftover 14.x wrapper and orphan registrations of a fresh scan, each
+    /// backed up before it is removed, and only while the repair environment has no blocker.
+    /// </summary>
+    public static Task<OperationResult> CleanLegacyAsync(IProgress<string>? progress, CancellationToken token)
+        => Task.Run(() => RuntimeGuardProtection.Exclusive(() => { var environment = new Vc14ReinstallEnvironment(); return environment.Blocker() is { } blocker ? OperationResult.Fail(blocker) : Vc14ResidueCleanup.Run(environment.Scan(), environment, progress, token); }), token);
 }
 
 internal sealed record Vc14MsiAbsence(bool ConfirmedAbsent, string Detail);
