@@ -57,7 +57,7 @@ internal static class RuntimeCommands
             ["runtime.vc14.scan"] = async c =>
             {
                 var scan = await Vc14Maintenance.ScanAsync();
-                return BackendResult.Ok(c.Command, scan.Issues.Count > 0 ? string.Join("\n", scan.Issues)
+                return BackendResult.Ok(c.Command, scan.Issues.Count > 0 ? $"14.x 检测有 {scan.Issues.Count} 项问题未确认。"
                     : $"检测到 {scan.Products.Count} 项 C++ 14.x 组件。", scan);
             },
             ["runtime.vc14.preview"] = async c =>
