@@ -2,6 +2,7 @@ using RaldeTix.Backend.Ace;
 using RaldeTix.Backend.CpuFrame;
 using RaldeTix.Backend.Gpu;
 using RaldeTix.Backend.Procman;
+using RaldeTix.Backend.Runtime;
 using RaldeTix.Backend.SystemMaintenance;
 using RaldeTix.Backends;
 using Xunit;
@@ -18,6 +19,7 @@ public sealed class BackendModuleTableTests
         ["procman"] = () => ProcmanCommands.Options,
         ["gpu"] = () => GpuCommands.Options,
         ["ace"] = () => AceCommands.Options,
+        ["runtime"] = () => RuntimeCommands.Options,
     };
 
     public static TheoryData<string> Modules => new(Hosts.Keys);
