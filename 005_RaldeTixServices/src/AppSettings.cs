@@ -13,6 +13,11 @@ public sealed class AppSettings
     public UpdateMode UpdateMode { get; set; }
     public string UpdateChannelInstallationId { get; set; } = "";
     public string UpdateChannelAlphaInstallationId { get; set; } = "";
+    /// <summary>
+    /// Empty for the product's own server; otherwise the address (e.g. http://127.0.0.1:8000) that
+    /// self-hosted update addresses are sent to, keeping their paths.
+    /// </summary>
+    public string UpdateSelfHostedUrl { get; set; } = "";
 
     // 应用
     public bool CloseToTrayEnabled { get; set; }
