@@ -8,7 +8,7 @@ param(
 $ErrorActionPreference = 'Stop'
 
 function Finish([int]$Code, [string]$Detail) {
-    if ($ReportPath) { [System.IO.File]::WriteAllText($ReportPath, $Detail, (New-Object System.Text.UTF8Encoding($false))) }
+    if ($ReportPath) { [System.IO.File]::WriteAllText($ReportPath, $Detail, [System.Text.UTF8Encoding]::new($false)) }
     exit $Code
 }
 
@@ -24,7 +24,8 @@ $sha = [System.Security.Cryptography.SHA256]::Create()
 $hash = [System.BitConverter]::ToString($sha.ComputeHash([System.Text.Encoding]::UTF8.GetBytes($root.ToUpperInvariant()))).Replace('-', '')
 $request = @{ 'install' = 'INSTALL/1'; 'uninstall-restore' = 'UNINSTALL/1'; 'uninstall' = 'UNINSTALL/2' }[$Mode]
 
-$pipe = New-Object System.IO.Pipes.NamedPipeClientStream('.', 'RaldeTix.Deployment.' + $hash.Substring(0, 24), [System.IO.Pipes.PipeDirection]::InOut)
+$name = 'RaldeTix.Deployment.' + $hash.Substring(0, 24)
+$pipe = [System.IO.Pipes.NamedPipeClientStream]::new('.', $name, [System.IO.Pipes.PipeDirection]::InOut)
 try { $pipe.Connect(5000) }
 catch {
     # 没有交接通道：程序未运行（或正在退出）时等它结束；仍在运行则无法安全交接。
@@ -34,9 +35,9 @@ catch {
     Finish 0 '程序未运行，无需交接。'
 }
 try {
-    $writer = New-Object System.IO.StreamWriter($pipe, (New-Object System.Text.UTF8Encoding($false)), 1024, $true)
+    $writer = [System.IO.StreamWriter]::new($pipe, [System.Text.UTF8Encoding]::new($false), 1024, $true)
     $writer.AutoFlush = $true
-    $reader = New-Object System.IO.StreamReader($pipe, [System.Text.Encoding]::UTF8, $false, 1024, $true)
+    $reader = [System.IO.StreamReader]::new($pipe, [System.Text.Encoding]::UTF8, $false, 1024, $true)
     $writer.WriteLine($request)
     $reply = $reader.ReadLine()
 }
