@@ -18,6 +18,9 @@ public partial class App : Application
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
+        // The update worker's two start modes run headless and end the process before any window.
+        if (FileUpdateStartup.TryRun(Environment.GetCommandLineArgs()[1..], out var exitCode)) { Environment.Exit(exitCode); return; }
+        UpdateChannelInstallation.ApplyCurrentInstallation();
         // Before the window, whose game observation skips its automatic start while a frame
         // recovery is pending.
         AppSettingsStore.Update(FrameSessionState.BeginLaunch);
