@@ -1,5 +1,7 @@
+using System.Globalization;
 using Microsoft.UI.Xaml;
 using CommunityToolkit.Mvvm.ComponentModel;
+using RaldeTix.Services;
 
 namespace RaldeTix.ViewModels;
 
@@ -12,6 +14,53 @@ internal static class ProcessPriorityDisplay
     {
         "1" => "很低", "2" => "低", "3" => "中等", "4" => "低于正常", "5" => "正常（最高可用）", _ => value
     };
+    internal static string Memory(int? value) => value is { } level ? Memory(level.ToString(CultureInfo.InvariantCulture)) : "未读取";
+    /// <summary>
+    /// The raw Win32 priority class, e.g. 0x80 is "高"; an unknown class is shown in hex.
+    /// </summary>
+    internal static string Priority(int priorityClass) => priorityClass switch
+    {
+        0x40 => "低", 0x4000 => "低于正常", 0x20 => "正常", 0x8000 => "高于正常", 0x80 => "高", 0x100 => "实时",
+        _ => $"0x{priorityClass:X}"
+    };
+    internal static string Io(string value) => value.Length == 0 ? "未读取" : value;
+    /// <summary>
+    /// GPU scheduling priority 0 to 4, in the order of the GPU priority combo.
+    /// </summary>
+    internal static string Gpu(int value) => value switch
+    {
+        0 => "低", 1 => "低于正常", 2 => "正常", 3 => "高于正常", 4 => "高", _ => "未读取"
+    };
+}
+
+internal static class AffinityDisplay
+{
+    /// <summary>
+    /// "g0:0xF; g1:0x3" reads as "组 0：CPU 0–3；组 1：CPU 0–1"; a value that is not a group mask
+    /// list, such as "(系统默认)", is shown as it is.
+    /// </summary>
+    internal static string SummarizeActual(string value)
+    {
+        var groups = new List<string>();
+        foreach (var part in value.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var halves = part.Split(':', 2);
+            if (halves.Length != 2 || !halves[0].StartsWith('g') || !ushort.TryParse(halves[0][1..], out var group)
+                || !ulong.TryParse(halves[1].Replace("0x", "", StringComparison.OrdinalIgnoreCase), NumberStyles.HexNumber, null, out var mask))
+                return value.Length == 0 ? "未读取" : value;
+            var ranges = new List<string>();
+            for (int bit = 0; bit < 64; bit++)
+            {
+                if ((mask >> bit & 1) == 0) continue;
+                int end = bit;
+                while (end < 63 && (mask >> (end + 1) & 1) != 0) end++;
+                ranges.Add(end == bit ? $"{bit}" : $"{bit}–{end}");
+                bit = end;
+            }
+            groups.Add($"组 {group}：CPU {(ranges.Count == 0 ? "无" : string.Join("、", ranges))}");
+        }
+        return groups.Count == 0 ? "未读取" : string.Join("；", groups);
+    }
 }
 
 public sealed class ProcessRowVm : ObservableObject
@@ -43,6 +92,7 @@ public sealed class ProcessRowVm : ObservableObject
     /// example, 42, 100 and c:\a.exe give "42:100:C:\A.EXE".
     /// </summary>
     public string IdentityKey => $"{Pid}:{StartTimeUtcTicks}:{ExecutablePath.ToUpperInvariant()}";
+    public ProcessIdentityArgs Identity => new() { Pid = Pid, StartTimeUtcTicks = StartTimeUtcTicks, ExecutablePath = ExecutablePath };
     /// <summary>
     /// An exclusion outranks the Protected flag.
     /// </summary>

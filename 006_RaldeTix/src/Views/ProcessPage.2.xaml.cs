@@ -39,7 +39,7 @@ public sealed partial class ProcessPage : Page
         return text;
     }
 
-    private async System.Threading.Tasks.Task LoadBackgroundAsync(bool syncControls)
+    private async System.Threading.Tasks.Task LoadBackgroundAsync(bool syncControls = true)
     {
         try
         {
@@ -133,16 +133,16 @@ public sealed partial class ProcessPage : Page
             // Saving parameters always turns trimming on.
             await SaveBackgroundAsync(c => c with
             {
-                TrimEnabled = true,
+                AutomaticMemoryEnabled = true,
                 MemoryPressurePercent = memory,
                 MemoryMode = (MemoryModeCombo.SelectedIndex) switch
                 {
-                    1 => ProcmanMemoryMode.Aggressive,
-                    2 => ProcmanMemoryMode.Conservative,
-                    _ => ProcmanMemoryMode.Normal
+                    1 => ProcmanMemoryModes.Aggressive,
+                    2 => ProcmanMemoryModes.DeltaStable,
+                    _ => ProcmanMemoryModes.Normal
                 },
                 MemoryBatchLimit = memoryBatch,
-                MemoryCooldownMinutes = memoryCooldown
+                MemoryCooldownSeconds = memoryCooldown * 60
             });
         }
         catch (Exception ex)

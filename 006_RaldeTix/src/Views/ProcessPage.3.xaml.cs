@@ -131,7 +131,7 @@ public sealed partial class ProcessPage : Page
             try
             {
                 result = await RaldeTix.Services.Backends.BackendProcmanService.Instance.ListAsync(
-                    _offset, PageSize, _search.Length == 0 ? null : _search, context: "general");
+                    _offset, PageSize, _search.Length == 0 ? null : _search);
             }
             catch (Exception ex)
             {

@@ -220,8 +220,8 @@ public sealed partial class ProcessPage : Page
             DetailMemoryReadText.Text = ProcessPriorityDisplay.Memory(view.MemoryPriority);
             DetailGpuPriorityReadText.Text = ProcessPriorityDisplay.Gpu(view.GpuPriority);
             DetailGpuReadText.Text = view.GpuPreference;
-            // The toggle is on when boost is reported as "关闭", so On means boost disabled.
-            PriorityBoostToggle.IsOn = view.PriorityBoost == "关闭";
+            // On means the boost is enabled, as ApplyToggles sends it.
+            PriorityBoostToggle.IsOn = view.PriorityBoost == "开启";
             EcoQosToggle.IsOn = view.EcoQos == "开启";
             return;
         }
@@ -233,7 +233,7 @@ public sealed partial class ProcessPage : Page
         GpuPreferenceCombo.SelectedIndex = view.GpuPreference switch
         { "Windows 默认" => 0, "省电" => 1, "高性能" => 2, _ => -1 };
         GpuPriorityCombo.SelectedIndex = view.GpuPriority;
-        PriorityBoostToggle.IsOn = view.PriorityBoost == "关闭";
+        PriorityBoostToggle.IsOn = view.PriorityBoost == "开启";
         EcoQosToggle.IsOn = view.EcoQos == "开启";
         DetailIoReadText.Text = ProcessPriorityDisplay.Io(view.IoPriority);
         DetailMemoryReadText.Text = ProcessPriorityDisplay.Memory(view.MemoryPriority);
@@ -249,7 +249,7 @@ public sealed partial class ProcessPage : Page
         }
     }
 
-    private void SetAffinityToggles(string value, bool primaryOnly)
+    private void SetAffinityToggles(string value, bool primaryOnly = false)
     {
         // 显式切换依 Tag（分组掩码），不依赖可视化顺序。
         foreach (var t in _processorToggles) t.IsChecked = false;

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using System.Text.Json;
 namespace RaldeTix.Views;
 
-public sealed partial class ProcessPage : Page, Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class ProcessPage : Page
 {
     private async void ResetAll_Click(object s, RoutedEventArgs e)
     {
@@ -209,7 +209,7 @@ public sealed partial class ProcessPage : Page, Microsoft.UI.Xaml.Markup.ICompon
         catch (Exception ex) { RuleNoteText.Text = "规则读取失败：" + ex.Message; }
     }
 
-    private async void SaveRule_Click(object s, RoutedEventArgs e)
+    private async void SaveRuleWithConfirmation_Click(object s, RoutedEventArgs e)
     {
         string path = _ruleTargetPath ?? "";
         int capabilityIndex = RuleCapabilityCombo.SelectedIndex;
@@ -227,12 +227,12 @@ public sealed partial class ProcessPage : Page, Microsoft.UI.Xaml.Markup.ICompon
         }
         // An empty path means no target was chosen. An all-whitespace mask is rejected here too.
         if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(value)) { RuleNoteText.Text = "请填写进程路径和目标值中的1-64位权限码三进制。"; return; }
-        var args = new ProcmanRulesSaveArgs { ExecutablePath = path, Capability = ProcessRuleChoices.Capabilities[capabilityIndex], Value = value, Enabled = RuleEnabledToggle.IsOn, AutoTakeover = RuleAutoTakeoverCheck.IsChecked == true };
+        var args = new ProcmanRulesSaveArgs { Rule = new ProcmanRuleEntry { ExecutablePath = path, Capability = ProcessRuleChoices.Capabilities[capabilityIndex], Value = value, Enabled = RuleEnabledToggle.IsOn, AutoTakeover = RuleAutoTakeoverCheck.IsChecked == true } };
         var confirm = new ContentDialog
         {
             XamlRoot = XamlRoot,
             Title = "保存并立即执行规则？",
-            Content = $"将立即把「{Path.GetFileName(path)}」的「{CapabilityTitle(args.Capability)}」设为：{value}。\n\n{path}\n\n即时执行会在所做的更改等待确认时（15 秒）临时生效，期间可能影响该进程。",
+            Content = $"将立即把「{Path.GetFileName(path)}」的「{CapabilityTitle(args.Rule.Capability)}」设为：{value}。\n\n{path}\n\n即时执行会在所做的更改等待确认时（15 秒）临时生效，期间可能影响该进程。",
             PrimaryButtonText = "保存并执行",
             CloseButtonText = "返回修改",
             DefaultButton = ContentDialogButton.Close
