@@ -50,6 +50,19 @@ public sealed partial class GpuShaderGuidanceBar : UserControl
         if (!ServiceLocator.GameTarget.IsCustom && PageBackendSessions.Manager.DeltaRunning == false)
             App.MainWindow?.NavigateByTag("shader");
     }
+    private void Refresh()
+    {
+        var guidance = GpuShaderGuidanceSession.Shared.Current;
+        _shownRevision = guidance?.Revision;
+        Notice.IsOpen = guidance is not null;
+        if (guidance is null) return;
+        Notice.Severity = InfoBarSeverity.Informational;
+        Notice.Title = "着色器缓存";
+        Notice.Message = guidance.Message;
+        ActionButton.Content = MaintenanceMode ? "知道了" : "前往着色器";
+        // The shader page serves the game target, and only once the game is known to have exited.
+        ActionButton.IsEnabled = MaintenanceMode || !ServiceLocator.GameTarget.IsCustom && PageBackendSessions.Manager.DeltaRunning == false;
+    }
     private void Notice_CloseButtonClick(InfoBar sender, object args) => Dismiss();
     private void Dismiss()
     {

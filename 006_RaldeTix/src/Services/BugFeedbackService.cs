@@ -32,6 +32,18 @@ public static class BugFeedbackService
     /// <summary>Counts UI characters rather than UTF-16 storage positions, so emoji and CJK ideographs are counted consistently.</summary>
     public static int CharacterCount(string text) => text.Trim().EnumerateRunes().Count();
 
+    /// <summary>
+    /// MaxLength stops typing only: pasted or automated text can still carry line breaks, control
+    /// and invisible format characters. Single keeps one line of visible text, a line break turning
+    /// into a space; Multi keeps the line breaks as "\n" and tabs.
+    /// </summary>
+    public static string Single(string text) => Visible(text.ReplaceLineEndings(" "), "");
+    public static string Multi(string text) => Visible(text.ReplaceLineEndings("\n"), "\n\t");
+
+    private static string Visible(string text, string kept) => string.Concat(text.EnumerateRunes()
+        .Where(r => r.IsBmp && kept.Contains((char)r.Value) || Rune.GetUnicodeCategory(r) is not (System.Globalization.UnicodeCategory.Control or System.Globalization.UnicodeCategory.Format))
+        .Select(r => r.ToString()));
+
     public static string DescriptionProgress(string text)
     {
         var count = CharacterCount(text);

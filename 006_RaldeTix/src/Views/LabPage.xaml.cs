@@ -131,7 +131,7 @@ public sealed partial class LabPage : Page
             // The page may have been unloaded while the topology request was pending, so stop here
             // rather than build controls for a page that has left the window.
             if (_detachedFromWindow) return;
-            CpuSelectionPanel.Build(GameRuleCpuGroupPanel, _gameRuleProcessorToggles, _gameRuleTopology, allowEmpty: true);
+            CpuSelectionPanel.Build(GameRuleCpuGroupPanel, _gameRuleProcessorToggles, _gameRuleTopology, showDetectionNote: true);
             await LoadGameRulesAsync();
             // This is the same unload check, repeated after the rule list request.
             if (_detachedFromWindow) return;

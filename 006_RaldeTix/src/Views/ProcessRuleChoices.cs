@@ -21,7 +21,7 @@ internal static class ProcessRuleChoices
     /// <summary>
     /// The mask capabilities fall to the empty default because their value is typed, not picked.
     /// </summary>
-    internal static (string Text, string Value)[] ValuesFor(int index) => index switch
+    internal static (string Title, string Value)[] ValuesFor(int index) => index switch
     {
         0 => [("低", "Idle"), ("低于正常", "BelowNormal"), ("正常", "Normal"), ("高于正常", "AboveNormal"), ("高", "High")],
         1 => [("开启效率模式", "true"), ("关闭效率模式", "false")],

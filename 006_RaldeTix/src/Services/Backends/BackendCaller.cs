@@ -214,7 +214,7 @@ internal static class BackendResults
 
     /// <summary>Map a generic backend result (cleanup/reclaim/uninstall) to an
     /// OperationResult.</summary>
-    public static OperationResult Map(BackendResult result, string what)
+    public static OperationResult Map(this BackendResult result, string what)
     {
         // Failed or cancelled wins even when data is present.
         if (result.Status is "failed" or "cancelled")
