@@ -10,4 +10,9 @@ public interface IShaderService
     /// </summary>
     Task<OperationResult> ClearPsoCacheAsync();
     Task<ShaderDiagnosis> DiagnoseAsync();
+    /// <summary>
+    /// Cleans the caches for the manual ASD check and saves its session; the selection must cover
+    /// every installation with shared cleanup confirmed.
+    /// </summary>
+    Task<ManualAsdSession> StartManualAsdAsync(ManualAsdStartArgs args);
 }

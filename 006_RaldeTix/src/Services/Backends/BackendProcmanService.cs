@@ -8,7 +8,19 @@ using System.Threading;
 
 namespace RaldeTix.Services.Backends;
 
-internal sealed class BackendProcmanService {
+/// <summary>
+/// The procman calls of the lab page: the topology and the CCD scheduling commands.
+/// </summary>
+internal interface IProcmanCcdService {
+    Task<ProcmanTopologyResult?> GetTopologyAsync(CancellationToken ct = default);
+    Task<OperationResult> ApplyDualCcdAsync(int gameCcdIndex, CancellationToken ct = default);
+    Task<OperationResult> RevertDualCcdAsync(CancellationToken ct = default);
+    Task<OperationResult> ApplySingleCcdAsync(CancellationToken ct = default);
+    Task<OperationResult> RevertSingleCcdAsync(CancellationToken ct = default);
+    Task RefreshCcdStateAsync(CancellationToken ct = default);
+}
+
+internal sealed class BackendProcmanService : IProcmanCcdService {
     private readonly BackendCaller _caller = new BackendCaller("procman", null);
     private readonly object _statusGate = new object();
     private string _statusFailure = "";
@@ -100,7 +112,7 @@ internal sealed class BackendProcmanService {
     internal async Task<ProcmanPropertyView?> PropertiesAsync(ProcessIdentityArgs identity, CancellationToken ct = default) => await DetailAsync(identity, ct) is { } detail ? ProcmanPropertyView.From(detail) : null;
     internal async Task<ProcmanSetResult> SetAsync(ProcmanSetArgs args, CancellationToken ct = default) { var result = await _caller.InvokeAsync("procman.process.set", args, ct: ct); if (result.Data is not { } data) return new ProcmanSetResult { IdentityOk = false, IdentityError = "修改未完成：" + result.Message }; var parsed = BackendJson.Deserialize<ProcmanSetResult>(data); if (result.Status != "ok" && string.IsNullOrEmpty(parsed.IdentityError)) _ = parsed.IdentityOk; return parsed; }
     internal async Task<ProcmanSetResult?> ResetAsync(ProcmanResetArgs args, CancellationToken ct = default) { var result = await _caller.InvokeAsync("procman.process.reset", args, ct: ct); return result.Data is { } data ? BackendJson.Deserialize<ProcmanSetResult>(data) : null; }
-    internal async Task<ProcmanTopologyResult?> GetTopologyAsync(CancellationToken ct = default) { try { var result = await _caller.InvokeAsync("procman.cpu.topology", new { }, ct: ct); return result.Data is { } data ? BackendJson.Deserialize<ProcmanTopologyResult>(data) : null; } catch (BackendContractException) { return null; } catch (IOException) { return null; } catch (InvalidOperationException) { return null; } }
+    public async Task<ProcmanTopologyResult?> GetTopologyAsync(CancellationToken ct = default) { try { var result = await _caller.InvokeAsync("procman.cpu.topology", new { }, ct: ct); return result.Data is { } data ? BackendJson.Deserialize<ProcmanTopologyResult>(data) : null; } catch (BackendContractException) { return null; } catch (IOException) { return null; } catch (InvalidOperationException) { return null; } }
     internal async Task<BackendResult> RestoreAllAsync(CancellationToken ct = default) {
         var result = await _caller.InvokeAsync("procman.restore-all", new { }, ct: ct);
         // CCD flags are re-read after restoring, because the restore can end core-group
@@ -110,11 +122,11 @@ internal sealed class BackendProcmanService {
     }
     internal Task<BackendResult> ReconcileAsync(CancellationToken ct = default) => _caller.InvokeAsync("procman.reconcile", new { }, ct: ct);
 
-    internal Task<OperationResult> ApplyDualCcdAsync(int gameCcdIndex, CancellationToken ct = default) => CcdCommandAsync("procman.ccd.apply", new ProcmanCcdArgs { GameCcdIndex = gameCcdIndex }, ct);
-    internal Task<OperationResult> RevertDualCcdAsync(CancellationToken ct = default) => CcdCommandAsync("procman.ccd.revert", new { }, ct);
-    internal Task<OperationResult> ApplySingleCcdAsync(CancellationToken ct = default) => CcdCommandAsync("procman.single-ccd.apply", new { }, ct);
-    internal Task<OperationResult> RevertSingleCcdAsync(CancellationToken ct = default) => CcdCommandAsync("procman.single-ccd.revert", new { }, ct);
-    internal async Task RefreshCcdStateAsync(CancellationToken ct = default) {
+    public Task<OperationResult> ApplyDualCcdAsync(int gameCcdIndex, CancellationToken ct = default) => CcdCommandAsync("procman.ccd.apply", new ProcmanCcdArgs { GameCcdIndex = gameCcdIndex }, ct);
+    public Task<OperationResult> RevertDualCcdAsync(CancellationToken ct = default) => CcdCommandAsync("procman.ccd.revert", new { }, ct);
+    public Task<OperationResult> ApplySingleCcdAsync(CancellationToken ct = default) => CcdCommandAsync("procman.single-ccd.apply", new { }, ct);
+    public Task<OperationResult> RevertSingleCcdAsync(CancellationToken ct = default) => CcdCommandAsync("procman.single-ccd.revert", new { }, ct);
+    public async Task RefreshCcdStateAsync(CancellationToken ct = default) {
         // Only a successful status reply updates the shared CCD flags. Failures leave the last
         // known flags in place rather than clearing them.
         try { var result = await InvokeAsync("procman.status", new { }, ct); if (result.Status != "ok" || result.Data is not { } data) return; var status = BackendJson.Deserialize<ProcmanStatusSnapshot>(data); CpuFrameStatusState.DualCcdSchedulingActive = status.DualCcdSchedulingActive; CpuFrameStatusState.SingleCcdExcludeActive = status.SingleCcdExcludeActive; }

@@ -25,4 +25,8 @@ internal sealed class BackendShaderService : IShaderService
 
     public System.Threading.Tasks.Task<ShaderDiagnosis> DiagnoseAsync()
         => new RaldeTix.Inspection.ShaderInspection().DiagnoseAsync();
+
+    public async System.Threading.Tasks.Task<ManualAsdSession> StartManualAsdAsync(ManualAsdStartArgs args)
+        => BackendResults.RequireData<ManualAsdSession>(await _caller.InvokeAsync("system.shader.manual-asd.start", args,
+            null, CancellationToken.None), "手动 ASD 判定");
 }
