@@ -14,7 +14,7 @@ internal static class FolderPickerDialog
 
     internal static string? PickExecutable(IntPtr owner, string currentPath, string title)
         => Pick(owner, title, "程序 (*.exe)\0*.exe\0",
-            currentPath.Length > 0 ? Path.GetDirectoryName(currentPath) : null);
+            string.IsNullOrEmpty(currentPath) ? null : Path.GetDirectoryName(currentPath));
 
     private static string? Pick(IntPtr owner, string title, string filter, string? initialDirectory)
     {
