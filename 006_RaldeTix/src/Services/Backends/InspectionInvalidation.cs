@@ -25,9 +25,9 @@ internal static class InspectionInvalidation
         { OptimizationScan.ForgetItem(section.GetString() ?? "", name.GetString() ?? ""); }
         if (command == "system.bx.service-group.apply") OptimizationScan.ForgetGroups();
         // These commands can change the basic items below as well as the tweaks, so those entries
-        // are forgotten too.
+        // are forgotten too; the one-click optimization turns mouse acceleration off.
         if (command == "system.tweaks.apply" || command == "system.tweaks.restore" ||
-            command == "system.low-memory.apply")
+            command == "system.low-memory.apply" || command == "system.optimize.run")
         {
             OptimizationScan.ForgetItem("basic", "setsaccel");
             OptimizationScan.ForgetItem("basic", "HAGS");
