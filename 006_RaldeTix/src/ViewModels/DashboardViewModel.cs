@@ -9,7 +9,7 @@ namespace RaldeTix.ViewModels;
 /// 控制面板：内存、低内存配置、启动计时器与着色器缓存的健康卡片，以及后台预读优化项目的进度。
 /// 每张卡片给出状态等级与说明，需要处理时提示进入对应的恢复页。
 /// </summary>
-internal sealed partial class DashboardViewModel : ObservableObject
+internal sealed class DashboardViewModel : ObservableObject
 {
     private const string ShaderPauseReason = "三角洲运行中，着色器检测已暂停，退出游戏后自动重新检测";
     private readonly DashboardMemoryObserver _memory;
@@ -23,22 +23,38 @@ internal sealed partial class DashboardViewModel : ObservableObject
     // Bumped by Stop and by every new shader check, so an older check stops between its reads.
     private int _shaderGeneration;
 
-    [ObservableProperty] private DashboardHealthState memoryState = DashboardHealthState.Information;
-    [ObservableProperty] private string memoryText = "正在读取内存…";
-    [ObservableProperty] private string lowMemoryText = "";
-    [ObservableProperty] private bool showMemoryRecovery;
-    [ObservableProperty] private DashboardHealthState timerState = DashboardHealthState.Information;
-    [ObservableProperty] private string timerTitle = "计时器配置";
-    [ObservableProperty] private string timerText = "正在检测…";
-    [ObservableProperty] private bool showTimerRecovery;
-    [ObservableProperty] private DashboardHealthState shaderState = DashboardHealthState.Information;
-    [ObservableProperty] private string shaderText = "正在检测…";
-    [ObservableProperty] private bool showShaderRecovery;
-    [ObservableProperty] private bool showShaderPage;
-    [ObservableProperty] private bool shaderPaused;
-    [ObservableProperty] private string pausedText = "";
-    [ObservableProperty] private string scanText = OptimizationScan.ProgressText;
-    [ObservableProperty] private bool isChecking;
+    private DashboardHealthState _memoryState = DashboardHealthState.Information;
+    public DashboardHealthState MemoryState { get => _memoryState; set => SetProperty(ref _memoryState, value); }
+    private string _memoryText = "正在读取内存…";
+    public string MemoryText { get => _memoryText; set => SetProperty(ref _memoryText, value); }
+    private string _lowMemoryText = "";
+    public string LowMemoryText { get => _lowMemoryText; set => SetProperty(ref _lowMemoryText, value); }
+    private bool _showMemoryRecovery;
+    public bool ShowMemoryRecovery { get => _showMemoryRecovery; set => SetProperty(ref _showMemoryRecovery, value); }
+    private DashboardHealthState _timerState = DashboardHealthState.Information;
+    public DashboardHealthState TimerState { get => _timerState; set => SetProperty(ref _timerState, value); }
+    private string _timerTitle = "计时器配置";
+    public string TimerTitle { get => _timerTitle; set => SetProperty(ref _timerTitle, value); }
+    private string _timerText = "正在检测…";
+    public string TimerText { get => _timerText; set => SetProperty(ref _timerText, value); }
+    private bool _showTimerRecovery;
+    public bool ShowTimerRecovery { get => _showTimerRecovery; set => SetProperty(ref _showTimerRecovery, value); }
+    private DashboardHealthState _shaderState = DashboardHealthState.Information;
+    public DashboardHealthState ShaderState { get => _shaderState; set => SetProperty(ref _shaderState, value); }
+    private string _shaderText = "正在检测…";
+    public string ShaderText { get => _shaderText; set => SetProperty(ref _shaderText, value); }
+    private bool _showShaderRecovery;
+    public bool ShowShaderRecovery { get => _showShaderRecovery; set => SetProperty(ref _showShaderRecovery, value); }
+    private bool _showShaderPage;
+    public bool ShowShaderPage { get => _showShaderPage; set => SetProperty(ref _showShaderPage, value); }
+    private bool _shaderPaused;
+    public bool ShaderPaused { get => _shaderPaused; set => SetProperty(ref _shaderPaused, value); }
+    private string _pausedText = "";
+    public string PausedText { get => _pausedText; set => SetProperty(ref _pausedText, value); }
+    private string _scanText = OptimizationScan.ProgressText;
+    public string ScanText { get => _scanText; set => SetProperty(ref _scanText, value); }
+    private bool _isChecking;
+    public bool IsChecking { get => _isChecking; set => SetProperty(ref _isChecking, value); }
 
     /// <param name="dispatch">Runs an action on the page's UI thread; false when it could not be queued.</param>
     public DashboardViewModel(IShaderService shader, INvProfileService nv, Func<Action, bool> dispatch)

@@ -12,7 +12,7 @@ namespace RaldeTix.ViewModels;
 /// 系统优化页：深度优化项、高级优化分组、扩展库条目与服务组、虚拟内存、休眠、一键优化、待备内存、
 /// 电脑清理与后台进程。状态按本地检测读取（优化预读的缓存），修改一律经 system 后端。
 /// </summary>
-internal sealed partial class SystemOptimizeViewModel : ObservableObject
+internal sealed class SystemOptimizeViewModel : ObservableObject
 {
     internal delegate Task<BackendResult> InvokeBackend(string command, object args, IProgress<string>? progress);
 
@@ -31,25 +31,44 @@ internal sealed partial class SystemOptimizeViewModel : ObservableObject
     public ObservableCollection<string> Drives { get; } = [];
     public ObservableCollection<BackgroundProcessRowVm> Processes { get; } = [];
 
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(CanWrite))] private bool isBusy;
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(CanWrite))] private string writeBlockerText = "";
-    [ObservableProperty] private string statusText = "";
-    [ObservableProperty] private string readErrorText = "";
-    [ObservableProperty] private string vbsText = "";
-    [ObservableProperty] private string backupText = "";
-    [ObservableProperty] private bool hasBackups;
-    [ObservableProperty] private string pagefileText = "";
-    [ObservableProperty] private int driveIndex = -1;
-    [ObservableProperty] private double pagefileMinMb = 4096;
-    [ObservableProperty] private double pagefileMaxMb = 8192;
-    [ObservableProperty] private string hibernateText = "";
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(CanEnableHibernate), nameof(CanDisableHibernate))] private bool? hibernateEnabled;
-    [ObservableProperty] private string memoryText = "";
-    [ObservableProperty] private string cleanupText = "";
-    [ObservableProperty] private string processText = "";
-    [ObservableProperty] private bool optimizeUltimatePower = true;
-    [ObservableProperty] private bool optimizeMouse = true;
-    [ObservableProperty] private bool optimizePurge = true;
+    private bool _isBusy;
+    public bool IsBusy { get => _isBusy; set { if (SetProperty(ref _isBusy, value)) OnPropertyChanged(nameof(CanWrite)); } }
+    private string _writeBlockerText = "";
+    public string WriteBlockerText { get => _writeBlockerText; set { if (SetProperty(ref _writeBlockerText, value)) OnPropertyChanged(nameof(CanWrite)); } }
+    private string _statusText = "";
+    public string StatusText { get => _statusText; set => SetProperty(ref _statusText, value); }
+    private string _readErrorText = "";
+    public string ReadErrorText { get => _readErrorText; set => SetProperty(ref _readErrorText, value); }
+    private string _vbsText = "";
+    public string VbsText { get => _vbsText; set => SetProperty(ref _vbsText, value); }
+    private string _backupText = "";
+    public string BackupText { get => _backupText; set => SetProperty(ref _backupText, value); }
+    private bool _hasBackups;
+    public bool HasBackups { get => _hasBackups; set => SetProperty(ref _hasBackups, value); }
+    private string _pagefileText = "";
+    public string PagefileText { get => _pagefileText; set => SetProperty(ref _pagefileText, value); }
+    private int _driveIndex = -1;
+    public int DriveIndex { get => _driveIndex; set => SetProperty(ref _driveIndex, value); }
+    private double _pagefileMinMb = 4096;
+    public double PagefileMinMb { get => _pagefileMinMb; set => SetProperty(ref _pagefileMinMb, value); }
+    private double _pagefileMaxMb = 8192;
+    public double PagefileMaxMb { get => _pagefileMaxMb; set => SetProperty(ref _pagefileMaxMb, value); }
+    private string _hibernateText = "";
+    public string HibernateText { get => _hibernateText; set => SetProperty(ref _hibernateText, value); }
+    private bool? _hibernateEnabled;
+    public bool? HibernateEnabled { get => _hibernateEnabled; set { if (SetProperty(ref _hibernateEnabled, value)) { OnPropertyChanged(nameof(CanEnableHibernate)); OnPropertyChanged(nameof(CanDisableHibernate)); } } }
+    private string _memoryText = "";
+    public string MemoryText { get => _memoryText; set => SetProperty(ref _memoryText, value); }
+    private string _cleanupText = "";
+    public string CleanupText { get => _cleanupText; set => SetProperty(ref _cleanupText, value); }
+    private string _processText = "";
+    public string ProcessText { get => _processText; set => SetProperty(ref _processText, value); }
+    private bool _optimizeUltimatePower = true;
+    public bool OptimizeUltimatePower { get => _optimizeUltimatePower; set => SetProperty(ref _optimizeUltimatePower, value); }
+    private bool _optimizeMouse = true;
+    public bool OptimizeMouse { get => _optimizeMouse; set => SetProperty(ref _optimizeMouse, value); }
+    private bool _optimizePurge = true;
+    public bool OptimizePurge { get => _optimizePurge; set => SetProperty(ref _optimizePurge, value); }
 
     /// <summary>Writes wait for an idle page and a game confirmed closed.</summary>
     public bool CanWrite => !IsBusy && WriteBlockerText.Length == 0;
@@ -325,9 +344,11 @@ internal sealed partial class SystemOptimizeViewModel : ObservableObject
         var result = await _invoke(trim ? "system.processes.trim" : "system.processes.kill",
             new ProcessMaintenanceArgs { Processes = selected }, new Progress<string>(text => ProcessText = text));
         ProcessText = Outcome(result, trim ? "整理内存" : "结束进程");
-        // The backend answers each process by pid; those done leave the list.
-        var done = result.Items.Where(i => i.Status == "ok").Select(i => i.Id).ToHashSet();
-        foreach (var row in Processes.Where(p => done.Contains(p.Process.Pid.ToString())).ToList()) Processes.Remove(row);
+        if (trim) return;
+        // Ended processes leave the list: all of them on "ok", otherwise those the backend answers "ok" by pid.
+        var ended = result.Status == "ok" ? selected.Select(p => p.Pid.ToString()).ToHashSet()
+            : result.Items.Where(i => i.Status == "ok").Select(i => i.Id).ToHashSet();
+        foreach (var row in Processes.Where(p => ended.Contains(p.Process.Pid.ToString())).ToList()) Processes.Remove(row);
     }, reload: false);
 
     /// <summary>Results whose data is not an OperationResult: failure and cancellation name the step.</summary>
@@ -472,9 +493,10 @@ public sealed class BxGroupRowVm
     public bool CanTurnOff { get; }
 }
 
-public sealed partial class BackgroundProcessRowVm : ObservableObject
+public sealed class BackgroundProcessRowVm : ObservableObject
 {
-    [ObservableProperty] private bool isSelected;
+    private bool _isSelected;
+    public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
 
     internal BackgroundProcessRowVm(BackgroundProcessDto process) => Process = process;
     public BackgroundProcessDto Process { get; }
