@@ -5,15 +5,16 @@ using RaldeTix.ViewModels;
 
 namespace RaldeTix.Views;
 
-/// <summary>One plugin opened from the plugin list: its identity, the package the host holds for it and its view.</summary>
+/// <summary>
+/// One plugin opened from the plugin list: its identity, the version the plugin list names and its view. The
+/// plugin host of this build (a stand-in) keeps no package file, so the page names no package hash.
+/// </summary>
 public sealed partial class PluginEntryPage : Page
 {
     public PluginEntryPage() => InitializeComponent();
 
     public string PluginId { get; private set; } = "";
     public string LoadedVersion { get; private set; } = "";
-    /// <summary>The plugin host of this build (a stand-in) keeps no package file, so it names no hash.</summary>
-    public string LoadedPackageSha256 { get; } = "";
 
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {

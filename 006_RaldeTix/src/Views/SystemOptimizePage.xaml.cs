@@ -80,10 +80,11 @@ public sealed partial class SystemOptimizePage : Page
 
     private async void Gear_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The binding that sets the current gear raises this too; the view model ignores the current index.
-        if (sender is ComboBox { DataContext: BxItemRowVm row } box && box.SelectedIndex != row.GearIndex
-            && await ConfirmAsync("切换档位：" + row.Title + "？", "切换到“" + row.Gears[box.SelectedIndex] + "”，修改前由后端备份原值。"))
+        // The binding that sets the current gear raises this too, with the current index.
+        if (sender is not ComboBox { DataContext: BxItemRowVm row } box || box.SelectedIndex < 0 || box.SelectedIndex == row.GearIndex) return;
+        if (await ConfirmAsync("切换档位：" + row.Title + "？", "切换到“" + row.Gears[box.SelectedIndex] + "”，修改前由后端备份原值。"))
             await ViewModel.ApplyGearAsync(row, box.SelectedIndex);
+        else box.SelectedIndex = row.GearIndex;
     }
 
     private async void GroupOn_Click(object sender, RoutedEventArgs e)
