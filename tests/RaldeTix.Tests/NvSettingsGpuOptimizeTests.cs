@@ -139,6 +139,7 @@ public sealed class NvSettingsGpuOptimizeTests
         Assert.Equal([(RebarV1, 1u)], changes);
         Assert.True(accepted);
         Assert.Equal("已写入。", vm.StatusText);
+        Assert.Contains("着色器缓存", GpuShaderGuidanceSession.Shared.Current?.Message);
 
         // A set the policy refuses is neither confirmed nor sent.
         Row(vm, RebarV1).SelectedIndex = 2;

@@ -214,20 +214,25 @@ public sealed partial class NvSettingsViewModel : ObservableObject
             if (!await confirmRebar(warning)) return;
             accepted = true;
         }
-        await FinishAsync(await _nv.ApplyGameSettingsAsync(changes, accepted));
+        await FinishAsync(await _nv.ApplyGameSettingsAsync(changes, accepted), settingsChanged: true);
     });
 
     /// <summary>Writes back the originals the backend recorded before its first write of each setting.</summary>
     public Task RestoreAsync() => RunAsync(async () =>
-        await FinishAsync(BackendResults.Map(await _gpu("gpu.driver.restore", new { }), "恢复 N 卡设置原值")));
+        await FinishAsync(BackendResults.Map(await _gpu("gpu.driver.restore", new { }), "恢复 N 卡设置原值"), settingsChanged: true));
 
-    public Task ResetAsync() => RunAsync(async () => await FinishAsync(await _nv.ResetDeltaProfileAsync()));
+    public Task ResetAsync() => RunAsync(async () => await FinishAsync(await _nv.ResetDeltaProfileAsync(), settingsChanged: true));
 
     public Task SetLockAsync(bool readOnly) => RunAsync(async () => await FinishAsync(await _nv.SetDrsFilesReadOnlyAsync(readOnly)));
 
-    /// <summary>Reads everything again after a write, then shows the write's own message.</summary>
-    private async Task FinishAsync(OperationResult result)
+    /// <summary>
+    /// Reads everything again after a write, then shows the write's own message. A driver-settings
+    /// change leaves the game's shader cache stale, so it posts the GPU shader guidance.
+    /// </summary>
+    private async Task FinishAsync(OperationResult result, bool settingsChanged = false)
     {
+        if (settingsChanged && result.Success && result.StateChanged)
+            GpuShaderGuidanceSession.Shared.Publish("N 卡驱动设置已改变，游戏的着色器缓存可能失效：请到着色器页重新预热。");
         string reread = "";
         try { await ReadAsync(); }
         catch (Exception ex) { reread = "\n重新读取失败：" + ex.Message; }
