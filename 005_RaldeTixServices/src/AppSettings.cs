@@ -63,6 +63,10 @@ public sealed class AppSettings
     public bool FrameNvidiaGpuShareEnabled { get; set; }
     public int FrameNvidiaGpuBackgroundPercent { get; set; }
     public bool FramePendulumEnabled { get; set; }
+    /// <summary>前台加速（帧格临时优化）：总开关与其两个子项，只在帧格开启期间应用。</summary>
+    public bool FrameForegroundBoostEnabled { get; set; }
+    public bool FrameForegroundResponsivenessEnabled { get; set; }
+    public bool FrameForegroundPriorityEnabled { get; set; }
 
     // 帧格电源
     public bool FramePowerLockEnabled { get; set; }
@@ -71,6 +75,7 @@ public sealed class AppSettings
     public string FramePowerPreviousSchemeGuid { get; set; } = "";
     public bool FramePowerRestorePending { get; set; }
     public bool FramePowerSaveLatencyEnabled { get; set; }
+    public bool FrameNicPowerOffEnabled { get; set; }
     public bool FrameUsbSuspendOffEnabled { get; set; }
     public bool FramePcieAspmOffEnabled { get; set; }
     public string UltimatePowerSchemeGuid { get; set; } = "";
