@@ -135,6 +135,8 @@ internal sealed class FrameBackends
         return new(monitor.Latest, monitor.AutomationError, monitor.TargetRunning, procman.LatestStatus, procman.StatusError);
     };
     internal Func<bool> IsLaptop { get; init; } = DetectLaptop;
+    /// <summary>Runs a frame operation behind the backend readiness checks (action, work, includesGpu).</summary>
+    internal Func<Func<Task<OperationResult>>, string, bool, Task<OperationResult>> Ready { get; init; } = FrameBackendReadiness.RunAsync;
 
     /// <summary>A portable chassis (SMBIOS types 8–14, 18, 21, 30–32); unreadable counts as a desktop.</summary>
     private static bool DetectLaptop()
@@ -705,7 +707,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
         _message = "正在执行：" + action + "…";
         _severity = InfoBarSeverity.Informational;
         Busy = true;
-        try { return Report(await FrameBackendReadiness.RunAsync(work, action, includesGpu)); }
+        try { return Report(await _backends.Ready(work, action, includesGpu)); }
         finally { Busy = false; Refresh(); }
     }
 
