@@ -234,6 +234,9 @@ internal sealed class FrameService : ObservableObject, IFrameService
         PowerPreferences = FramePowerPreferences.From(_settings);
     }
 
+    /// <summary>Reads the settings without raising a change, so a switch that asks for a change is not reset while it asks.</summary>
+    private void Reload() => _settings = AppSettingsStore.Read();
+
     /// <summary>Re-reads the settings and lets every binding read the state again (the freshness windows move with the clock).</summary>
     public void Refresh()
     {
@@ -247,8 +250,17 @@ internal sealed class FrameService : ObservableObject, IFrameService
     public bool Busy
     {
         get => _busy;
-        private set { _busy = value; OnPropertyChanged(string.Empty); }
+        private set
+        {
+            _busy = value;
+            // Only what busy changes: a switch keeps the state it asks for until the work ends.
+            foreach (var name in BusyDependents) OnPropertyChanged(name);
+        }
     }
+    private static readonly string[] BusyDependents = [nameof(Busy), nameof(NormalModeControlsEnabled), nameof(Message), nameof(HasMessage),
+        nameof(MessageSeverity), nameof(RecoveryText), nameof(GamePriorityOptionsEditable), nameof(GameGpuPriorityOptionsEditable),
+        nameof(NvidiaGpuOptionsEditable), nameof(ForegroundSubTogglesEditable), nameof(PowerSaveSubTogglesEditable),
+        nameof(LaptopExcludedSubTogglesEditable), nameof(CanRemoveMemoryLimit)];
     public bool RecoveryPending => _settings.FrameStartupRecoveryPending;
     public bool RecoveryFailed => RecoveryPending && _recoveryFailure.Length > 0;
     public string RecoveryText => !RecoveryPending ? ""
@@ -277,6 +289,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
             var (frame, error, seen) = Frame();
             var now = DateTimeOffset.UtcNow;
             var game = FrameStatusPresentation.Game(seen.TargetRunning, TargetName);
+            if (OfflineModeGuard.BlocksNormalAutomation) return "旧版脱机恢复尚未完成，帧格操作暂不执行。" + game;
             return IsActive
                 ? FrameStatusPresentation.Execution(frame, now, error) + game +
                   FrameStatusPresentation.Power(_settings.FramePowerLockEnabled, _settings.FramePowerLockTargetGuid, frame, now)
@@ -515,7 +528,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
 
     public Task<OperationResult> SetActiveAsync(bool active)
     {
-        Refresh();
+        Reload();
         if (active == IsActive) return Task.FromResult(OperationResult.Ok("", stateChanged: false));
         if (RecoveryPending) return Task.FromResult(Report(OperationResult.Fail("请先完成上次帧格状态的核对与恢复。")));
         return active ? RunAsync("开启", StartAsync, NvidiaGpuSelected) : RunAsync("关闭", StopAsync, NvidiaGpuSelected);
@@ -546,7 +559,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
     public Task<OperationResult> SetOptionAsync(FrameOption option, bool selected)
     {
         var (label, get, set) = Options[option];
-        Refresh();
+        Reload();
         if (get(_settings) == selected) return Task.FromResult(OperationResult.Ok("", stateChanged: false));
         Func<Task<OperationResult>>? apply = option switch
         {
@@ -563,7 +576,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
 
     public Task<OperationResult> SetChoiceAsync(FrameChoice choice, int index)
     {
-        Refresh();
+        Reload();
         var unchanged = Task.FromResult(OperationResult.Ok("", stateChanged: false));
         if (choice == FrameChoice.NvidiaGpuPreset)
         {
@@ -586,7 +599,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
 
     public Task<OperationResult> SetNvidiaGpuPercentAsync(double percent)
     {
-        Refresh();
+        Reload();
         if (double.IsNaN(percent)) return Task.FromResult(OperationResult.Ok("", stateChanged: false));
         var value = (int)Math.Round(Math.Clamp(percent, 0, 100));
         if (value == _settings.FrameNvidiaGpuBackgroundPercent) return Task.FromResult(OperationResult.Ok("", stateChanged: false));
@@ -595,7 +608,7 @@ internal sealed class FrameService : ObservableObject, IFrameService
 
     public Task<OperationResult> SetPowerLockTargetAsync(string guid)
     {
-        Refresh();
+        Reload();
         if (guid.Equals(_settings.FramePowerLockTargetGuid, StringComparison.OrdinalIgnoreCase))
             return Task.FromResult(OperationResult.Ok("", stateChanged: false));
         return ChangeAsync("电源计划锁定目标", s => s.FramePowerLockTargetGuid = guid,
