@@ -1,8 +1,10 @@
+using System.Text.Json;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
+using RaldeTix.AgentBridge;
 using RaldeTix.Native;
 using RaldeTix.Services;
 using RaldeTix.Services.Backends;
@@ -13,7 +15,7 @@ namespace RaldeTix;
 
 /// <summary>
 /// 主窗口：导航外壳。路由与栏目会话的规则在 AppShellVm，这里只把路由对应到页面并显示；
-/// 另负责托盘与关闭到托盘、安装/卸载交接通道，以及退出时排空全部后端。
+/// 另负责托盘与关闭到托盘、主题、MCP 接入（AgentBridgeHost 与确认对话框）、安装/卸载交接通道，以及退出时排空全部后端。
 /// </summary>
 public sealed partial class MainWindow : Window
 {
@@ -27,6 +29,7 @@ public sealed partial class MainWindow : Window
         ["ace"] = typeof(AcePage), ["gamemods"] = typeof(GameModificationsPage), ["plugins"] = typeof(PluginPage),
         ["settings"] = typeof(SettingsPage),
     };
+    private static readonly JsonSerializerOptions IndentedJson = new() { WriteIndented = true };
     private readonly StartupPresentation _presentation = new();
     private AppTray? _tray;
     private IDisposable? _observationPause;
@@ -34,11 +37,15 @@ public sealed partial class MainWindow : Window
 
     public AppShellVm ViewModel { get; }
 
+    /// <summary>MCP access; the settings page switches it.</summary>
+    internal AgentBridgeHost AgentHost { get; }
+
     public MainWindow()
     {
         var dispatcher = DispatcherQueue.GetForCurrentThread();
         ViewModel = new AppShellVm(PageBackendSessions.Manager, action => dispatcher.TryEnqueue(() => action()));
         InitializeComponent();
+        ApplyTheme(SettingsViewModel.ThemeOf(AppSettingsStore.Read().Theme));
         foreach (var item in MenuItems())
             if (!AppShellVm.Enabled((string)item.Tag)) item.Visibility = Visibility.Collapsed;
         AppWindow.Closing += OnClosing;
@@ -48,8 +55,13 @@ public sealed partial class MainWindow : Window
         _ = ServiceLocator.GameMonitor;
         DeploymentPipe.Start(dispatcher, uninstall => HandOverAsync(() => PrepareDeploymentAsync(uninstall, null)),
             () => HandOverAsync(() => PrepareAsync(DeploymentHandover.PrepareForUninstallAsync)), ExitForDeployment);
+        AgentHost = new AgentBridgeHost(ConfirmAgentActionAsync, () => OnUiAsync(async () => { await BackendReviewFlow.RunAsync(Content.XamlRoot); return true; }));
+        _ = StartAgentBridgeAsync();
+        EmergencyPolicyUpdateService.Start(UpdateChannelInstallation.IsInstalled());
         RefreshFrameRecoveryNotice();
         ViewModel.RefreshAttention();
+        // Why an update fallback could not go on (the start modes ran before this window).
+        if (FileUpdateStartup.Notice is { } updateNotice) ReportPageOperationResult("更新未完成", updateNotice);
         NavigateByTag("dashboard");
     }
 
@@ -64,6 +76,11 @@ public sealed partial class MainWindow : Window
     }
 
     internal void ReportPageOperationResult(string title, string message) => ViewModel.Report(title, message);
+
+    internal void ApplyTheme(ElementTheme theme)
+    {
+        if (Content is FrameworkElement root) root.RequestedTheme = theme;
+    }
 
     internal void RefreshFrameRecoveryNotice() => ViewModel.RefreshFrameRecovery(AppSettingsStore.Read());
 
@@ -111,6 +128,66 @@ public sealed partial class MainWindow : Window
     /// <summary>Exits without a second drain: the handover has already stopped the backends.</summary>
     internal void ExitForDeployment() => _ = ExitAsync(false);
 
+    /// <summary>Exits as closing does without the tray: every backend is drained first.</summary>
+    internal void RequestExit() => _ = ExitAsync(true);
+
+    private async Task StartAgentBridgeAsync()
+    {
+        try { await AgentHost.ApplyAsync(); }
+        catch (Exception ex)
+        {
+            Log.Warn("MCP 接入未能开启：" + ex.Message);
+            ReportPageOperationResult("MCP 接入未开启", ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// The user's answer to an agent's mutating action: a dialog on this window with the action and
+    /// its arguments; only the accept button says yes. A cancelled token (timeout, cancel, access
+    /// closed) closes it unanswered.
+    /// </summary>
+    private Task<bool> ConfirmAgentActionAsync(AgentAction action, JsonElement arguments, CancellationToken token) => OnUiAsync(async () =>
+    {
+        if (token.IsCancellationRequested) return false;
+        if (!IsUiPresented) Reveal();
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Content.XamlRoot,
+            Title = "确认 Agent 操作",
+            Content = new ScrollViewer
+            {
+                MaxHeight = 420,
+                Content = new TextBlock
+                {
+                    Text = action.Description + "\n\n操作：" + action.Name + "\n参数（来自 Agent，不代表你已确认）：\n" + JsonSerializer.Serialize(arguments, IndentedJson),
+                    TextWrapping = TextWrapping.Wrap,
+                    IsTextSelectionEnabled = true
+                }
+            },
+            PrimaryButtonText = "允许执行",
+            CloseButtonText = "拒绝",
+            DefaultButton = ContentDialogButton.Close
+        };
+        // A dialog that waited for another one opens only to close again once the token is cancelled.
+        dialog.Opened += (_, _) => { if (token.IsCancellationRequested) dialog.Hide(); };
+        using var close = token.Register(() => DispatcherQueue.TryEnqueue(dialog.Hide));
+        var accepted = await dialog.ShowWithBackendRecoveryAsync() == ContentDialogResult.Primary;
+        return accepted && !token.IsCancellationRequested;
+    });
+
+    /// <summary>Runs work on the UI thread for a caller on the thread pool (the agent pipe).</summary>
+    private Task<T> OnUiAsync<T>(Func<Task<T>> work)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (!DispatcherQueue.TryEnqueue(async () =>
+        {
+            try { done.SetResult(await work()); }
+            catch (Exception ex) { done.SetException(ex); }
+        }))
+            done.SetException(new InvalidOperationException("主窗口已停止响应。"));
+        return done.Task;
+    }
+
     /// <summary>The first presentation: a silent logon start stays in the tray.</summary>
     internal void Present(bool silent) => _presentation.Present(silent, EnsureTray, Activate, () => AppWindow.Hide());
 
@@ -151,6 +228,10 @@ public sealed partial class MainWindow : Window
     {
         if (ViewModel.Exiting) return;
         ViewModel.Exiting = true;
+        // The agent pipe closes first: its unstarted operations are cancelled and nothing new is taken.
+        try { await AgentHost.DisposeAsync(); }
+        catch (Exception ex) { Log.Warn("MCP 接入关闭失败：" + ex.Message); }
+        EmergencyPolicyUpdateService.Stop();
         IReadOnlyList<string> unconfirmed = drain ? await BackendSessions.DrainAllAsync(null) : [];
         if (unconfirmed.Count > 0) Log.Warn("退出时仍需核对的后端：" + string.Join("、", unconfirmed));
         AppSettingsStore.Update(unconfirmed.Contains("cpuframe") ? FrameSessionState.BeginShutdown : FrameSessionState.CompleteExit);

@@ -23,7 +23,14 @@ public static class DeltaForceLocator
     public static IReadOnlyList<string> FindAllRoots()
     {
         var settings = AppSettingsStore.Read();
-        var candidates = (settings.GameInstallRoots ?? []).Append(settings.GameRootOverride ?? "").Concat(AutomaticRoots());
+        return ValidRoots((settings.GameInstallRoots ?? []).Append(settings.GameRootOverride ?? "").Concat(AutomaticRoots()));
+    }
+
+    /// <summary>只含自动识别（卸载登记与 Steam 库）的有效目录，供设置页按来源列出。</summary>
+    internal static IReadOnlyList<string> FindAutomaticRoots() => ValidRoots(AutomaticRoots());
+
+    private static IReadOnlyList<string> ValidRoots(IEnumerable<string> candidates)
+    {
         var roots = new List<string>();
         string found = "";
         foreach (var candidate in candidates)

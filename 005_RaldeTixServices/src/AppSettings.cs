@@ -20,6 +20,10 @@ public sealed class AppSettings
     public string UpdateSelfHostedUrl { get; set; } = "";
 
     // 应用
+    /// <summary>
+    /// The main window's theme, in ElementTheme order: 0 follows Windows, 1 light, 2 dark.
+    /// </summary>
+    public int Theme { get; set; }
     public bool CloseToTrayEnabled { get; set; }
     public bool AllowPluginsInOfflineMode { get; set; }
     public bool EmergencyPolicyEnabled { get; set; }

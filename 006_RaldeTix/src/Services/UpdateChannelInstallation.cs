@@ -10,6 +10,27 @@ internal sealed record UpdateChannelInstallationInfo(string Id, string DisplayVe
 /// <summary>安装包默认值应用到每个 Windows 账户的全局设置。</summary>
 internal static class UpdateChannelInstallation
 {
+    private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7A3E9C4D-52B8-4E1F-9A6C-D0F1B2E3A4C5}_is1";
+
+    /// <summary>
+    /// Whether this running copy is the installed one (the installer's uninstall entry points at
+    /// it); a development or unpacked copy receives no remote emergency policies.
+    /// </summary>
+    internal static bool IsInstalled()
+    {
+        try
+        {
+            using var view = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var key = view.OpenSubKey(UninstallKey);
+            return key != null && UpdateService.IsInstalledCopyAt(key.GetValue("InstallLocation") as string, AppContext.BaseDirectory);
+        }
+        catch (Exception exc)
+        {
+            Log.Warn("安装登记读取失败，按未安装实例处理：" + exc.Message);
+            return false;
+        }
+    }
+
     /// <summary>
     /// Only applies when the uninstall entry points at this running copy and records the same
     /// version; any failure is logged and retried on next start.
@@ -19,8 +40,7 @@ internal static class UpdateChannelInstallation
         try
         {
             using var view = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            const string uninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7A3E9C4D-52B8-4E1F-9A6C-D0F1B2E3A4C5}_is1";
-            using var key = view.OpenSubKey(uninstallKey);
+            using var key = view.OpenSubKey(UninstallKey);
             if (key == null || !UpdateService.IsInstalledCopyAt(key.GetValue("InstallLocation") as string,
                 AppContext.BaseDirectory))
             {

@@ -12,6 +12,7 @@ namespace RaldeTix.ViewModels;
 public sealed partial class UpdateViewModel : ObservableObject
 {
     private UpdateManifest? _release;
+    private AppSettings? _checkedWith;
 
     [ObservableProperty]
     private string statusText = FileUpdateStartup.Notice ?? "尚未检查更新。";
@@ -42,6 +43,7 @@ public sealed partial class UpdateViewModel : ObservableObject
             var settings = AppSettingsStore.Read();
             var result = await UpdateService.CheckAsync(settings, UpdateConfig.Load(Path.Combine(AppContext.BaseDirectory, "update-source.json")), CancellationToken.None);
             _release = result.HasUpdate ? result.Manifest : null;
+            _checkedWith = settings;
             HasUpdate = result.HasUpdate;
             LatestVersionText = result.Manifest is { } m ? (m.DisplayVersion.Length > 0 ? m.DisplayVersion : m.Version) : "";
             StatusText = result.HasUpdate ? $"发现新版本 {LatestVersionText}（{UpdateChannelPolicy.Name(settings.UpdateChannel)}）。"
@@ -69,6 +71,14 @@ public sealed partial class UpdateViewModel : ObservableObject
         try
         {
             var settings = AppSettingsStore.Read();
+            // The release was found for the channel, server and mode of the check; another selection checks again.
+            if (_checkedWith is null || !UpdateModePolicy.SameSelection(_checkedWith, settings))
+            {
+                _release = null;
+                HasUpdate = false;
+                StatusText = "更新通道、服务器或方式已更改，请重新检查更新。";
+                return;
+            }
             var staging = Path.Combine(AppDataPaths.Root, "updates", UpdateService.TryParseVersion(release.Version, out var version) ? version.ToString() : "latest");
             if (UpdateModePolicy.Normalize(settings.UpdateMode) == UpdateMode.FullUpdate)
             {

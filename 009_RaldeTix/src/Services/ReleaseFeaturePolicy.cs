@@ -8,8 +8,11 @@ namespace RaldeTix.Services;
 /// </summary>
 public static class ReleaseFeaturePolicy
 {
-    static readonly bool PublicTest = UpdateChannelPolicy.Prefix(
-        typeof(ReleaseFeaturePolicy).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "") == UpdateReleaseKind.Beta;
+    static readonly bool PublicTest = IsLimitedTest(
+        typeof(ReleaseFeaturePolicy).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "");
+
+    /// <summary>A Beta version (e.g. "Beta0.9") is the limited test build; Alpha, Release and untagged versions are not.</summary>
+    internal static bool IsLimitedTest(string version) => UpdateChannelPolicy.Prefix(version) == UpdateReleaseKind.Beta;
 
     public static bool PendulumEnabled => !PublicTest;
     public static bool FrameTimerIgnoreEnabled => !PublicTest;
