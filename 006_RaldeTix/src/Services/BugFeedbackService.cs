@@ -32,6 +32,21 @@ public static class BugFeedbackService
     /// <summary>Counts UI characters rather than UTF-16 storage positions, so emoji and CJK ideographs are counted consistently.</summary>
     public static int CharacterCount(string text) => text.Trim().EnumerateRunes().Count();
 
+    /// <summary>
+    /// One line as the report takes it: line breaks and tabs become spaces, and control and
+    /// invisible format characters (zero-width, direction overrides) are dropped.
+    /// </summary>
+    public static string Single(string text) =>
+        Visible(text.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' '), false);
+
+    /// <summary>Several lines: line breaks and tabs stay; other control and invisible format characters are dropped.</summary>
+    public static string Multi(string text) => Visible(text, true);
+
+    private static string Visible(string text, bool lines) => string.Concat(text.Where(c =>
+        lines && c is '\r' or '\n' or '\t' ||
+        !char.IsControl(c) && char.GetUnicodeCategory(c) is not (System.Globalization.UnicodeCategory.Format
+            or System.Globalization.UnicodeCategory.LineSeparator or System.Globalization.UnicodeCategory.ParagraphSeparator)));
+
     public static string DescriptionProgress(string text)
     {
         var count = CharacterCount(text);
