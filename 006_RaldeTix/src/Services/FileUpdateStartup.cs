@@ -43,7 +43,8 @@ internal static class FileUpdateStartup
             settings.UpdateServer = (UpdateServer)intent.Server;
             settings.UpdateChannel = (UpdateChannel)intent.Channel;
             if (!UpdateChannelPolicy.Allows(settings.UpdateChannel, release)) throw new InvalidDataException("回退记录中的版本不属于所选通道。");
-            UpdateService.StartInstaller(UpdateService.DownloadInstallerAsync(release, settings, Path.Combine(AppDataPaths.Root, "updates"), CancellationToken.None).GetAwaiter().GetResult());
+            // On the pool: the UI thread's context, blocked here, would never run the download's continuations.
+            UpdateService.StartInstaller(Task.Run(() => UpdateService.DownloadInstallerAsync(release, settings, Path.Combine(AppDataPaths.Root, "updates"), CancellationToken.None)).GetAwaiter().GetResult());
             return true;
         }
         catch (Exception ex)
