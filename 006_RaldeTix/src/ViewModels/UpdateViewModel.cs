@@ -68,9 +68,11 @@ public sealed partial class UpdateViewModel : ObservableObject
         if (_release is not { } release) return;
         IsBusy = true;
         var progress = new Progress<string>(text => StatusText = text);
+        var settings = AppSettingsStore.Read();
+        var staging = Path.Combine(AppDataPaths.Root, "updates", UpdateService.TryParseVersion(release.Version, out var version) ? version.ToString() : "latest");
+        var patch = false;
         try
         {
-            var settings = AppSettingsStore.Read();
             // The release was found for the channel, server and mode of the check; another selection checks again.
             if (_checkedWith is null || !UpdateModePolicy.SameSelection(_checkedWith, settings))
             {
@@ -79,14 +81,12 @@ public sealed partial class UpdateViewModel : ObservableObject
                 StatusText = "更新通道、服务器或方式已更改，请重新检查更新。";
                 return;
             }
-            var staging = Path.Combine(AppDataPaths.Root, "updates", UpdateService.TryParseVersion(release.Version, out var version) ? version.ToString() : "latest");
             if (UpdateModePolicy.Normalize(settings.UpdateMode) == UpdateMode.FullUpdate)
             {
-                StatusText = "正在下载完整安装包…";
-                UpdateService.StartInstaller(await UpdateService.DownloadInstallerAsync(release, settings, staging, CancellationToken.None));
-                StatusText = "安装包已启动，安装时程序将安全退出。";
+                await FullUpdateAsync(release, settings, staging);
                 return;
             }
+            patch = true;
             var root = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
             var (manifest, hash) = await UpdateService.DownloadFilesAsync(release, settings, root, staging, progress, CancellationToken.None);
             var session = ProtectedSessions.Create();
@@ -95,11 +95,29 @@ public sealed partial class UpdateViewModel : ObservableObject
             var status = await FileUpdateSession.RunWorkerAsync(session, hash, root, progress, CancellationToken.None);
             StatusText = status?.Detail ?? "独立更新器已结束。";
         }
+        catch (Exception ex) when (patch)
+        {
+            // 默认方式在本程序一侧失败（清单、下载、会话）时自动回退全量更新，如方式说明所述。
+            Log.Error("文件更新未完成，回退全量更新", ex);
+            try { await FullUpdateAsync(release, settings, staging); }
+            catch (Exception full)
+            {
+                Log.Error("更新未完成", full);
+                StatusText = ex.Message + "\n" + full.Message;
+            }
+        }
         catch (Exception ex)
         {
             Log.Error("更新未完成", ex);
             StatusText = ex.Message;
         }
         finally { IsBusy = false; }
+    }
+
+    private async Task FullUpdateAsync(UpdateManifest release, AppSettings settings, string staging)
+    {
+        StatusText = "正在下载完整安装包…";
+        UpdateService.StartInstaller(await UpdateService.DownloadInstallerAsync(release, settings, staging, CancellationToken.None));
+        StatusText = "安装包已启动，安装时程序将安全退出。";
     }
 }
