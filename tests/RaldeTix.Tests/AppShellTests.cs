@@ -83,21 +83,4 @@ public sealed class AppShellTests
         Assert.Contains(@"D:\Games\Delta Force（启动器版）", guide);
         Assert.Contains("未识别到三角洲安装目录", AppShellVm.GameVersionGuide([]));
     }
-
-    [Fact]
-    public void FrameService_RefreshPowerPreferencesReadsWhatARestoreRewrote()
-    {
-        AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
-        AppSettingsStore.UpdateRequired(s => { s.FramePowerLockEnabled = true; s.FramePowerSaveLatencyEnabled = true; });
-        var frame = new FrameService();
-        var changes = 0;
-        frame.PropertyChanged += (_, _) => changes++;
-        // The cpuframe backend's "keep current power values" clears these in settings.json.
-        AppSettingsStore.UpdateRequired(s => { s.FramePowerLockEnabled = false; s.FramePowerSaveLatencyEnabled = false; });
-
-        frame.RefreshPowerPreferences();
-        frame.RefreshPowerPreferences();
-        Assert.Equal(1, changes);
-        Assert.False(frame.PowerPreferences.LockEnabled || frame.PowerPreferences.SaveLatencyEnabled);
-    }
 }

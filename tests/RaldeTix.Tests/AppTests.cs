@@ -39,6 +39,12 @@ public sealed class AppTests
         }
     }
 
+    /// <summary>Records each report on the reporting thread, so nothing is left queued when the result arrives.</summary>
+    private sealed class Recorded : List<string>, IProgress<string>
+    {
+        public void Report(string value) => Add(value);
+    }
+
     private static async Task<(BackendClient Client, Task Peer, Process Process)> ConnectAsync(bool dropOnInvoke)
     {
         var process = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
@@ -56,8 +62,8 @@ public sealed class AppTests
     public async Task BackendClient_HandshakeInvokeAndStopOverPipe()
     {
         var (client, peer, _) = await ConnectAsync(false);
-        var progress = new List<string>();
-        var result = await client.InvokeAsync("procman.status", null, new Progress<string>(progress.Add), default);
+        var progress = new Recorded();
+        var result = await client.InvokeAsync("procman.status", null, progress, default);
         await client.QuiesceAsync(TimeSpan.FromSeconds(10));
         await peer;
 
@@ -66,7 +72,6 @@ public sealed class AppTests
         Assert.False(client.RequiresAttention);
         Assert.False(client.IsUsable);
         Assert.DoesNotContain(client, BackendSessions.Snapshot());
-        await Task.Delay(100);
         Assert.Contains("半程", progress);
     }
 

@@ -179,7 +179,7 @@ public sealed class PageViewModelTests
 
         var amd = new NvGpuEnvironmentInfo { IsNvidia = false, GpuName = "", NvApiAvailable = false, DrsFilesExist = false, DrsFilesLocked = false };
         var plain = new ShaderViewModel(() => new Shader(), () => new Cleanup(new()), () => Task.FromResult(amd),
-            new ManualAsdStore(Path.GetTempPath()), _ => throw new IOException());
+            new ManualAsdStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))), _ => throw new IOException());
         await plain.LoadAsync();
         Assert.False(plain.ShaderCacheNonDefault || plain.ShaderCacheCheckFailed);
         Assert.True(plain.ClearEnabled);
@@ -229,7 +229,7 @@ public sealed class PageViewModelTests
 
         var shader = new Shader { Diagnosis = new() { Level = ShaderDiagLevel.Cold, Summary = "未预热", Details = ["PSOCache 0 个文件"], Advice = "进入游戏预热" } };
         ShaderViewModel With(ShaderCacheCleanupResult clean) => new(() => shader, () => new Cleanup(clean),
-            () => throw new IOException(), new ManualAsdStore(Path.GetTempPath()), _ => throw new IOException());
+            () => throw new IOException(), new ManualAsdStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))), _ => throw new IOException());
         var vm = With(new());
         await vm.DiagnoseAsync();
         Assert.Equal(ShaderDiagLevel.Cold, vm.DiagLevel);

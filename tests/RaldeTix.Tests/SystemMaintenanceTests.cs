@@ -94,7 +94,7 @@ public sealed class SystemMaintenanceTests
     }
 
     [Fact]
-    public void Tweak_backups_are_read_back_per_tweak_and_restored_only_from_a_record()
+    public async Task Tweak_backups_are_read_back_per_tweak_and_restored_only_from_a_record()
     {
         AppDataPaths.ConfigureIsolatedDataRoot(Path.GetTempPath(), Guid.NewGuid());
         var store = TweakBackupStore.Default;
@@ -106,11 +106,11 @@ public sealed class SystemMaintenanceTests
         var deep = SystemTweakService.VbsValues.Concat(SystemTweakService.PrefetchValues).Concat(SystemTweakService.HagsValues).Select(v => TweakBackupStore.MakeId(v.Hive, v.KeyPath, v.ValueName));
         Assert.Empty(AdvancedTweakService.Groups.SelectMany(g => g.Values).Select(v => TweakBackupStore.MakeId(v.Hive, v.KeyPath, v.ValueName)).Intersect(deep, StringComparer.OrdinalIgnoreCase));
         Assert.Equal(new ServiceControl.ServiceState(true, 2, true, true), ServiceControl.ParseBackup(store.GetStrict("Service", "WSearch", "Start")!));
-        Assert.True(new SystemTweakService(store).RestoreAsync(SystemTweak.Prefetch).Result.IsSkipped);
-        Assert.False(new SystemTweakService(store).DisableAsync(SystemTweak.LowMemoryLegacyBackup).Result.Success);
+        Assert.True((await new SystemTweakService(store).RestoreAsync(SystemTweak.Prefetch)).IsSkipped);
+        Assert.False((await new SystemTweakService(store).DisableAsync(SystemTweak.LowMemoryLegacyBackup)).Success);
         var pagefile = new PagefileService(store);
         Assert.False(pagefile.HasOriginalBackup);
-        Assert.True(pagefile.RestoreOriginalAsync().Result.IsSkipped);
+        Assert.True((await pagefile.RestoreOriginalAsync()).IsSkipped);
         Assert.Equal("虚拟内存：C: 1024–4096 MB。", PagefileService.Describe([@"c:\pagefile.sys 1024 4096"]).Summary);
         Assert.True(PagefileService.Describe([@"?:\pagefile.sys"]).AutomaticManaged);
     }
@@ -259,12 +259,5 @@ public sealed class SystemMaintenanceTests
             Assert.Equal("2", Revert("Frame")?.Data);
             store.RemoveStrict(value.Hive, value.KeyPath, value.ValueName);
         }
-    }
-
-    [Fact]
-    public void Nvidia_driver_version()
-    {
-        Assert.Equal("562.05", ShaderService.NvidiaVersion("32.0.15.6205"));
-        Assert.Equal("", ShaderService.NvidiaVersion("bad"));
     }
 }

@@ -21,10 +21,13 @@ public static class NvidiaDriverSeriesInspection
     public static Task<NvidiaDriverSeriesStatus> ReadAsync() =>
         Task.Run(Read);
 
-    internal static NvidiaDriverSeriesStatus Read()
+    internal static NvidiaDriverSeriesStatus Read() => Evaluate(ReadSamples(out var complete), complete);
+
+    /// <summary>Every adapter's name, device id and driver version; complete is false after any failed read.</summary>
+    internal static List<DisplayDriverSample> ReadSamples(out bool complete)
     {
         var samples = new List<DisplayDriverSample>();
-        bool complete = true;
+        complete = true;
         try
         {
             var scope = new ManagementScope(@"\\.\root\cimv2");
@@ -53,7 +56,7 @@ public static class NvidiaDriverSeriesInspection
             complete = false;
         }
 
-        return Evaluate(samples, complete);
+        return samples;
     }
 
     internal static NvidiaDriverSeriesStatus Evaluate(

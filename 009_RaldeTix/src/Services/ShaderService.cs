@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Management;
 using RaldeTix.Inspection;
 
 namespace RaldeTix.Services;
@@ -12,20 +11,11 @@ public sealed class ShaderService
 {
     internal sealed record DisplayAdapter(string Name, string PnpDeviceId, string DriverVersionRaw);
 
+    /// <summary>经 NvidiaDriverSeriesInspection 读取 Win32_VideoController；读取不完整时返回 null。</summary>
     internal static List<DisplayAdapter>? ReadAdapters()
     {
-        try
-        {
-            var options = new System.Management.EnumerationOptions { Timeout = TimeSpan.FromSeconds(5) };
-            using var searcher = new ManagementObjectSearcher(new ManagementScope(@"\\.\root\cimv2"),
-                new ObjectQuery("SELECT Name, PNPDeviceID, DriverVersion FROM Win32_VideoController"), options);
-            using var results = searcher.Get();
-            var list = new List<DisplayAdapter>();
-            foreach (ManagementObject item in results)
-                using (item) list.Add(new(item["Name"] as string ?? "", item["PNPDeviceID"] as string ?? "", item["DriverVersion"] as string ?? ""));
-            return list;
-        }
-        catch { return null; }
+        var samples = NvidiaDriverSeriesInspection.ReadSamples(out var complete);
+        return complete ? [.. samples.Select(s => new DisplayAdapter(s.Name ?? "", s.DeviceId ?? "", s.Version ?? ""))] : null;
     }
 
     /// <summary>Windows 驱动版本的末五位数字即 NVIDIA 版本：32.0.15.6205 → 562.05。</summary>
