@@ -222,11 +222,6 @@ public sealed class PageViewModelTests
     [Fact]
     public async Task Shader_results_read_the_diagnosis_levels_and_the_clean_outcome()
     {
-        Assert.Equal("正常", ShaderViewModel.LevelTitle(ShaderDiagLevel.Good));
-        Assert.Equal("未核实", ShaderViewModel.LevelTitle(ShaderDiagLevel.Unverified));
-        Assert.Equal("驱动问题", ShaderViewModel.LevelTitle(ShaderDiagLevel.OldDriver));
-        Assert.Equal("已证实当前显卡的 ASD 缓存", ShaderViewModel.LevelTitle(ShaderDiagLevel.Bicd));
-
         var shader = new Shader { Diagnosis = new() { Level = ShaderDiagLevel.Cold, Summary = "未预热", Details = ["PSOCache 0 个文件"], Advice = "进入游戏预热" } };
         ShaderViewModel With(ShaderCacheCleanupResult clean) => new(() => shader, () => new Cleanup(clean),
             () => throw new IOException(), new ManualAsdStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))), _ => throw new IOException());

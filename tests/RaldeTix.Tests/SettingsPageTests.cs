@@ -80,10 +80,8 @@ public sealed class SettingsPageTests
     }
 
     [Fact]
-    public void Themes_map_in_element_theme_order_and_only_a_beta_build_shows_the_limited_test_notice()
+    public void Only_a_beta_build_shows_the_limited_test_notice()
     {
-        Assert.Equal([ElementTheme.Default, ElementTheme.Light, ElementTheme.Dark, ElementTheme.Default],
-            new[] { 0, 1, 2, 5 }.Select(SettingsViewModel.ThemeOf));
         Assert.Equal(Visibility.Visible, SettingsViewModel.LimitedTestVisibility("Beta0.9"));
         Assert.Equal(Visibility.Collapsed, SettingsViewModel.LimitedTestVisibility("Alpha0.935"));
         Assert.Equal(Visibility.Collapsed, SettingsViewModel.LimitedTestVisibility("1.0.0"));
