@@ -91,11 +91,12 @@ internal static class GpuCommands
             ["gpu.recover"] = async c =>
             {
                 var scope = c.ArgsAs<RecoverArgs>().Scope ?? "";
-                // dlss-indicator is only reconciled: it keeps no backup to restore from.
-                if (scope is not ("spoof" or "driver-settings" or "nv-display-container"))
+                // Only the model backup is put back here; driver settings and the display container
+                // are restored by their own commands, and the DLSS indicator keeps no backup.
+                if (scope != "spoof")
                     return BackendResult.Failed(c.Command, $"未知恢复范围“{scope}”，已拒绝执行。");
                 c.ReportProgress("正在按可信备份恢复…", stage: "recover");
-                var outcome = await Task.Run(() => GpuRecovery.RecoverAsync(scope));
+                var outcome = await Task.Run(GpuRecovery.RecoverSpoofAsync);
                 // As in the other modules, Success and Verified inside the outcome carry the result.
                 return BackendResult.Ok(c.Command, outcome.Message, outcome);
             },

@@ -3,9 +3,9 @@ using RaldeTix.Inspection;
 namespace RaldeTix.Services;
 
 /// <summary>
-/// gpu 模块的只读核对与按备份恢复。模块记录的范围：spoof（显卡型号备份）、driver-settings
-/// （N 卡设置原值备份）和 nv-display-container（显示容器原设置备份）；dlss-indicator 只核对当前状态，
-/// 没有备份可恢复。
+/// gpu 模块的只读核对与按备份恢复。可恢复的范围只有 spoof（显卡型号备份）；driver-settings
+/// （N 卡设置原值备份）、nv-display-container（显示容器原设置备份）和 dlss-indicator 只核对，
+/// 由各自页面的命令恢复（BackendRecovery 不给这些记录恢复范围）。
 /// </summary>
 public static class GpuRecovery
 {
@@ -42,10 +42,6 @@ public static class GpuRecovery
         [
             new() { Id = "spoof", Description = "按型号备份恢复原显卡型号并重新加载驱动", Available = spoof.Count > 0, AffectedCount = spoof.Count,
                 Reason = spoof.Count > 0 ? "" : "没有显卡型号备份。" },
-            new() { Id = "driver-settings", Description = "按原值备份恢复三角洲配置中的 N 卡设置", Available = driver > 0, AffectedCount = driver,
-                Reason = driver > 0 ? "" : "没有 N 卡设置原值备份。" },
-            new() { Id = "nv-display-container", Description = "按原设置备份恢复 NVIDIA 显示容器服务", Available = container is not null,
-                AffectedCount = container is null ? 0 : 1, Reason = container is null ? "没有显示容器原设置备份。" : "" },
         ];
         return new ReconcileSnapshot
         {
@@ -58,28 +54,13 @@ public static class GpuRecovery
         };
     }
 
-    /// <summary>恢复后重新核对全部范围：所有恢复都成功且该范围已无可恢复项才算复核通过。</summary>
-    public static async Task<RecoverOutcome> RecoverAsync(string scope)
+    /// <summary>恢复型号后重新核对：恢复成功且已无型号备份才算复核通过。</summary>
+    public static async Task<RecoverOutcome> RecoverSpoofAsync()
     {
-        var result = scope switch
-        {
-            "spoof" => await GpuSpoofService.RestoreAsync(),
-            "driver-settings" => NvDriverSettingsService.Restore(),
-            "nv-display-container" => RestoreDisplayContainer(),
-            _ => throw new ArgumentException("未知恢复范围：" + scope, nameof(scope)),
-        };
+        var result = await GpuSpoofService.RestoreAsync();
         var verified = Reconcile("");
-        bool reverified = result.Success && verified.Complete && verified.RecoveryScopes.All(s => s.Id != scope || !s.Available);
+        bool reverified = result.Success && verified.Complete && verified.RecoveryScopes.All(s => !s.Available);
         var message = result.Message + (reverified ? "复核通过：恢复范围已无可恢复项。" : "复核未通过，保留阻塞与原始证据。");
-        return new RecoverOutcome { Scope = scope, Success = result.Success, Verified = reverified, Message = message, VerifiedSnapshot = verified };
-    }
-
-    /// <summary>按当前状态的指纹走与页面相同的恢复路径；状态不允许恢复时不改动服务。</summary>
-    private static OperationResult RestoreDisplayContainer()
-    {
-        var status = NvDisplayContainerService.Status();
-        return status is { Restore: true, Fingerprint: { } fingerprint }
-            ? NvDisplayContainerService.Change(new NvDisplayContainerChange(true, fingerprint))
-            : OperationResult.Fail("显示容器当前不能按备份恢复：" + status.Detail);
+        return new RecoverOutcome { Scope = "spoof", Success = result.Success, Verified = reverified, Message = message, VerifiedSnapshot = verified };
     }
 }
