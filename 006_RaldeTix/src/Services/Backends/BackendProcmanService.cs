@@ -103,13 +103,13 @@ internal sealed class BackendProcmanService : IProcmanCcdService {
     /// </summary>
     internal async Task<ProcmanDetailResult?> DetailAsync(ProcessIdentityArgs identity, CancellationToken ct = default) { try { var result = await _caller.InvokeAsync("procman.process.detail", new ProcmanDetailArgs { Identity = identity }, ct: ct); return result.Status != "ok" || result.Data is null ? null : BackendJson.Deserialize<ProcmanDetailResult>(result.Data.Value); } catch (BackendContractException) { return null; } catch (IOException) { return null; } catch (InvalidOperationException) { return null; } }
     /// <summary>
-    /// A reply without data becomes an identity failure carrying the module message. With data, the
-    /// parsed result is returned even when the status is not ok.
-    /// </summary>
-    /// <summary>
     /// The detail read as the process page's property view; null when the module gave no detail.
     /// </summary>
     internal async Task<ProcmanPropertyView?> PropertiesAsync(ProcessIdentityArgs identity, CancellationToken ct = default) => await DetailAsync(identity, ct) is { } detail ? ProcmanPropertyView.From(detail) : null;
+    /// <summary>
+    /// A reply without data becomes an identity failure carrying the module message. With data, the
+    /// parsed result is returned even when the status is not ok.
+    /// </summary>
     internal async Task<ProcmanSetResult> SetAsync(ProcmanSetArgs args, CancellationToken ct = default) { var result = await _caller.InvokeAsync("procman.process.set", args, ct: ct); if (result.Data is not { } data) return new ProcmanSetResult { IdentityOk = false, IdentityError = "修改未完成：" + result.Message }; var parsed = BackendJson.Deserialize<ProcmanSetResult>(data); if (result.Status != "ok" && string.IsNullOrEmpty(parsed.IdentityError)) _ = parsed.IdentityOk; return parsed; }
     internal async Task<ProcmanSetResult?> ResetAsync(ProcmanResetArgs args, CancellationToken ct = default) { var result = await _caller.InvokeAsync("procman.process.reset", args, ct: ct); return result.Data is { } data ? BackendJson.Deserialize<ProcmanSetResult>(data) : null; }
     public async Task<ProcmanTopologyResult?> GetTopologyAsync(CancellationToken ct = default) { try { var result = await _caller.InvokeAsync("procman.cpu.topology", new { }, ct: ct); return result.Data is { } data ? BackendJson.Deserialize<ProcmanTopologyResult>(data) : null; } catch (BackendContractException) { return null; } catch (IOException) { return null; } catch (InvalidOperationException) { return null; } }
