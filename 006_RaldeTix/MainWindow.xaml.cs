@@ -56,7 +56,6 @@ public sealed partial class MainWindow : Window
         DeploymentPipe.Start(dispatcher, uninstall => HandOverAsync(() => PrepareDeploymentAsync(uninstall, null)),
             () => HandOverAsync(() => PrepareAsync(DeploymentHandover.PrepareForUninstallAsync)), ExitForDeployment);
         AgentHost = new AgentBridgeHost(ConfirmAgentActionAsync, () => OnUiAsync(async () => { await BackendReviewFlow.RunAsync(Content.XamlRoot); return true; }));
-        _ = StartAgentBridgeAsync();
         EmergencyPolicyUpdateService.Start(UpdateChannelInstallation.IsInstalled());
         RefreshFrameRecoveryNotice();
         ViewModel.RefreshAttention();
@@ -130,16 +129,6 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Exits as closing does without the tray: every backend is drained first.</summary>
     internal void RequestExit() => _ = ExitAsync(true);
-
-    private async Task StartAgentBridgeAsync()
-    {
-        try { await AgentHost.ApplyAsync(); }
-        catch (Exception ex)
-        {
-            Log.Warn("MCP 接入未能开启：" + ex.Message);
-            ReportPageOperationResult("MCP 接入未开启", ex.Message);
-        }
-    }
 
     /// <summary>
     /// The user's answer to an agent's mutating action: a dialog on this window with the action and

@@ -27,11 +27,6 @@ public sealed class AppSettings
     public bool CloseToTrayEnabled { get; set; }
     public bool AllowPluginsInOfflineMode { get; set; }
     public bool EmergencyPolicyEnabled { get; set; }
-    /// <summary>
-    /// MCP access: while on, the app serves the agent pipe that RaldeTix.Mcp calls (AgentBridgeHost).
-    /// </summary>
-    public bool McpAccessEnabled { get; set; }
-
     // 游戏目录与目标
     public List<string>? GameInstallRoots { get; set; } = [];
     public string? GameRootOverride { get; set; } = "";

@@ -32,9 +32,8 @@ public sealed class AgentDispatcherTests
     [Fact]
     public async Task An_app_action_is_answered_in_the_app_and_polled_to_its_result()
     {
-        AppSettingsStore.Update(s => s.McpAccessEnabled = true);
         var asked = false;
-        var dispatcher = new AgentDispatcher((_, _, _) => { asked = true; return Task.FromResult(true); }, () => Task.CompletedTask, false);
+        var dispatcher = new AgentDispatcher((_, _, _) => { asked = true; return Task.FromResult(true); }, () => Task.CompletedTask, () => true, false);
 
         var submitted = Submit(dispatcher, "app.status", new { }, "status-1");
         var done = await PollAsync(dispatcher, submitted.Id, o => o.State is not ("queued" or "running"));
@@ -54,11 +53,11 @@ public sealed class AgentDispatcherTests
     [Fact]
     public void Submit_is_refused_while_off_or_maintaining_and_for_an_unknown_action_or_a_missing_argument()
     {
-        var dispatcher = new AgentDispatcher((_, _, _) => Task.FromResult(true), () => Task.CompletedTask, true);
-        AppSettingsStore.Update(s => s.McpAccessEnabled = false);
+        var enabled = false;
+        var dispatcher = new AgentDispatcher((_, _, _) => Task.FromResult(true), () => Task.CompletedTask, () => enabled, true);
         Assert.Contains("MCP 已关闭", Assert.Throws<InvalidOperationException>(() => Submit(dispatcher, "app.status", new { }, "r1")).Message);
 
-        AppSettingsStore.Update(s => s.McpAccessEnabled = true);
+        enabled = true;
         using (BackendOperationGate.BlockNewOperations())
             Assert.Throws<InvalidOperationException>(() => Submit(dispatcher, "app.status", new { }, "r2"));
         Assert.Contains("未开放的操作", Assert.Throws<ArgumentException>(() => Submit(dispatcher, "system.format", new { }, "r3")).Message);
@@ -69,14 +68,13 @@ public sealed class AgentDispatcherTests
     [Fact]
     public async Task A_mutation_waits_for_the_users_confirmation_and_cancel_ends_it_unrun()
     {
-        AppSettingsStore.Update(s => s.McpAccessEnabled = true);
         var confirmEnded = new TaskCompletionSource();
         var reviewed = false;
         var dispatcher = new AgentDispatcher(async (_, _, token) =>
         {
             try { await Task.Delay(Timeout.Infinite, token); return true; }
             finally { confirmEnded.SetResult(); }
-        }, () => { reviewed = true; return Task.CompletedTask; }, false);
+        }, () => { reviewed = true; return Task.CompletedTask; }, () => true, false);
 
         var submitted = Submit(dispatcher, "app.review", new { }, "review-1");
         await PollAsync(dispatcher, submitted.Id, o => o.State == "awaiting_confirmation");

@@ -93,18 +93,27 @@ public sealed class SettingsPageTests
         var without = Page();
         await without.SetMcpAccessAsync(true);
         Assert.False(without.McpAccessEnabled);
-        Assert.False(AppSettingsStore.Read().McpAccessEnabled);
         Assert.Contains("主窗口尚未就绪", without.Notice);
 
         await using var host = new AgentBridgeHost((_, _, _) => Task.FromResult(false), () => Task.CompletedTask);
         var page = new SettingsViewModel(host, null, () => [], () => false);
         await page.SetMcpAccessAsync(true);
         Assert.True(page.McpAccessEnabled);
-        Assert.True(AppSettingsStore.Read().McpAccessEnabled);
+        Assert.True(host.Enabled);
         await page.SetMcpAccessAsync(false);
         Assert.False(page.McpAccessEnabled);
-        Assert.False(AppSettingsStore.Read().McpAccessEnabled);
+        Assert.False(host.Enabled);
         Assert.Equal("", page.Notice);
+    }
+
+    [Fact]
+    public async Task A_new_run_starts_with_mcp_access_off_after_the_last_run_turned_it_on()
+    {
+        await using (var last = new AgentBridgeHost((_, _, _) => Task.FromResult(false), () => Task.CompletedTask))
+            await new SettingsViewModel(last, null, () => [], () => false).SetMcpAccessAsync(true);
+        await using var host = new AgentBridgeHost((_, _, _) => Task.FromResult(false), () => Task.CompletedTask);
+        Assert.False(host.Enabled);
+        Assert.False(new SettingsViewModel(host, null, () => [], () => false).McpAccessEnabled);
     }
 
     [Fact]

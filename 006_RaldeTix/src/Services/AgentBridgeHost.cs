@@ -4,8 +4,9 @@ using RaldeTix.AgentBridge;
 namespace RaldeTix.Services;
 
 /// <summary>
-/// MCP access for this RaldeTix.exe: while AppSettings.McpAccessEnabled is on, an AgentPipeServer
-/// for the app directory answers through an AgentDispatcher. Each time access is turned on a new
+/// MCP access for this run of RaldeTix.exe: while the switch is on, an AgentPipeServer for the app
+/// directory answers through an AgentDispatcher. The switch is kept in memory only: it is off at
+/// every start until the Settings page turns it on. Each time access is turned on a new
 /// session (its own AgentOperations) starts; turning it off or closing the app refuses new work and
 /// cancels what has not started, while running operations finish.
 /// </summary>
@@ -17,6 +18,7 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
     private AgentDispatcher? _dispatcher;
     private AgentPipeServer? _server;
     private bool _closed;
+    private bool _enabled;
 
     public AgentBridgeHost(Func<AgentAction, JsonElement, CancellationToken, Task<bool>> confirm, Func<Task> review)
     {
@@ -24,17 +26,17 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
         _review = review;
     }
 
-    public bool Enabled => AppSettingsStore.Read().McpAccessEnabled;
+    public bool Enabled => _enabled;
 
-    /// <summary>The settings switch: saves it, then opens or closes access at once.</summary>
+    /// <summary>The settings switch for this run: opens or closes access at once.</summary>
     public async Task SetEnabledAsync(bool enabled)
     {
-        AppSettingsStore.Update(s => s.McpAccessEnabled = enabled);
+        _enabled = enabled;
         await ApplyAsync();
     }
 
-    /// <summary>Serves the pipe while the setting is on and stops it while off; the main window calls it at start.</summary>
-    public async Task ApplyAsync()
+    /// <summary>Serves the pipe while the switch is on and stops it while off.</summary>
+    private async Task ApplyAsync()
     {
         await _gate.WaitAsync();
         try
@@ -42,7 +44,7 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
             var on = !_closed && Enabled;
             if (on == (_server is not null)) return;
             if (!on) { await StopAsync(); return; }
-            var dispatcher = new AgentDispatcher(_confirm, _review, ElevationHelper.IsElevated);
+            var dispatcher = new AgentDispatcher(_confirm, _review, () => Enabled, ElevationHelper.IsElevated);
             _server = new AgentPipeServer(BackendEnvironment.AppRoot,
                 request => Task.FromResult<object?>(dispatcher.Dispatch(request)));
             _dispatcher = dispatcher;
@@ -60,11 +62,11 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
         if (server is not null) await server.DisposeAsync();
     }
 
-    /// <summary>On exit: closes this session's operations and the pipe; later ApplyAsync calls do nothing.</summary>
+    /// <summary>On exit: turns access off and closes this session's operations and the pipe.</summary>
     public async ValueTask DisposeAsync()
     {
         await _gate.WaitAsync();
-        try { _closed = true; await StopAsync(); }
+        try { _closed = true; _enabled = false; await StopAsync(); }
         finally { _gate.Release(); }
     }
 }

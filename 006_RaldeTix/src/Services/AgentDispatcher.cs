@@ -15,15 +15,18 @@ namespace RaldeTix.Services;
 internal sealed class AgentDispatcher
 {
     private readonly Func<Task> _review;
+    private readonly Func<bool> _enabled;
     private readonly bool _elevated;
 
     /// <param name="confirm">The user's confirmation of a mutating action (a dialog on the main window).</param>
     /// <param name="review">Opens the app's review flow for unconfirmed backend records (app.review).</param>
+    /// <param name="enabled">The MCP access switch of this run (AgentBridgeHost.Enabled).</param>
     /// <param name="elevated">Whether this process runs as administrator.</param>
     public AgentDispatcher(Func<AgentAction, JsonElement, CancellationToken, Task<bool>> confirm, Func<Task> review,
-        bool elevated)
+        Func<bool> enabled, bool elevated)
     {
         _review = review;
+        _enabled = enabled;
         _elevated = elevated;
         Operations = new AgentOperations(confirm, ExecuteAsync);
     }
@@ -48,7 +51,7 @@ internal sealed class AgentDispatcher
     {
         var action = AgentCatalog.Require(name);
         // A deployment handover, review or recovery holds the operation gate: that is "maintaining".
-        AgentAdmission.Check(action, AppSettingsStore.Read().McpAccessEnabled, BackendOperationGate.Blocked, _elevated,
+        AgentAdmission.Check(action, _enabled(), BackendOperationGate.Blocked, _elevated,
             PageBackendSessions.Manager.DeltaRunning);
         var tweak = action.ArgumentType == nameof(AgentTweakArgs)
             ? AgentCatalog.Validate(name, arguments).Deserialize<AgentTweakArgs>(BackendJson.SerializerOptions)?.Tweak

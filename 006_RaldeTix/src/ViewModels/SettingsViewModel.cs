@@ -46,7 +46,7 @@ public sealed class SettingsViewModel : ObservableObject
         _mode = (int)UpdateModePolicy.Normalize(s.UpdateMode);
         _selfHostedUrl = s.UpdateSelfHostedUrl;
         _emergency = s.EmergencyPolicyEnabled;
-        _mcpEnabled = mcp?.Enabled ?? s.McpAccessEnabled;
+        _mcpEnabled = mcp?.Enabled ?? false;
     }
 
     /// <summary>The limited test build (a Beta version, ReleaseFeaturePolicy) says in the update section what it leaves out.</summary>
@@ -116,7 +116,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     public bool McpAccessEnabled { get => _mcpEnabled; private set => SetProperty(ref _mcpEnabled, value); }
 
-    /// <summary>The MCP access switch: saved, then the agent pipe opens or closes at once (AgentBridgeHost).</summary>
+    /// <summary>The MCP access switch for this run: the agent pipe opens or closes at once (AgentBridgeHost).</summary>
     internal async Task SetMcpAccessAsync(bool on)
     {
         if (_mcp is null)

@@ -26,7 +26,7 @@ public sealed partial class SystemOptimizePage : Page
     /// <summary>The session manager reports from any thread.</summary>
     private void OnGateChanged() => DispatcherQueue.TryEnqueue(ViewModel.UpdateGate);
 
-    internal static bool HasText(string text) => text.Length > 0;
+    internal bool HasText(string text) => text.Length > 0;
 
     private async Task<bool> ConfirmAsync(string title, string text)
     {

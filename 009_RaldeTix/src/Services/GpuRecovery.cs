@@ -25,7 +25,10 @@ public static class GpuRecovery
         var spoof = backups.Where(GpuSpoofService.IsBackup).ToList();
         int driver = backups.Count(NvDriverSettingsService.IsBackup);
         foreach (var backup in spoof)
-            items.Add(new ReconcileItem { Id = "spoof", Kind = "model", State = "spoofed", HasBackup = true, Detail = $"原型号「{backup.Data}」：{backup.KeyPath}" });
+        {
+            var status = GpuSpoofService.Evaluate(GpuSpoofService.ReadName(backup.KeyPath) is { } name ? (backup.KeyPath, name) : null, TweakBackupStore.Default);
+            items.Add(new ReconcileItem { Id = "spoof", Kind = "model", State = status.Spoofed ? "spoofed" : "default", HasBackup = true, Detail = $"原型号「{backup.Data}」：{backup.KeyPath}" });
+        }
         items.Add(new ReconcileItem
         {
             Id = "driver-settings", Kind = "profile", State = driver > 0 ? "modified" : "default", HasBackup = driver > 0,

@@ -161,7 +161,7 @@ public static class GpuSpoofService
     private static (string Key, string Name)? Locate() =>
         NvEnvironmentInspection.ReadDisplayDriver(new ShaderInspection().ReadDefaultGameDriver(), NvEnvironmentInspection.ReadRegistryKey);
 
-    private static string? ReadName(string key)
+    internal static string? ReadName(string key)
     {
         using var driver = Registry.LocalMachine.OpenSubKey(key);
         return driver?.GetValue(ValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
