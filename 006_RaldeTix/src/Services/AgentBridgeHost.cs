@@ -18,7 +18,6 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
     private AgentDispatcher? _dispatcher;
     private AgentPipeServer? _server;
     private bool _closed;
-    private bool _enabled;
 
     public AgentBridgeHost(Func<AgentAction, JsonElement, CancellationToken, Task<bool>> confirm, Func<Task> review)
     {
@@ -26,12 +25,12 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
         _review = review;
     }
 
-    public bool Enabled => _enabled;
+    public bool Enabled { get; private set; }
 
     /// <summary>The settings switch for this run: opens or closes access at once.</summary>
     public async Task SetEnabledAsync(bool enabled)
     {
-        _enabled = enabled;
+        Enabled = enabled;
         await ApplyAsync();
     }
 
@@ -66,7 +65,7 @@ internal sealed class AgentBridgeHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await _gate.WaitAsync();
-        try { _closed = true; _enabled = false; await StopAsync(); }
+        try { _closed = true; Enabled = false; await StopAsync(); }
         finally { _gate.Release(); }
     }
 }
