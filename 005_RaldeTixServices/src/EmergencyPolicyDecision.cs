@@ -31,7 +31,7 @@ public sealed class EmergencyPolicyDecision
     /// e.g. user 120 and policy 300 gives 300.
     /// </summary>
     public int MemoryCooldown(int userSeconds) => Math.Max(userSeconds, _policies.Select(p => p.MemoryCleanCooldownSeconds ?? 0).DefaultIfEmpty(0).Max());
-    public int MemoryThreshold(int userValue) => Math.Max(userValue, _policies.Select(p => p.MemoryCleanThresholdPercent ?? 30).DefaultIfEmpty(30).Max());
+    public int MemoryThreshold(int userValue) => Math.Max(userValue, _policies.Select(p => p.MemoryCleanThresholdPercent ?? 0).DefaultIfEmpty(0).Max());
     public int DwmDelaySeconds => _policies.Select(p => p.DwmRestartDelaySeconds ?? 5).DefaultIfEmpty(5).Max();
     public bool ManualMemoryCleanOnly => _policies.Any(p => p.MemoryCleanMode == "manual-only");
 }
