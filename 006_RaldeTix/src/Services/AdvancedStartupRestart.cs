@@ -130,7 +130,7 @@ internal static partial class AdvancedStartupRestart
             // released unless it was handed over.
             if (!retain)
             {
-                prepared?.Lease!.Dispose();
+                prepared?.Lease?.Dispose();
             }
         }
     }
