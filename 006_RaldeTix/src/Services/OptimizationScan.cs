@@ -15,6 +15,7 @@ public static class OptimizationScan
     private static readonly Dictionary<SystemTweak, TweakStatus> Tweaks = [];
     private static bool _started;
     private static int _generation;
+    private static int _scanGeneration;
     private static int _itemsEpoch;
     private static int _groupsEpoch;
     private static int _tweaksEpoch;
@@ -40,8 +41,9 @@ public static class OptimizationScan
         {
             // A second call while scanning shares the running task instead of starting a parallel
             // pass.
-            if (IsScanning) return _scan;
+            if (IsScanning && _scanGeneration == _generation) return _scan;
             IsScanning = _started = true;
+            _scanGeneration = _generation;
             Error = "";
             var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             // Replaced with an uncompleted source so ReadTweaksAsync waits for this pass's tweak
@@ -60,6 +62,7 @@ public static class OptimizationScan
         bool Current() { lock (Gate) return generation == _generation; }
 
         var errors = new List<string>();
+        var deepReady = _deepReady;
         try
         {
             ProgressText = "正在预读深度优化项目…";
@@ -81,7 +84,7 @@ public static class OptimizationScan
             // Released right after the tweak phase so ReadTweaksAsync callers need not wait for
             // the slower service and item phases; the finally block releases it again in case this
             // phase threw first.
-            _deepReady.TrySetResult();
+            deepReady.TrySetResult();
             FireChanged();
             var reader = new BxInspection();
             foreach (var group in BxCatalog.ServiceGroups)
@@ -142,9 +145,9 @@ public static class OptimizationScan
         {
             lock (Gate)
             {
-                IsScanning = false;
-                // A superseded pass still clears IsScanning and completes its task, but leaves
-                // Error and ProgressText to the newer state.
+                if (_scan == completion.Task) IsScanning = false;
+                // A superseded pass clears IsScanning only when no newer pass has started, and
+                // completes its task, but leaves Error and ProgressText to the newer state.
                 if (generation == _generation)
                 {
                     Error = string.Join("；", errors);
@@ -154,7 +157,7 @@ public static class OptimizationScan
                     ProgressText = errors.Count == 0 ? (unknown == 0 ? "优化项目预读完成" : $"优化项目预读完成，{unknown} 项状态待核对") : "预读部分完成，读取失败的项目需核对";
                 }
             }
-            _deepReady.TrySetResult();
+            deepReady.TrySetResult();
             completion.TrySetResult();
             FireChanged();
         }
