@@ -116,6 +116,9 @@ public sealed partial class ProcessPage : Page
         _ = LoadDetailAsync(_selected, syncControls: true);
     }
 
+    private bool IsStaleDetail(ProcessRowVm row) =>
+        _selected is null || _selected.Pid != row.Pid || _selected.StartTimeUtcTicks != row.StartTimeUtcTicks;
+
     private void ShowEmptyDetail()
     {
         DetailPanel.Visibility = Visibility.Collapsed;
@@ -159,12 +162,14 @@ public sealed partial class ProcessPage : Page
         }
         catch (Exception ex)
         {
+            if (IsStaleDetail(row)) return;
             ApplyReadOnly();
             PriorityReadText.Text = AffinityReadText.Text = DetailIoReadText.Text =
                 DetailMemoryReadText.Text = DetailGpuPriorityReadText.Text =
                 DetailGpuReadText.Text = DetailCpuSetReadText.Text = "读取失败：" + ex.Message;
             return;
         }
+        if (IsStaleDetail(row)) return;
         // A null view means no backend response; only the priority line reports it.
         if (view == null) { ApplyReadOnly(); PriorityReadText.Text = "后端没有响应。"; return; }
         // Identity mismatch means the PID no longer matches the selected instance, so the detail
@@ -179,6 +184,7 @@ public sealed partial class ProcessPage : Page
         if (!view.Access.PermissionDenied)
         {
             await LoadBaselineFileAsync(row);
+            if (IsStaleDetail(row)) return;
         }
 
         // 核心控制项固定占位：主应用没有可用 UI 后端时也显示未启用，不直接写注册表。
