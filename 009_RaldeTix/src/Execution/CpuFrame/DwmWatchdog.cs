@@ -85,18 +85,24 @@ internal sealed class DwmWatchdog
             Pause(pauseReason);
             return;
         }
-        // A new game resets the failure count, so auto restarts become possible again after two
-        // earlier failures.
-        if (_game != game)
+        lock (_lifecycle)
         {
-            _game = game;
-            _sample = null;
-            _highSamples = 0;
-            _failures = 0;
-            Publish(Status with { RestartedThisGame = false });
+            // A manual restart is polling its own recovery check and drives Advance itself.
+            if (_manualActive)
+                return;
+            // A new game resets the failure count, so auto restarts become possible again after two
+            // earlier failures.
+            if (_game != game)
+            {
+                _game = game;
+                _sample = null;
+                _highSamples = 0;
+                _failures = 0;
+                Publish(Status with { RestartedThisGame = false });
+            }
+            Publish(Status with { Monitoring = true });
+            Advance(allowed, true);
         }
-        Publish(Status with { Monitoring = true });
-        Advance(allowed, true);
     }
 
     internal async Task<OperationResult> RestartNowAsync(Func<bool> allowed, CancellationToken token)
@@ -110,6 +116,7 @@ internal sealed class DwmWatchdog
         lock (_lifecycle)
         {
             if (_manualActive) return OperationResult.Fail("DWM 手动操作尚未结束。");
+            if (_pending is not null) return OperationResult.Fail("DWM 上次重启仍在复查，未重复执行。");
             _manualActive = true;
         }
         try
