@@ -33,7 +33,12 @@ public sealed class ProcmanTests
         Assert.Equal("High", saved.Value);
         var delete = new ProcmanRulesDeleteArgs { ExecutablePath = path.ToUpperInvariant(), Capability = "priority" };
         Assert.Equal(BackendItemStatuses.Ok, (await Invoke("procman.rules.delete", delete)).Status);
+        // A failed delete leaves the engine running for the rules that still need it.
+        var other = new ProcmanRuleEntry { ExecutablePath = Path.Combine(Path.GetTempPath(), "other.exe"), Capability = "priority", Value = "high", Enabled = true };
+        Assert.Equal(BackendItemStatuses.Ok, (await Invoke("procman.rules.save", new ProcmanRulesSaveArgs { Rule = other })).Status);
         Assert.Equal(BackendItemStatuses.Failed, (await Invoke("procman.rules.delete", delete)).Status);
+        Assert.True(BackendJson.Deserialize<ProcmanStatusSnapshot>((await Invoke("procman.status", new { })).Data!.Value).RulesEngineRunning);
+        Assert.Equal(BackendItemStatuses.Ok, (await Invoke("procman.rules.delete", new ProcmanRulesDeleteArgs { ExecutablePath = other.ExecutablePath, Capability = "priority" })).Status);
         Assert.Empty(BackendJson.Deserialize<ProcmanRulesListResult>((await Invoke("procman.rules.list", new { })).Data!.Value).Rules);
     }
 

@@ -503,7 +503,7 @@ public sealed partial class ProcmanEngine : IDisposable
             }
         }
         try { _rules.Save(rule); }
-        catch (Exception ex) { return OperationResult.Fail("规则保存失败：" + ex.Message); }
+        catch (Exception ex) { ResumeRulesEngineIfNeeded(); return OperationResult.Fail("规则保存失败：" + ex.Message); }
         // The engine restarts if any rule, memory job, frame feature, timer feature or clock
         // feature still needs it. Otherwise it stays stopped but is unfrozen, so a manual
         // ApplyRulesOnceAsync can still run.

@@ -11,21 +11,31 @@ public sealed partial class ProcmanEngine : IDisposable
         var stop = await StopRulesEngineAsync();
         if (!stop.Success) return OperationResult.Fail("帧格进程优先级恢复未完成，未删除规则：" + stop.Message);
         if (_rules.Load().FirstOrDefault(r => string.Equals(r.ExecutablePath, executablePath, StringComparison.OrdinalIgnoreCase) && string.Equals(r.Capability, capability, StringComparison.Ordinal)) is null)
+        {
+            ResumeRulesEngineIfNeeded();
             return OperationResult.Fail("规则不存在。");
+        }
         string restore;
         lock (_gate) restore = RestoreRuleRecords(executablePath, capability);
         if (restore.Length > 0) return OperationResult.Fail("规则恢复未完成，定义与证据保留：" + restore);
         if (!_rules.Delete(executablePath, capability))
+        {
+            ResumeRulesEngineIfNeeded();
             return OperationResult.Fail("规则删除失败：未找到或文件被占用。");
+        }
         SetAction("规则已删除并恢复其修改：" + executablePath + " " + capability);
-        // The engine restarts if any rule or feature still needs it; otherwise it is unfrozen
-        // while left stopped.
+        ResumeRulesEngineIfNeeded();
+        await Task.CompletedTask;
+        return OperationResult.Ok("规则已删除，其拥有的修改已还原。");
+    }
+    // The engine restarts if any rule or feature still needs it; otherwise it is unfrozen while
+    // left stopped.
+    private void ResumeRulesEngineIfNeeded()
+    {
         if (_rules.EnabledRules().Count > 0 || _automaticMemoryActive
             || FramePriorityRequested || FrameNvidiaGpuRequested || FrameTimerIgnoreRequested || TimerIgnoreListRequested
             || OptimalClockRequested) StartRulesEngine();
         else lock (_gate) _frozen = false;
-        await Task.CompletedTask;
-        return OperationResult.Ok("规则已删除，其拥有的修改已还原。");
     }
     private string RestoreRuleRecords(string path, string capability)
     {
