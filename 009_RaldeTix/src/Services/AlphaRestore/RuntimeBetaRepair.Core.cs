@@ -123,7 +123,7 @@ internal sealed class RuntimeBetaRepairEnvironment(RuntimeGuardService service, 
         using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(token); deadline.CancelAfter(timeout);
         // A failed or reboot-needing install is reported as done without success, and the
         // post-install scan is skipped.
-        Vc14StepResult result = await environment.InstallAsync(arch, progress, deadline.Token); if (!result.Success || result.Reboot) return new(result.ExitCode, result.Detail, result.Unknown, false, true, false, false);
+        Vc14StepResult result = await environment.InstallAsync(arch, progress, deadline.Token); if (!result.Success || result.Reboot) return new(result.ExitCode, result.Detail, result.Unknown, false, false, false, false);
         // Each family for this architecture must appear exactly once at the baseline version; zero
         // or duplicate matches fail the step.
         Vc14Scan scan = environment.Scan(); bool ok = scan.Issues.Count == 0 && Vc14Catalog.Families.Where(f => f.Architecture == arch).All(f => scan.Products.Count(p => p.Architecture == arch && p.Role == f.Role && Vc14Catalog.SameVersion(p.Version, info.Version)) == 1);
