@@ -520,8 +520,7 @@ public static class Vc14ForceReplace
             // the finally block. Timestamp plus 8 hex characters keeps two runs in the same second
             // apart.
             var replaceStaging = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                "Temp", "RaldeTix", "Vc14ForceReplace",
-                stamp + "-" + Guid.NewGuid().ToString("N")[..8]);
+                "Temp", "RaldeTix-Vc14ForceReplace-" + stamp + "-" + Guid.NewGuid().ToString("N")[..8]);
             var done = 0;
             foreach (var item in work)
             {
@@ -597,6 +596,8 @@ public static class Vc14ForceReplace
                     // being handled.
                     if (backups.TryGetValue(key, out var backup))
                     {
+                        if (inspectAcl && !Vc14ForceReplaceAcl.CanWrite(target))
+                            Vc14ForceReplaceAcl.EnsureWritable(target, out _, out _);
                         File.Copy(backup, target, true);
                         if (!HashMatches(target, afterSha[key]))
                             throw new IOException("恢复后字节校验不一致。");
@@ -922,6 +923,7 @@ public static class Vc14ForceReplace
         catch (IOException) { }
 
         var staged = Path.Combine(stagingRoot, architecture, file);
+        if (!Directory.Exists(stagingRoot)) new DirectoryInfo(stagingRoot).Create(StagingRootSecurity());
         Directory.CreateDirectory(Path.GetDirectoryName(staged)!);
         // The staged copy is written fresh each time, so a leftover from an earlier item or run is
         // overwritten.
@@ -975,6 +977,17 @@ public static class Vc14ForceReplace
         var cannotSchedule = Marshal.GetLastWin32Error();
         throw new IOException(
             "CopyFile/改名/重启排程均失败（" + cannotReplace + "/" + cannotSchedule + "）。");
+    }
+
+    private static DirectorySecurity StagingRootSecurity()
+    {
+        var security = new DirectorySecurity();
+        security.SetAccessRuleProtection(true, false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null),
+                FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.None, AccessControlType.Allow));
+        return security;
     }
 
     private static IReadOnlyDictionary<Vc14Baseline, Vc14ForceReplacePayloadSet> LoadPayloadSets()
