@@ -40,7 +40,7 @@ public sealed class McpTests
     [Fact]
     public void Catalog_mode_prints_every_action_and_each_passes_the_backend_contract()
     {
-        var (code, output) = ChildProgram.Run("008_part", "RaldeTix.Mcp", "--catalog");
+        var (code, output) = ChildProgram.Run("RaldeTix.Mcp", "RaldeTix.Mcp", "--catalog");
         Assert.Equal(0, code);
         var actions = JsonNode.Parse(output)!.AsArray().Select(a => a!).ToArray();
         Assert.Equal(AgentCatalog.Actions.Select(a => a.Name), actions.Select(a => (string)a["name"]!));
@@ -58,7 +58,7 @@ public sealed class McpTests
     [Fact]
     public async Task Server_lists_its_five_tools_over_stdio_and_list_actions_filters_by_module()
     {
-        using var server = ChildProgram.Start("008_part", "RaldeTix.Mcp");
+        using var server = ChildProgram.Start("RaldeTix.Mcp", "RaldeTix.Mcp");
         try
         {
             async Task<JsonNode> Call(int id, string method, object parameters)

@@ -10,9 +10,9 @@ public sealed class UpdateWorkerTests
     [Fact]
     public void Worker_describes_its_module_and_refuses_wrong_arguments_with_code_2()
     {
-        var (code, output) = ChildProgram.Run("007_part", "RaldeTix.FileUpdater", "--describe");
+        var (code, output) = ChildProgram.Run("RaldeTix.FileUpdater", "RaldeTix.FileUpdater", "--describe");
         Assert.Equal((0, """{"moduleId":"file-updater","protocol":1}"""), (code, output.Trim()));
-        Assert.Equal(2, ChildProgram.Run("007_part", "RaldeTix.FileUpdater", "--apply", "x").Code);
+        Assert.Equal(2, ChildProgram.Run("RaldeTix.FileUpdater", "RaldeTix.FileUpdater", "--apply", "x").Code);
     }
 
     private static byte[] Manifest(params string[] extra)
