@@ -1,5 +1,5 @@
 using RaldeTix.Backends;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 
 namespace RaldeTix.Backend.Runtime;
 

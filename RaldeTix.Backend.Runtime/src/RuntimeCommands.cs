@@ -1,7 +1,7 @@
 using System.Text.Json;
 using RaldeTix.Backends;
 using RaldeTix.Services;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 
 namespace RaldeTix.Backend.Runtime;
 

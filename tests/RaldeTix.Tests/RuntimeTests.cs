@@ -1,5 +1,5 @@
 using RaldeTix.Services;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 using Xunit;
 
 namespace RaldeTix.Tests;
@@ -19,16 +19,16 @@ public class RuntimeTests
     [Fact]
     public void UninstallScopeAndCommandRules()
     {
-        Assert.True(Vc14BetaUninstall.InScope("Microsoft Visual C++ 2015-2022 Redistributable (x64) - 14.44.35211", "14.44.35211.0", "x64"));
-        Assert.False(Vc14BetaUninstall.InScope("Microsoft Visual C++ 2015-2022 Redistributable (x64) - 14.44.35211", "14.44.35211.0", "x86"));
-        Assert.False(Vc14BetaUninstall.InScope("Microsoft Visual C++ 2013 Redistributable (x64) - 12.0.40664", "12.0.40664.0", "x64"));
-        Assert.True(Vc14BetaUninstall.IsMsiCommand("MsiExec.exe /X" + MinimumX64));
-        Assert.True(Vc14BetaUninstall.IsUnsupportedScript("cmd.exe /c del x"));
+        Assert.True(Vc14UninstallRules.InScope("Microsoft Visual C++ 2015-2022 Redistributable (x64) - 14.44.35211", "14.44.35211.0", "x64"));
+        Assert.False(Vc14UninstallRules.InScope("Microsoft Visual C++ 2015-2022 Redistributable (x64) - 14.44.35211", "14.44.35211.0", "x86"));
+        Assert.False(Vc14UninstallRules.InScope("Microsoft Visual C++ 2013 Redistributable (x64) - 12.0.40664", "12.0.40664.0", "x64"));
+        Assert.True(Vc14UninstallRules.IsMsiCommand("MsiExec.exe /X" + MinimumX64));
+        Assert.True(Vc14UninstallRules.IsUnsupportedScript("cmd.exe /c del x"));
         string? asked = null;
-        Assert.Null(Vc14BetaUninstall.MsiTarget("MsiExec.exe /X" + MinimumX64.ToLowerInvariant() + " /qn", code => { asked = code; return null; }));
+        Assert.Null(Vc14UninstallRules.MsiTarget("MsiExec.exe /X" + MinimumX64.ToLowerInvariant() + " /qn", code => { asked = code; return null; }));
         Assert.Equal(MinimumX64, asked);
-        Assert.Throws<IOException>(() => Vc14BetaUninstall.MsiTarget("MsiExec.exe /qn", _ => null));
-        Assert.Equal(0, Vc14BetaUninstall.MsiResult(new Vc14StepResult(1605)).ExitCode);
+        Assert.Throws<IOException>(() => Vc14UninstallRules.MsiTarget("MsiExec.exe /qn", _ => null));
+        Assert.Equal(0, Vc14UninstallRules.MsiResult(new Vc14StepResult(1605)).ExitCode);
     }
 
     [Fact]

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 using System.IO;
 
 namespace RaldeTix.Services;

@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 using RaldeTix.Inspection;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 
 namespace RaldeTix.Services;
 
@@ -43,7 +43,7 @@ public sealed partial class RuntimeGuardService : IRuntimeGuardService
         var baseline = Vc14BaselineInfo.Default;
         var abnormal = all.Where(e => e.UninstallKind == "Msi"
             ? Guid.TryParse(e.KeyName, out _) && RuntimeMsiMetadata.ReadInstalledProduct(e.KeyName).State != MsiInstallState.Default
-            : Vc14Catalog.ResolveUninstallExecutable(Vc14BetaUninstall.PreferredCommand(e.QuietUninstallString, e.UninstallString)) is null).ToList();
+            : Vc14Catalog.ResolveUninstallExecutable(Vc14UninstallRules.PreferredCommand(e.QuietUninstallString, e.UninstallString)) is null).ToList();
         var suboptimal = all.Where(e => Regex.IsMatch(e.DisplayName, @"^Microsoft Visual C\+\+ (?:2015|2017|2019|2022|v14)\b", RegexOptions.IgnoreCase)
                 && Version.TryParse(e.DisplayVersion, out var v) && v.Major == 14 && v < Version.Parse(baseline.Version))
             .Select(e => new VcRedistSuboptimal { Branch = "2015-2022 (" + e.Architecture + ")", RecommendedVersion = baseline.Version, IsRecommendationOnly = true,
@@ -70,8 +70,8 @@ public sealed partial class RuntimeGuardService : IRuntimeGuardService
         if (!preview.CanRepair) return OperationResult.Fail(preview.Blocker);
         if (fingerprint.Length == 0 || preview.Fingerprint != fingerprint) return OperationResult.Fail("修复清单或系统状态已变化，请重新预览确认；未执行卸载或安装。");
         var diagnostics = new RuntimeRepairDiagnostics(Log.LogDirectory);
-        var environment = new RuntimeBetaRepairEnvironment(this, diagnostics, baseline, preview.V14Fingerprint, preview.CppFingerprint);
-        return await new RuntimeBetaRepair(environment, diagnostics).RunAsync(progress, token);
+        var environment = new RuntimeFullReinstallEnvironment(this, diagnostics, baseline, preview.V14Fingerprint, preview.CppFingerprint);
+        return await new RuntimeFullReinstall(environment, diagnostics).RunAsync(progress, token);
     }
 
     /// <summary>The repair package must sit inside the assets root without links, with its Installer.cmd present.</summary>

@@ -1,4 +1,4 @@
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 using System.Security.Cryptography;
 using System.Text.Json;
 

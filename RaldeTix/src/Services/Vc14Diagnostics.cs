@@ -22,7 +22,7 @@ internal static class Vc14Diagnostics
     }
 
     internal static bool Relevant(string name, string version) =>
-        Vc14BetaUninstall.RelevantForResidue(name, version);
+        Vc14UninstallRules.RelevantForResidue(name, version);
 
     /// <summary>
     /// Returns the report path, or null when saving failed. Failures are logged and never thrown.

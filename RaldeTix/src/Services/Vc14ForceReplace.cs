@@ -1071,7 +1071,7 @@ public static class Vc14ForceReplace
                 // Each package must list exactly one .cab; Single throws on zero or several.
                 var cab = package.Files.Single(file => file.Path.EndsWith(
                     ".cab", StringComparison.OrdinalIgnoreCase));
-                var cabinet = AlphaRestore.OfficialCppCatalog.Resolve(
+                var cabinet = RuntimeRepair.OfficialCppCatalog.Resolve(
                     sourceRoot, cab.Path);
                 var destinationDir = Path.Combine(destination, architecture, package.Role);
                 Directory.CreateDirectory(destinationDir);

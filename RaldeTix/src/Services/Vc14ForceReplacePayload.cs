@@ -1,7 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 
 namespace RaldeTix.Services;
 

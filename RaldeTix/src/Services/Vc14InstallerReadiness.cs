@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using RaldeTix.Services.AlphaRestore;
+using RaldeTix.Services.RuntimeRepair;
 
 namespace RaldeTix.Services;
 

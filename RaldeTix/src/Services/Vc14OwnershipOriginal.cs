@@ -22,7 +22,7 @@ internal static class Vc14OwnershipOriginals
         string path=Path.Combine(root,item.File);
         try
         {
-            path=AlphaRestore.OfficialCppCatalog.Resolve(root,item.File);using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
+            path=RuntimeRepair.OfficialCppCatalog.Resolve(root,item.File);using var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
             // Size and hash are checked before the package is opened for signature reading, so a
             // swapped file is rejected without trusting its contents.
             if(stream.Length!=item.Bytes||!Convert.ToHexString(SHA256.HashData(stream)).Equals(item.Sha256,StringComparison.OrdinalIgnoreCase))throw new IOException("随工具提供的旧包装身份原包大小或SHA256不符。");

@@ -28,7 +28,7 @@ public static class Vc14Reinstall
         // 严格全部：MSI 产品与未知包装均按用户 2026-10-15 授权执行登记的静默卸载命令。
         foreach (var entry in scan.Products)
         {
-            if (!Vc14BetaUninstall.InScope(entry.Name, entry.Version, entry.Architecture)) continue;
+            if (!Vc14UninstallRules.InScope(entry.Name, entry.Version, entry.Architecture)) continue;
             var dependency = verifyDependencies ? Vc14DependencyPolicy.Read(entry) : null;
             plan.Add(new Vc14RemovalPlanItem(entry.Code, entry.Architecture, entry.Name, entry.Version, "msi",
                 entry.Code, $"msiexec /x {entry.Code}" + (dependency?.Clients.Count > 0 ? "；仅放行核验过的自身包装引用：" + string.Join("；", dependency.Clients) : ""),
@@ -54,7 +54,7 @@ public static class Vc14Reinstall
                 var architecture = display.Contains("arm64", StringComparison.OrdinalIgnoreCase) ? "arm64" :
                     Regex.IsMatch(display, @"\bx64\b", RegexOptions.IgnoreCase) ? "x64" : "x86";
                 if (architecture == "arm64") { plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, version, "unknown", keyName, "无法处理", "ARM64 组件不在本次 x86/x64 重装范围，保留并说明。")); continue; }
-                if (!Vc14BetaUninstall.InScope(display, version, architecture)) { plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, version, "unknown", keyName, "保留不处理", "未确认属于 14.x release 运行库；仅评估已授权的旧 2026 残留，不执行卸载。")); continue; }
+                if (!Vc14UninstallRules.InScope(display, version, architecture)) { plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, version, "unknown", keyName, "保留不处理", "未确认属于 14.x release 运行库；仅评估已授权的旧 2026 残留，不执行卸载。")); continue; }
                 if (keyName.Equals("vcredist14_" + architecture, StringComparison.OrdinalIgnoreCase))
                 {
                     // Beta0.9：固定模板 + 已核验 x64/x86 产品码INF 已授权卸载（无可利用命令行）。
@@ -66,10 +66,10 @@ public static class Vc14Reinstall
                         {
                             throw new IOException("旧 INF 包装身份未确认。");
                         }
-                        Vc14BetaUninstall.ValidateInf(File.ReadAllText(Vc14BetaUninstall.LegacyInfPath(architecture)),
+                        Vc14UninstallRules.ValidateInf(File.ReadAllText(Vc14UninstallRules.LegacyInfPath(architecture)),
                             architecture, Vc14Catalog.ReadAny);
                         plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, version, "inf",
-                            Vc14BetaUninstall.LegacyInfCommand(architecture),
+                            Vc14UninstallRules.LegacyInfCommand(architecture),
                             "Beta0.9：cmd /c 执行旧 INF 卸载节", "固定模板与目标 14.x 产品码已核验；执行前备份登记及 INF/PNF。",
                             "", "", "", hive.ToString(), view.ToString()));
                     }
@@ -81,17 +81,17 @@ public static class Vc14Reinstall
                     continue;
                 }
                 var cachePath = item?.GetValue("BundleCachePath") as string;
-                var command = Vc14BetaUninstall.PreferredCommand(
+                var command = Vc14UninstallRules.PreferredCommand(
                     item?.GetValue("QuietUninstallString") as string ?? "",
                     item?.GetValue("UninstallString") as string ?? "");
                 // 从可执行字符串中取真实程序路径（剥离尾部的 /参数），避免按整串解析而恒返回 null。
                 if (string.IsNullOrWhiteSpace(cachePath) && !string.IsNullOrWhiteSpace(command)
-                    && !Vc14BetaUninstall.IsMsiCommand(command) && !Vc14BetaUninstall.IsUnsupportedScript(command)) cachePath = Vc14Catalog.ResolveUninstallExecutable(command);
-                if (Vc14BetaUninstall.IsMsiCommand(command))
+                    && !Vc14UninstallRules.IsMsiCommand(command) && !Vc14UninstallRules.IsUnsupportedScript(command)) cachePath = Vc14Catalog.ResolveUninstallExecutable(command);
+                if (Vc14UninstallRules.IsMsiCommand(command))
                 {
                     try
                     {
-                        var msiTarget = Vc14BetaUninstall.MsiTarget(command, Vc14Catalog.ReadAny)
+                        var msiTarget = Vc14UninstallRules.MsiTarget(command, Vc14Catalog.ReadAny)
                             ?? throw new IOException("登记的 MSI 产品已不安装；转入残留清理评估。");
                         if (!plan.Any(p => p.Kind == "msi" &&
                             p.Key.Equals(msiTarget.Code, StringComparison.OrdinalIgnoreCase)))
@@ -119,7 +119,7 @@ public static class Vc14Reinstall
                              b.Equals(keyName, StringComparison.OrdinalIgnoreCase))) is {} baselineInfo && Guid.TryParse(keyName, out var baselineBundle))
                     plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, version, "baseline-bundle", baselineBundle.ToString("B"), "安装阶段由原包 /repair 处理",
                         $"基线 {baselineInfo.Label} 包装登记仍在但缓存缺失或未通过核验；不先卸载，安装阶段用原包修复。"));
-                else if (!string.IsNullOrWhiteSpace(command) && Vc14Catalog.UninstallExecutableAvailable(command) && !Vc14BetaUninstall.IsUnsupportedScript(command))
+                else if (!string.IsNullOrWhiteSpace(command) && Vc14Catalog.UninstallExecutableAvailable(command) && !Vc14UninstallRules.IsUnsupportedScript(command))
                     // 未知包装（无可核验微软签名缓存）：按严格全部授权（用户 2026-10-15）执行登记的静默卸载命令。
                     plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, string.IsNullOrWhiteSpace(version) ? "未知" : version, "registry",
                         command, "Beta0.9：cmd /c 执行登记命令：" + command,

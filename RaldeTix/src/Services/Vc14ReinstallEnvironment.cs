@@ -71,13 +71,13 @@ internal sealed class Vc14ReinstallEnvironment : IVc14ReinstallEnvironment
     internal static string DefaultBaselinePath(string arch) => Vc14BaselineInfo.Default.Exe(arch);
     public async Task<Vc14StepResult> RemoveAsync(Vc14RemovalPlanItem item, IProgress<string>? progress, CancellationToken token)
     {
-        if(!Vc14BetaUninstall.InScope(item.Name,item.Version,item.Architecture)) throw new IOException($"卸载对象不属于 x86/x64 C++ 14.x，已拒绝：{item.Name}");
+        if(!Vc14UninstallRules.InScope(item.Name,item.Version,item.Architecture)) throw new IOException($"卸载对象不属于 x86/x64 C++ 14.x，已拒绝：{item.Name}");
         if(item.Kind=="msi")
         {
             if(!Guid.TryParse(item.Key,out _)) throw new IOException($"待卸载 MSI 产品码无效：{item.Name}");
             // A product that is already gone returns exit code 1605 instead of throwing, so a step
             // repeated after an earlier success does not fail the plan.
-            var entry=Vc14Catalog.ReadAny(item.Key); if(entry is null) return Vc14BetaUninstall.MsiResult(new(1605,false,"目标 MSI 已不安装。"));
+            var entry=Vc14Catalog.ReadAny(item.Key); if(entry is null) return Vc14UninstallRules.MsiResult(new(1605,false,"目标 MSI 已不安装。"));
             if(!entry.Architecture.Equals(item.Architecture,StringComparison.OrdinalIgnoreCase)||!entry.UpgradeCode.Equals(item.UpgradeCode,StringComparison.OrdinalIgnoreCase)||!Vc14Catalog.SameVersion(entry.Version,item.Version)) throw new IOException($"待卸载 MSI 身份已变化：{item.Name}");
             var dependency=Vc14DependencyPolicy.Read(entry);
             // The dependency check compares against what the preview recorded. An empty
@@ -90,7 +90,7 @@ internal sealed class Vc14ReinstallEnvironment : IVc14ReinstallEnvironment
             // product.
             if(dependency.Clients.Count>0) info.ArgumentList.Add(dependency.Argument);
             Trace("verified-uninstall-command",new {entry,args=info.ArgumentList.ToArray()});
-            var msiResult=Vc14DependencyPolicy.VerifyRemoval(Vc14BetaUninstall.MsiResult(await RunProcessAsync(info,progress,token,TimeSpan.FromMinutes(5))),()=>Vc14Catalog.ReadAny(item.Key),()=>Vc14DependencyPolicy.ReadInstallerLog(installerLog));
+            var msiResult=Vc14DependencyPolicy.VerifyRemoval(Vc14UninstallRules.MsiResult(await RunProcessAsync(info,progress,token,TimeSpan.FromMinutes(5))),()=>Vc14Catalog.ReadAny(item.Key),()=>Vc14DependencyPolicy.ReadInstallerLog(installerLog));
             Trace("msi-removal-postcheck",msiResult);
             return msiResult;
         }
@@ -116,17 +116,17 @@ internal sealed class Vc14ReinstallEnvironment : IVc14ReinstallEnvironment
         }
         if(item.Kind=="registry")
         {
-            bool unsupported=Vc14BetaUninstall.IsUnsupportedScript(item.Identity)||Vc14BetaUninstall.IsMsiCommand(item.Identity); if(unsupported) throw new IOException("该登记命令不属于已确认的 14.x EXE 卸载路径，请重新预览。");
+            bool unsupported=Vc14UninstallRules.IsUnsupportedScript(item.Identity)||Vc14UninstallRules.IsMsiCommand(item.Identity); if(unsupported) throw new IOException("该登记命令不属于已确认的 14.x EXE 卸载路径，请重新预览。");
             if(RegisteredBundleCommand(item)!=item.Identity) throw new IOException("登记卸载命令已变化，请重新预览。");
-            var command=Vc14BetaUninstall.ResolveCommand(item.Identity);var info=Vc14BetaUninstall.Shell(command);return await RunProcessAsync(info,progress,token,TimeSpan.FromMinutes(10));
+            var command=Vc14UninstallRules.ResolveCommand(item.Identity);var info=Vc14UninstallRules.Shell(command);return await RunProcessAsync(info,progress,token,TimeSpan.FromMinutes(10));
         }
         if(item.Kind=="inf")
         {
-            var path=Vc14BetaUninstall.LegacyInfPath(item.Architecture);if(!File.Exists(path))return new Vc14StepResult(0,false,"共用 INF 已不在；剩余登记将在残留清理阶段处理。");
+            var path=Vc14UninstallRules.LegacyInfPath(item.Architecture);if(!File.Exists(path))return new Vc14StepResult(0,false,"共用 INF 已不在；剩余登记将在残留清理阶段处理。");
             // The INF is validated again after the backup, because the file could change while the
             // backup is being taken. The uninstall only runs on the bytes checked last.
-            Vc14BetaUninstall.ValidateInf(File.ReadAllText(path),item.Architecture,Vc14Catalog.ReadAny);Vc14ResidueCleanup.BackupBeforeInfUninstall(item.Key,logs);Vc14BetaUninstall.ValidateInf(File.ReadAllText(path),item.Architecture,Vc14Catalog.ReadAny);
-            return await RunProcessAsync(Vc14BetaUninstall.Shell(Vc14BetaUninstall.LegacyInfCommand(item.Architecture),Path.GetDirectoryName(path)),progress,token,TimeSpan.FromMinutes(10));
+            Vc14UninstallRules.ValidateInf(File.ReadAllText(path),item.Architecture,Vc14Catalog.ReadAny);Vc14ResidueCleanup.BackupBeforeInfUninstall(item.Key,logs);Vc14UninstallRules.ValidateInf(File.ReadAllText(path),item.Architecture,Vc14Catalog.ReadAny);
+            return await RunProcessAsync(Vc14UninstallRules.Shell(Vc14UninstallRules.LegacyInfCommand(item.Architecture),Path.GetDirectoryName(path)),progress,token,TimeSpan.FromMinutes(10));
         }
         throw new IOException($"不支持的卸载类型：{item.Kind}");
     }
@@ -134,7 +134,7 @@ internal sealed class Vc14ReinstallEnvironment : IVc14ReinstallEnvironment
     {
         using var hive=RegistryKey.OpenBaseKey(Enum.Parse<RegistryHive>(item.Hive),Enum.Parse<RegistryView>(item.View)); using var key=hive.OpenSubKey(@$"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{item.Key}") ?? throw new IOException("登记已不存在，请重新预览。");
         var name=key.GetValue("DisplayName") as string??string.Empty;var version=Vc14Catalog.RegistrationVersion(key);if(name!=item.Name||(string.IsNullOrWhiteSpace(version)?"未知":version)!=item.Version)throw new IOException("包装登记身份已变化，请重新预览。");
-        var command=Vc14BetaUninstall.PreferredCommand(key.GetValue("QuietUninstallString") as string??"",key.GetValue("UninstallString") as string??"");if(command!=item.Command)throw new IOException("包装登记命令已变化，请重新预览。");if(command.Length>0&&(Vc14BetaUninstall.IsMsiCommand(command)||Vc14BetaUninstall.IsUnsupportedScript(command)))throw new IOException("包装登记命令不是可确认的 EXE 卸载命令，未执行。");return command;
+        var command=Vc14UninstallRules.PreferredCommand(key.GetValue("QuietUninstallString") as string??"",key.GetValue("UninstallString") as string??"");if(command!=item.Command)throw new IOException("包装登记命令已变化，请重新预览。");if(command.Length>0&&(Vc14UninstallRules.IsMsiCommand(command)||Vc14UninstallRules.IsUnsupportedScript(command)))throw new IOException("包装登记命令不是可确认的 EXE 卸载命令，未执行。");return command;
     }
     public Task<Vc14StepResult> InstallAsync(string arch, IProgress<string>? progress, CancellationToken token)
     {
@@ -160,7 +160,7 @@ internal sealed class Vc14ReinstallEnvironment : IVc14ReinstallEnvironment
         var open=new List<FileStream>();
         try
         {
-            foreach(var file in source.Files) open.Add(new(AlphaRestore.OfficialCppCatalog.Resolve(sourceRoot,file.Path),FileMode.Open,FileAccess.Read,FileShare.Read));
+            foreach(var file in source.Files) open.Add(new(RuntimeRepair.OfficialCppCatalog.Resolve(sourceRoot,file.Path),FileMode.Open,FileAccess.Read,FileShare.Read));
             // The source is re-verified while every file is held open with FileShare.Read, so the
             // checked bytes cannot be replaced before msiexec reads them. Closing the handles only
             // in finally keeps that lock for the whole run.

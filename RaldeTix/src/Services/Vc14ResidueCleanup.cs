@@ -114,7 +114,7 @@ internal static class Vc14ResidueCleanup
                     return new(hiveName, viewName, keyName, name, version, "keep", "INF 文件形状哈希与固定值不符（内容可能被修改），保留不处理。");
                 // ValidateInf runs after the shape hash and must confirm that the INF targets 14.x
                 // components; if it throws, the entry is kept.
-                try { Vc14BetaUninstall.ValidateInf(File.ReadAllText(infPath), arch, Vc14Catalog.ReadAny); }
+                try { Vc14UninstallRules.ValidateInf(File.ReadAllText(infPath), arch, Vc14Catalog.ReadAny); }
                 catch (Exception ex)
                 {
                     return new(hiveName, viewName, keyName, name, version, "keep", "INF 目标组件未确认属于 14.x，保留：" + ex.Message);
@@ -154,17 +154,17 @@ internal static class Vc14ResidueCleanup
         var publisher = key.GetValue("Publisher") as string ?? "";
         if (publisher.Length > 0 && !publisher.Equals("Microsoft Corporation", StringComparison.OrdinalIgnoreCase))
             return new(hiveName, viewName, keyName, name, version, "keep", "登记发布者非微软，保留不处理。");
-        var uninstall = Vc14BetaUninstall.PreferredCommand(
+        var uninstall = Vc14UninstallRules.PreferredCommand(
             key.GetValue("QuietUninstallString") as string ?? "",
             key.GetValue("UninstallString") as string ?? "");
         var bundleCache = key.GetValue("BundleCachePath") as string;
         // Without an msiexec command, the check is whether the uninstall executable exists; an
         // msiexec command is judged by whether its MSI target resolves.
         var verified = Vc14Catalog.UninstallExecutableAvailable(uninstall);
-        if (Vc14BetaUninstall.IsMsiCommand(uninstall))
+        if (Vc14UninstallRules.IsMsiCommand(uninstall))
         {
             // msiexec 命令以其指向的 MSI 产品是否可识别为准。
-            try { verified = Vc14BetaUninstall.MsiTarget(uninstall, Vc14Catalog.ReadAny) is not null; }
+            try { verified = Vc14UninstallRules.MsiTarget(uninstall, Vc14Catalog.ReadAny) is not null; }
             catch (Exception ex) { return new(hiveName, viewName, keyName, name, version, "keep", "MSI 身份无法核验，未清理登记：" + ex.Message); }
         }
         if (verified || Vc14PackageTrust.Verify(bundleCache, version, arch))

@@ -1,7 +1,0 @@
-namespace RaldeTix.Services.AlphaRestore;
-
-internal interface ICppReinstallEnvironment : IOfficialCppEnvironment
-{
-    IReadOnlyList<RuntimeUnifiedUninstallPlan> PlanRemoval(OfficialCppPackage package, IReadOnlyList<RuntimeMsiPackage> sources);
-    Task<RuntimeStepResult> RemoveAsync(RuntimeUnifiedUninstallPlan plan, TimeSpan timeout, IProgress<string>? progress, CancellationToken token);
-}

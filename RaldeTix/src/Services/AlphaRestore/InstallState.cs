@@ -1,8 +1,0 @@
-namespace RaldeTix.Services.AlphaRestore;
-
-/// <summary>MsiQueryProductState results the uninstall backend compares against (msi.h INSTALLSTATE_*).</summary>
-internal enum InstallState
-{
-    Unknown = -1,
-    Default = 5
-}

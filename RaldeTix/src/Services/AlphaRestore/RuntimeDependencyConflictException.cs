@@ -1,4 +1,0 @@
-namespace RaldeTix.Services.AlphaRestore;
-
-/// <summary>Another installed package still depends on the runtime, so it is kept rather than removed.</summary>
-internal sealed class RuntimeDependencyConflictException(string message) : IOException(message);

@@ -1,7 +1,0 @@
-namespace RaldeTix.Services.AlphaRestore;
-
-/// <summary>
-/// Outcome of a verified bulk removal: how many entries were removed, whether any uninstaller ran,
-/// whether one asked for a reboot, and the step result that stopped the run, if any.
-/// </summary>
-internal sealed record RuntimeRemovalResult(int Completed, bool ExecutionStarted, bool Reboot, RuntimeStepResult? Stopped);

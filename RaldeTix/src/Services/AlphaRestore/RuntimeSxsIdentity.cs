@@ -1,5 +1,0 @@
-namespace RaldeTix.Services.AlphaRestore;
-/// <summary>
-/// Each field is kept as the text given, with no parsing or normalisation.
-/// </summary>
-internal sealed record RuntimeSxsIdentity(string Name,string Version,string Architecture,string PublicKeyToken,string Language);
