@@ -66,8 +66,7 @@ internal static class SystemCommands
                 // cleanup-required flag off and the outcome-unknown flag on, unlike Wrap, which
                 // sets both.
                 if (!result.OutcomeUnknown) return Wrap(c.Command, result);
-                var partial = BackendResult.PartialResult(c.Command, result.Message, Array.Empty<BackendResultItem>(), result, false, true);
-                return partial;
+                return BackendResult.PartialResult(c.Command, result.Message, Array.Empty<BackendResultItem>(), result, false, true);
             },
             ["system.pendulum.global.configure"] = async c =>
             {

@@ -59,7 +59,7 @@ public static class RuntimeGuardRecoveryReport
             !complete ? "状态不完整，请在运行库页重新核对或重试关闭。" :
             status.IfeoCount > 0 ? "仅有外部拦截，需在运行库页明确确认「强制清理拦截」。" :
             "没有本工具拦截或待恢复残留。";
-        var snapshot = new ReconcileSnapshot
+        return new ReconcileSnapshot
         {
             Module = "runtime",
             Summary = summary,
@@ -84,7 +84,6 @@ public static class RuntimeGuardRecoveryReport
                 }
             }
         };
-        return snapshot;
     }
 
     public static RecoverOutcome BuildOutcome(OperationResult operation, RuntimeGuardStatus after)

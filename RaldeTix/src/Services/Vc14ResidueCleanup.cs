@@ -387,9 +387,8 @@ internal static class Vc14ResidueCleanup
             // cleaned.json is written only when every item succeeded; partial runs list the
             // cleaned items in the message instead.
             File.WriteAllText(Path.Combine(backupDirectory, "cleaned.json"), JsonSerializer.Serialize(cleaned));
-            var result = new OperationResult { Success = true, DiagnosticsDirectory = backupDirectory,
+            return new OperationResult { Success = true, DiagnosticsDirectory = backupDirectory,
                 Message = $"已备份并清理 {cleaned.Count} 项 14.x 残留登记：\n" + string.Join("\n", cleaned) + "\n备份目录：" + backupDirectory };
-            return result;
         }
         catch (OperationCanceledException) { return new() { Success = false, OutcomeUnknown = true, DiagnosticsDirectory = backupDirectory, Message = "清理已取消；已清理项的备份保留在：" + backupDirectory }; }
         catch (Exception ex) { return new() { Success = false, IsPartial = mutationAttempted, DiagnosticsDirectory = backupDirectory, Message = "残留清理已停止：" + ex.Message + "；备份保留在：" + backupDirectory }; }

@@ -33,8 +33,8 @@ public sealed partial class ProcessPage : Page
             ShowIdentityWarning(detail?.IdentityError ?? "详情读取失败（后端不可达）。");
             return;
         }
-        ((UIElement)DetailEmptyPanel).Visibility = Visibility.Collapsed;
-        ((UIElement)DetailPanel).Visibility = Visibility.Visible;
+        DetailEmptyPanel.Visibility = Visibility.Collapsed;
+        DetailPanel.Visibility = Visibility.Visible;
         DetailIdentityWarning.IsOpen = false;
         // This only changes the banner; whether the process is read-only comes from
         // IsProtectedPath further down, which hides the tuning panels.
@@ -69,12 +69,12 @@ public sealed partial class ProcessPage : Page
             AppliedUtc = held.AppliedUtc
         }).ToArray();
         StableList.Apply(_held, held, h => (h.Capability, h.OriginalValue, h.AppliedValue, h.Owner, h.AppliedUtc), (_, _) => { });
-        ((UIElement)HeldPanel).Visibility = _held.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        HeldPanel.Visibility = _held.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         UpdateSelectedExclusion();
         UpdateSelectedTimerIgnoreList();
         var protectedProcess = IsProtectedPath(detail.Process.ExecutablePath);
-        ((UIElement)ControlPanel).Visibility = protectedProcess ? Visibility.Collapsed : Visibility.Visible;
-        ((UIElement)AdditionalControlPanel).Visibility = ((UIElement)ControlPanel).Visibility;
+        ControlPanel.Visibility = protectedProcess ? Visibility.Collapsed : Visibility.Visible;
+        AdditionalControlPanel.Visibility = ControlPanel.Visibility;
         // Protected processes return before the affinity value and the control sync, so
         // _loadedDetailIdentity still names the last process whose controls were filled in.
         if (protectedProcess) return;

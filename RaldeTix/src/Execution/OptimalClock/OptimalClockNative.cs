@@ -224,7 +224,7 @@ internal sealed class NativeOptimalClockMeasurementApi(
         // MEAS lines have 8 fields; the before and after readings exist only when the line has at
         // least 10 fields, and are null otherwise.
         if (parts.Length < 8) return null!;
-        var sample = new OptimalClockSample
+        return new OptimalClockSample
         {
             Requested100ns = 0, Granted100ns = 0, Current100ns = 0,
             Median = ParseDouble(parts[1]),
@@ -237,7 +237,6 @@ internal sealed class NativeOptimalClockMeasurementApi(
             ObservedBefore100ns = parts.Length >= 10 ? ParseUInt(parts[8]) : null,
             ObservedAfter100ns = parts.Length >= 10 ? ParseUInt(parts[9]) : null
         };
-        return sample;
     }
 
     private IOptimalClockChildProcess StartChild(string argument, params string[] values)
