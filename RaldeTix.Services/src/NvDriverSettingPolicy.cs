@@ -23,7 +23,7 @@ public static class NvDriverSettingPolicy
 
     public static readonly uint[] CompanionIds =
     [
-        283385345, 283385347, 282245910, 279476687
+        283385345, 283385347, AnisoModeId, MonitorEffectiveId
     ];
     public static readonly uint[] RetiredManagedIds = [15151633];
     public static uint[] ReadIds => [.. NvSettingsCatalog.Definitions.Select(d => d.Id), .. CompanionIds];
@@ -35,7 +35,7 @@ public static class NvDriverSettingPolicy
     /// V1 counts as enabled at value 1, and V2 at value 2.
     /// </summary>
     public static bool IsRebarEnable(uint id, uint? value) => (id == RebarId && value == 1) || (id == RebarPolicyId && value == 2);
-    public static uint MissingValue(uint id) => id switch { RebarPolicyId => 1, RebarId => RebarV1NotSpecified, _ => 0 };
+    public static uint MissingValue(uint id) => id switch { RebarPolicyId => RebarV2Auto, RebarId => RebarV1NotSpecified, _ => 0 };
     /// <summary>
     /// Enabling V1 sets V2 to auto. Enabling V2 sets V1 to 0.
     /// </summary>

@@ -205,7 +205,7 @@ namespace RaldeTix.Services
             },
             new() // 各向异性过滤
             {
-                Id = 270426537,
+                Id = NvDriverSettingPolicy.AnisoLevelId,
                 Title = "各向异性过滤",
                 Description = "覆盖斜视纹理的过滤级别；同时设置过滤模式为用户覆盖。部分现代渲染路径可能忽略驱动覆盖，以游戏内画面为准。",
                 Options =
@@ -227,7 +227,7 @@ namespace RaldeTix.Services
             },
             new() // 监视器技术
             {
-                Id = 279476652,
+                Id = NvDriverSettingPolicy.MonitorRequestedId,
                 Title = "监视器技术",
                 Description = "设置此游戏的显示同步技术，同时写入应用请求与有效策略。G-SYNC / ULMB 需要显示器、连接方式与驱动支持；不会替你开启显示器或全局 G-SYNC。",
                 Options =
@@ -240,7 +240,7 @@ namespace RaldeTix.Services
             },
             new() // Resizable BAR V1
             {
-                Id = 983226,
+                Id = NvDriverSettingPolicy.RebarId,
                 Title = "Resizable BAR V1",
                 Description = "原版 ReBAR。开启 V1 时会将 V2 切到「自动」（已是自动则保留），让驱动采用 V1 的判断。",
                 Options =
@@ -252,7 +252,7 @@ namespace RaldeTix.Services
             },
             new() // Resizable BAR V2
             {
-                Id = 784929,
+                Id = NvDriverSettingPolicy.RebarPolicyId,
                 Title = "Resizable BAR V2",
                 Description = "「自动」跟随 V1；「关闭」覆盖 V1 并关闭这项驱动策略；「开启」使用 V2 策略，并将 V1 设为关闭。",
                 Options =

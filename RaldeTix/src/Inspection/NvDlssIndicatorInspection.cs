@@ -61,7 +61,7 @@ internal static class NvDlssIndicatorInspection
             0 => new RaldeTix.Services.NvDlssIndicatorStatus(
                 false, true, "当前：已关闭。", 0),
             ReleaseEnabled => new RaldeTix.Services.NvDlssIndicatorStatus(
-                true, true, "当前：已开启（正式版 DLSS 指示器）。", 0x400),
+                true, true, "当前：已开启（正式版 DLSS 指示器）。", ReleaseEnabled),
             _ => new RaldeTix.Services.NvDlssIndicatorStatus(
                 null, true,
                 $"当前：非标准值（0x{parsed:X8}），无法确认正式版是否显示。可重新设置。",

@@ -22,13 +22,13 @@ internal sealed class DpcCombinedHolder(DpcProcessHolder dpc, IOptimalClockHolde
 
     public bool Ensure(uint resolution100ns)
     {
-        if (AlgorithmMode && (resolution100ns < (CustomResolution ? 5000u : 5100u) || resolution100ns > 10000u))
+        if (AlgorithmMode && (resolution100ns < (CustomResolution ? 5000u : OptimalClockScanner.CriticalFloor100ns) || resolution100ns > OptimalClockNative.OneMillisecond100ns))
         {
             Error = "DPC 联合持有的候选值须在 " + (CustomResolution ? "0.5000" : "0.5100") + "～1.0000ms 之间。";
             return false;
         }
         // The DPC base always requests exactly 1.0000ms; the candidate is held on top of it.
-        if (!dpc.Ensure(10000)) { Error = dpc.Error; return false; }
+        if (!dpc.Ensure(OptimalClockNative.OneMillisecond100ns)) { Error = dpc.Error; return false; }
         if (!AlgorithmMode) { Error = ""; return true; }
         if (!extra.Ensure(resolution100ns)) { Error = extra.Error; return false; }
         Error = "";

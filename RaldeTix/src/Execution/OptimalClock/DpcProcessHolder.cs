@@ -37,7 +37,7 @@ internal sealed class DpcProcessHolder : IOptimalClockHolderApi
     { _api = api; _selectedPath = selectedPath; _diagnostics = diagnostics; Error = ""; }
     public bool DpcProcess => true;
     public bool KernelRequest => false;
-    public uint Resolution100ns => 10000;
+    public uint Resolution100ns => OptimalClockNative.OneMillisecond100ns;
     public uint Granted100ns => 0;
     public uint Current100ns => _api.Current();
     public string Error { get; private set; }
@@ -55,7 +55,7 @@ internal sealed class DpcProcessHolder : IOptimalClockHolderApi
         {
             // Only 10000 ×100ns (1.0000 ms) is accepted; any other request fails before anything
             // is launched.
-            if (requested != 10000) throw new IOException("原版 DPC EXE 固定申请 1.0000ms，不支持在此路径设置 0.5ms 或其他值。");
+            if (requested != OptimalClockNative.OneMillisecond100ns) throw new IOException("原版 DPC EXE 固定申请 1.0000ms，不支持在此路径设置 0.5ms 或其他值。");
             if (Holding) return true;
             _api.CheckStartAllowed();
             // A leftover journal or an existing service blocks launch, so this holder never starts
@@ -114,7 +114,7 @@ internal sealed class DpcProcessHolder : IOptimalClockHolderApi
     /// <summary>
     /// Accepts any reading from 1 to 10000 (0.0001–1.0000 ms); zero means no reading.
     /// </summary>
-    internal static bool DpcReadbackAccepted(uint current) => current > 0 && current <= 10000;
+    internal static bool DpcReadbackAccepted(uint current) => current > 0 && current <= OptimalClockNative.OneMillisecond100ns;
     internal static string DescribeReadiness(DpcServiceObservation? service, uint? current)
         => $"{(service is null ? "服务状态未读到" : $"服务{(service.Exists?"存在":"不存在")}、{(service.Running?"运行中":"未运行")}、驱动身份{(service.Verified?"匹配":"未通过")}")}；{(current is null ? "分辨率未读到" : $"当前分辨率 {current.Value/10000.0:0.0000}ms（{current.Value} ×100ns）")}{(service?.Detail is {Length:>0} detail ? "；"+detail : "")}";
     public void Stop()

@@ -114,7 +114,7 @@ namespace RaldeTix.Execution.OptimalClock
                     // The lower bound is 5000 with a custom resolution and 5100 otherwise. The
                     // upper bound is 156250 (15.625 ms). An unsupported system is reported without
                     // HasError, while an out-of-range value is reported as an error.
-                    if (!supported || resolution100ns < (CustomResolution ? 5000u : 5100u) || resolution100ns > 156250)
+                    if (!supported || resolution100ns < (CustomResolution ? 5000u : OptimalClockScanner.CriticalFloor100ns) || resolution100ns > OptimalClockNative.Default100ns)
                     {
                         if (!Stop()) return false;
                         _state = IdleState() with
@@ -415,7 +415,7 @@ namespace RaldeTix.Execution.OptimalClock
                 // above the request, because a sample taken after the lock slipped says nothing
                 // about the lock.
                 if (!measured.HasValue || !double.IsFinite(measured.Value) || measured.Value <= 0 ||
-                    systemAfter == 0 || systemAfter > resolution100ns + 500UL)
+                    systemAfter == 0 || systemAfter > resolution100ns + (ulong)ResolutionTolerance100ns)
                     return null;
                 values.Add(measured.Value);
             }
@@ -430,7 +430,7 @@ namespace RaldeTix.Execution.OptimalClock
             {
                 // This path accepts only exactly 10000 (1.0 ms). Any other request is refused and
                 // then released.
-                if (!supported || requested != 10000u)
+                if (!supported || requested != OptimalClockNative.OneMillisecond100ns)
                     throw new IOException("自备原版 DPC EXE 路径只申请 1.0000ms。");
                 if (!_holder.Ensure(requested)) throw new IOException(_holder.Error);
                 uint confirmed = 0;
@@ -491,14 +491,14 @@ namespace RaldeTix.Execution.OptimalClock
         /// capped at 1.0 ms.
         /// </summary>
         internal static bool KernelReadbackAccepted(uint requested, uint granted, uint current)
-            => requested >= 5000 && requested <= 10000 && granted > 0 && granted <= 10000 &&
+            => requested >= 5000 && requested <= OptimalClockNative.OneMillisecond100ns && granted > 0 && granted <= OptimalClockNative.OneMillisecond100ns &&
                current > 0 && granted <= requested + 50 && current <= requested + 50;
 
         private bool ApplyKernel(uint requested, bool supported)
         {
             try
             {
-                if (!supported || requested < 5000 || requested > 10000)
+                if (!supported || requested < 5000 || requested > OptimalClockNative.OneMillisecond100ns)
                     throw new InvalidOperationException("Win10 驱动请求范围为 0.5000～1.0000ms。");
                 // Only a pending measurement cleanup forces a release here. An existing kernel
                 // hold is passed to Ensure unchanged.

@@ -536,7 +536,7 @@ internal sealed class OptimalClockScanner
     private OptimalClockMode DetectMode(double? baseline, ref int probes, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        OptimalClockSample? global = _api.MeasureGlobal(10000, 25, 0);
+        OptimalClockSample? global = _api.MeasureGlobal(OptimalClockNative.OneMillisecond100ns, 25, 0);
         probes++;
         PendulumDiagnosticLog.Emit(_diagnostics, "scan-global-probe", new { baseline, sample = global });
         // A global probe at 10000 (1 ms) that returns a median within 5 ms means the request takes
@@ -546,7 +546,7 @@ internal sealed class OptimalClockScanner
             return OptimalClockMode.Global;
         }
 
-        OptimalClockSample? self = _api.MeasureSelf(10000, 25, 0);
+        OptimalClockSample? self = _api.MeasureSelf(OptimalClockNative.OneMillisecond100ns, 25, 0);
         probes++;
         PendulumDiagnosticLog.Emit(_diagnostics, "scan-self-probe", self);
         return self is not null ? OptimalClockMode.Self : OptimalClockMode.Unknown;

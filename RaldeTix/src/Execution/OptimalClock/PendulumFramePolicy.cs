@@ -1,3 +1,4 @@
+using RaldeTix.Execution.OptimalClock;
 namespace RaldeTix.Services;
 
 /// <summary>
@@ -43,5 +44,5 @@ public static class PendulumFramePolicy
            && InRange(global, settings.OptimalClockCustomResolution100ns, 5000);
 
     private static bool InRange(PendulumGlobalStatus global, uint value, uint minimum)
-        => value >= minimum && value <= (global.ExperimentalWindows10 ? 10000u : 156250u);
+        => value >= minimum && value <= (global.ExperimentalWindows10 ? OptimalClockNative.OneMillisecond100ns : OptimalClockNative.Default100ns);
 }

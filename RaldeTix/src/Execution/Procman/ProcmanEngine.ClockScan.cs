@@ -165,7 +165,7 @@ public sealed partial class ProcmanEngine : IDisposable
             var lockValue = result.BestLock;
             // A lock value below 5100 (100 ns units, i.e. 0.51 ms) is rejected along with a
             // missing value, and the saved settings stay unchanged.
-            if (lockValue is null || lockValue.Resolution100ns < 5100u)
+            if (lockValue is null || lockValue.Resolution100ns < OptimalClockScanner.CriticalFloor100ns)
             {
                 return OperationResult.Fail("扫描未得到安全侧的稳定锁定值，原设置保持不变。");
             }

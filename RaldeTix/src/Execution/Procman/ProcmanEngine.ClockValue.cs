@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Text.Json;
 using RaldeTix.Inspection;
+using RaldeTix.Execution.OptimalClock;
 using RaldeTix.Services;
 using Microsoft.Win32;
 
@@ -81,7 +82,7 @@ public sealed partial class ProcmanEngine : IDisposable
             // Bounds are in 100ns units: 5000 is 0.5000ms, 10000 is 1.0000ms and 156250 is
             // 15.6250ms. Win10 experimental mode caps custom values at 1ms, and a missing custom
             // value becomes 0, which is always rejected here.
-            if (target < 5000 || target > (admitted.ExperimentalWindows10 ? 10000u : 156250u))
+            if (target < 5000 || target > (admitted.ExperimentalWindows10 ? OptimalClockNative.OneMillisecond100ns : OptimalClockNative.Default100ns))
                 return OperationResult.Fail(admitted.ExperimentalWindows10
                     ? "Win10 自定义范围为 0.5000～1.0000ms。"
                     : "自定义范围为 0.5000～15.6250ms。");
@@ -381,7 +382,7 @@ public sealed partial class ProcmanEngine : IDisposable
                 if (!current.Ready || current.PlatformId != admitted.PlatformId ||
                     current.ClockEnvironmentRevision != admitted.ClockEnvironmentRevision)
                     return OperationResult.Fail("DPC来源已变化，未开始算法扫描。");
-                if (!_optimalClock.Apply(10000u, true)) return OperationResult.Fail(_optimalClock.State.Message);
+                if (!_optimalClock.Apply(OptimalClockNative.OneMillisecond100ns, true)) return OperationResult.Fail(_optimalClock.State.Message);
             }
             var scanner = new RaldeTix.Execution.OptimalClock.OptimalClockScanner(
                 new RaldeTix.Execution.OptimalClock.DpcAssistedMeasurement(
@@ -396,7 +397,7 @@ public sealed partial class ProcmanEngine : IDisposable
                 ? result.BestLock : null;
             // Only a global-mode best result between 5100 and 10000 (0.5100 to 1.0000ms) is
             // accepted; the saved settings are left untouched otherwise.
-            if (best is null || best.Resolution100ns < 5100 || best.Resolution100ns > 10000)
+            if (best is null || best.Resolution100ns < OptimalClockScanner.CriticalFloor100ns || best.Resolution100ns > OptimalClockNative.OneMillisecond100ns)
                 return OperationResult.Fail("DPC辅助算法扫描未得到可保存的跨进程稳定值，原保存保持：" + result.Message);
             lock (_gate)
             {

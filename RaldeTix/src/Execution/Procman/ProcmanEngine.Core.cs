@@ -371,7 +371,7 @@ public sealed partial class ProcmanEngine
             lock (_gate)
             {
                 dpc.AlgorithmMode = false;
-                if (!_optimalClock.Apply(10000u, true)) throw new IOException(_optimalClock.State.Message);
+                if (!_optimalClock.Apply(OptimalClockNative.OneMillisecond100ns, true)) throw new IOException(_optimalClock.State.Message);
             }
         using var load = measurement.StartLoad(loadThreads);
         return WakeComparison.Run(reference, name, quick, (target, count) =>

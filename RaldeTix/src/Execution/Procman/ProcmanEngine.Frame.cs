@@ -273,7 +273,7 @@ public sealed partial class ProcmanEngine : IDisposable
             // of 100 ns equals 1 ms.
             if (_optimalClockHolder.DpcProcess && !_optimalClockHolder.DpcAssisted)
                 // DPC 进程模式需已核验，且当前分辨率不高于 1 毫秒。
-                return state.DpcProcessVerified && current > 0 && current <= 10000U;
+                return state.DpcProcessVerified && current > 0 && current <= OptimalClockNative.OneMillisecond100ns;
             if (!state.VerifiedGlobal || current == 0U) return false;
             // With DPC assistance the granted value must be within 50 units, that is 5 µs, of the
             // requested value, for example 5000 against 5040.

@@ -33,7 +33,7 @@ internal sealed class CppReinstaller
         {
             // Every source sub-component that is still installed must appear in some plan;
             // otherwise part of the original package would survive removal.
-            if (_environment.ReadProduct(source.Product).State != -1
+            if (_environment.ReadProduct(source.Product).State != MsiInstallState.Absent
                 && !plans.Any(p => p.Products.Contains(source.Product, StringComparer.OrdinalIgnoreCase)))
                 throw new IOException("原包子组件未纳入已核验卸载计划，未继续。");
         }
@@ -68,7 +68,7 @@ internal sealed class CppReinstaller
                 if (!result.Success || result.RequiresReboot || result.OutcomeUnknown) return result;
                 // State -1 is treated as absent; any other state after a reported success means
                 // the removal cannot be confirmed, so installation is refused.
-                if (plan.Products.Any(p => _environment.ReadProduct(p).State != -1))
+                if (plan.Products.Any(p => _environment.ReadProduct(p).State != MsiInstallState.Absent))
                     return new(null, "MSI 卸载后仍存在或无法确认，未安装原包。");
             }
             token.ThrowIfCancellationRequested();
@@ -112,7 +112,7 @@ internal sealed class CppReinstallEnvironment : ICppReinstallEnvironment, IOffic
             foreach (var code in RuntimeMsiMetadata.RelatedProducts(source.UpgradeCode).Append(source.Product).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var product = ReadProduct(code);
-                if (product.State == -1) continue;
+                if (product.State == MsiInstallState.Absent) continue;
                 RuntimeMsiMetadata.VerifyCachedIdentity(product);
                 var installed = RuntimeMsiMetadata.ReadInstalledPackage(code);
                 ValidateReplacement(source, installed, product, package.Year, package.Arch);
@@ -163,7 +163,7 @@ internal sealed class CppReinstallEnvironment : ICppReinstallEnvironment, IOffic
         if (!Guid.TryParse(cached.UpgradeCode, out var cachedUpgrade) || cachedUpgrade != Guid.Parse(source.UpgradeCode)
             || cached.Architecture != arch || !cached.Name.Contains(year, StringComparison.Ordinal)
             || !cached.Publisher.Equals("Microsoft Corporation", StringComparison.OrdinalIgnoreCase)
-            || cached.Files.Count == 0 || installed.State != 5
+            || cached.Files.Count == 0 || installed.State != MsiInstallState.Default
             || OfficialCppInstaller.Normal(new Version(cached.Version)) != OfficialCppInstaller.Normal(new Version(installed.Version))
             || OfficialCppInstaller.Normal(new Version(cached.Version)) > OfficialCppInstaller.Normal(new Version(source.Version)))
             throw new IOException("较新或身份不明的 C++ 组件不能以旧原包重装：" + installed.Code);
@@ -197,7 +197,7 @@ internal sealed class CppReinstallEnvironment : ICppReinstallEnvironment, IOffic
         foreach (var product in plan.Products)
         {
             var current = ReadProduct(product);
-            if (current.State != -1) RuntimeMsiMetadata.VerifyCachedIdentity(current);
+            if (current.State != MsiInstallState.Absent) RuntimeMsiMetadata.VerifyCachedIdentity(current);
             if (plan.Entry.UninstallKind == "Msi") EnsureNoDependents(product);
         }
         var fresh = new RuntimeUnifiedUninstallBackend(_diagnostics);

@@ -146,7 +146,7 @@ internal sealed class RuntimeMsiInstaller(IRuntimeMsiInstallBackend backend, Run
     {
         // State 5 is the only state accepted as installed. The name, publisher and architecture
         // must equal the package's, so a different product under the same code is never repaired.
-        if (installed.State != 5 || !installed.Code.Equals(package.Product, StringComparison.OrdinalIgnoreCase) ||
+        if (installed.State != MsiInstallState.Default || !installed.Code.Equals(package.Product, StringComparison.OrdinalIgnoreCase) ||
             !installed.Name.Equals(package.Name, StringComparison.OrdinalIgnoreCase) ||
             !installed.Publisher.Equals(package.Publisher, StringComparison.OrdinalIgnoreCase) ||
             installed.Architecture != package.Architecture || !Version.TryParse(installed.Version, out _))
@@ -159,7 +159,7 @@ internal sealed class RuntimeMsiInstaller(IRuntimeMsiInstallBackend backend, Run
             throw new InvalidDataException("MSI 产品码不匹配。");
         // State -1 means the product is not installed, which is the only case where identity
         // fields are not checked.
-        if (installed.State == -1) return "install";
+        if (installed.State == MsiInstallState.Absent) return "install";
         ValidateInstalled(package, installed);
         var installedVersion = Normalize(Version.Parse(installed.Version));
         var packageVersion = Normalize(Version.Parse(package.Version));

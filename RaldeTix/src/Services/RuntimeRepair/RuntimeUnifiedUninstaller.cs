@@ -69,9 +69,9 @@ sealed class RuntimeUnifiedUninstaller {
         if(!Guid.TryParse(product.Code,out Guid productGuid)||productGuid==Guid.Empty)
             throw new InvalidDataException("MSI 产品码无效。");
         /// 产品已不存在时只校验产品码，由调用方跳过该产品。
-        if(product.State==-1)
+        if(product.State==MsiInstallState.Absent)
             return;
-        if(product.State!=5)
+        if(product.State!=MsiInstallState.Default)
             throw new InvalidDataException("MSI 安装状态无法确认："+product.Code);
         /// 只允许微软 C++ 运行库。名称不能与 SDK 或开发工具混淆，显式 Branch 不能偏离所选运行库。
         if(!product.Publisher.Equals("Microsoft Corporation",StringComparison.OrdinalIgnoreCase)||
@@ -115,8 +115,8 @@ sealed class RuntimeUnifiedUninstaller {
             if(JsonSerializer.Serialize(plan.Entry)!=JsonSerializer.Serialize(entry))
                 throw new InvalidDataException("卸载记录条目已变化。");
             /// RelatedBundles 是新版计划格式新增的字段。只允许老 INF 计划在 MSI 定义完全不变且没有保留 MSI 时升级，升级后原子替换原记录。
-            using(JsonDocument stored194Document=JsonDocument.Parse(stored)) {
-                if(entry.UninstallKind=="Inf"&&!stored194Document.RootElement.TryGetProperty("RelatedBundles",out _)) {
+            using(JsonDocument storedDocument=JsonDocument.Parse(stored)) {
+                if(entry.UninstallKind=="Inf"&&!storedDocument.RootElement.TryGetProperty("RelatedBundles",out _)) {
                     RuntimeUnifiedUninstallPlan refreshed=backend.Resolve(entry);
                     if(!plan.Products.SequenceEqual(refreshed.Products,StringComparer.OrdinalIgnoreCase)||
                         JsonSerializer.Serialize(plan.Registrations)!=JsonSerializer.Serialize(refreshed.Registrations)||plan.RetainedProducts.Length!=0)
@@ -150,7 +150,7 @@ sealed class RuntimeUnifiedUninstaller {
             // A related bundle whose products are all gone is accepted as it is. Otherwise its own
             // plan is prepared recursively and must serialize identically to the copy embedded
             // here.
-            if(!bundle.Products.All(p=>backend.ReadProduct(p).State==-1)&&JsonSerializer.Serialize(Prepare(bundle.Entry))!=JsonSerializer.Serialize(bundle))
+            if(!bundle.Products.All(p=>backend.ReadProduct(p).State==MsiInstallState.Absent)&&JsonSerializer.Serialize(Prepare(bundle.Entry))!=JsonSerializer.Serialize(bundle))
                 throw new IOException("INF 关联包装的恢复计划不一致，未继续。");
         }
         Directory.CreateDirectory(pendingRoot);
@@ -195,7 +195,7 @@ sealed class RuntimeUnifiedUninstaller {
             foreach(RuntimeUnifiedUninstallPlan owner in plan.RelatedBundles) {
                 token.ThrowIfCancellationRequested();
                 backend.ValidateRegistration(owner);
-                if(owner.Products.All(p=>backend.ReadProduct(p).State==-1)) {
+                if(owner.Products.All(p=>backend.ReadProduct(p).State==MsiInstallState.Absent)) {
                     backend.CleanupRegistration(owner);
                     ownerIndex++;
                     continue;
@@ -222,7 +222,7 @@ sealed class RuntimeUnifiedUninstaller {
                 RuntimeMsiProduct product=backend.ReadProduct(plan.Products[index]);
                 ValidateProduct(entry,product);
                 /// 目标 MSI 已经消失时不再启动事务；其他产品仍可继续。
-                if(product.State==-1) {
+                if(product.State==MsiInstallState.Absent) {
                     Log.Info("统一卸载：产品已不存在，跳过："+product.Code);
                     continue;
                 }
@@ -245,8 +245,8 @@ sealed class RuntimeUnifiedUninstaller {
                 // prove the product was removed.
                 RuntimeMsiProduct after=backend.ReadProduct(product.Code);
                 /// 1605 代表产品已经不存在，是“复检后已卸载”，而 WiX 259 虽然成功返回，但 Windows 查询结果说产品仍存在，所以这是可恢复的不完整卸载，必须提供原因和未再动 DLL/INF 的边界。
-                diagnostics.Event("msi-postcheck",new { product=product.Code, after.State, removed=after.State==-1, wix259=result.Details.Contains("WixDependencyCheck",StringComparison.OrdinalIgnoreCase)&&result.Details.Contains("259",StringComparison.Ordinal) });
-                if(after.State!=-1)
+                diagnostics.Event("msi-postcheck",new { product=product.Code, after.State, removed=after.State==MsiInstallState.Absent, wix259=result.Details.Contains("WixDependencyCheck",StringComparison.OrdinalIgnoreCase)&&result.Details.Contains("259",StringComparison.Ordinal) });
+                if(after.State!=MsiInstallState.Absent)
                     result=result with { PostcheckPassed=false,RebootPending=reboot, Details="MSI 已结束但产品仍登记："+product.Code+"；未确认卸载成功，已停止后续步骤。\n"+result.Details };
                 diagnostics.Save(stepId+"-msi-"+index+"-result.json",new { product,after,result });
                 /// 1605 是已经处于目标状态；真实成功复检前不能替代卸载。WiX 259 即使退出成功但依赖仍在也不算成功，必须原样保留记录并继续重检测。
@@ -262,7 +262,7 @@ sealed class RuntimeUnifiedUninstaller {
             /// 注册表卸载条目。先检查所有公开 MSI 产品已消失，再逐个删除
             /// 计划内的登记；绝不独立删除产品码或安装文件。
             foreach(string productCode in plan.Products)
-                if(backend.ReadProduct(productCode).State!=-1) throw new IOException("清理包装登记前发现 MSI 重新登记，停止。");
+                if(backend.ReadProduct(productCode).State!=MsiInstallState.Absent) throw new IOException("清理包装登记前发现 MSI 重新登记，停止。");
             backend.CleanupRegistration(plan);
             /// 记录已经由真实检测、事务和目标后复检验证，移走记录避免
             /// 重复 MSI 操作；任何中断都会保留重启后可继续的计划。
