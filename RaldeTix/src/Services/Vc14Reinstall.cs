@@ -57,7 +57,7 @@ public static class Vc14Reinstall
                 if (!Vc14UninstallRules.InScope(display, version, architecture)) { plan.Add(new Vc14RemovalPlanItem(keyName, architecture, display, version, "unknown", keyName, "保留不处理", "未确认属于 14.x release 运行库；仅评估已授权的旧 2026 残留，不执行卸载。")); continue; }
                 if (keyName.Equals("vcredist14_" + architecture, StringComparison.OrdinalIgnoreCase))
                 {
-                    // Beta0.9：固定模板 + 已核验 x64/x86 产品码INF 已授权卸载（无可利用命令行）。
+                    // 固定模板 + 已核验 x64/x86 产品码INF 已授权卸载（无可利用命令行）。
                     try
                     {
                         var residue = Vc14ResidueCleanup.DescribeLegacyInf(hive.ToString(), view.ToString(), keyName,
@@ -140,7 +140,7 @@ public static class Vc14Reinstall
         }))));
     public static Vc14ReinstallPreview Preview(IVc14ReinstallEnvironment environment, Vc14RepairMode mode = Vc14RepairMode.Complete)
     {
-        // Beta0.9：注册表清理以独立阶段预览（设计 §7.4–§7.5）。
+        // 注册表清理以独立阶段预览。
         if (mode == Vc14RepairMode.RemoveVerifiedRegistered)
         {
             return Vc14RegistrationCleanup.Preview(environment);
@@ -287,7 +287,7 @@ public static class Vc14Reinstall
                 ? OperationResult.Ok("基线部分已安装，保留登记并以原包修复；无可清理项。")
                 : environment.Cleanup(currentAfterUninstall, progress, token);
             environment.Trace("residue-cleanup-result", new { residue.Success, residue.Message });
-            // Beta0.8.24：残留清理未成功时绝不再装基线（戳 PR#529 FAIL）；
+            // 残留清理未成功时绝不再装基线；
             // 仅"无可清理"放行（卸载后检测噪音时本就没有可清项）。
             if (!residue.Success && !residue.Message.Contains("无可清理"))
                 return Fail("残留登记清理未完成，已停止（不会带着阻止安装的残留登记继续装基线）：\n" + residue.Message);

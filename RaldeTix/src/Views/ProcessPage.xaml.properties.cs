@@ -16,7 +16,7 @@ using RaldeTix.ViewModels;
 namespace RaldeTix.Views;
 
 /// <summary>
-/// 进程属性页（任务 #8）：当前属性与控制方、应用/回退、自动回收基线、规则管理、关键进程保护。
+/// 进程属性页：当前属性与控制方、应用/回退、自动回收基线、规则管理、关键进程保护。
 /// </summary>
 public sealed partial class ProcessPage : Page
 {
@@ -47,7 +47,7 @@ public sealed partial class ProcessPage : Page
         catch { return true; }
     }
 
-    /// <summary>加载处理器组拓扑与已保存规则；结果只展示，亲和性交互完全依赖拓扑（修复 B1：
+    /// <summary>加载处理器组拓扑与已保存规则；结果只展示，亲和性交互完全依赖拓扑（
     /// 多组系统不再只显示第 0 组）。</summary>
     private async Task LoadTopologyAsync()
     {
@@ -68,7 +68,7 @@ public sealed partial class ProcessPage : Page
     private void RebuildAffinityPanel() => BuildCpuSelectionPanel(AffinityGroupPanel, _processorToggles);
 
     /// <summary>CPU 集合（SetProcessDefaultCpuSets / SetThreadSelectedCpuSets）需要 Windows 11
-    /// （22000+）系列。不支持时禁用按钮并说明原因（修复 #9）。</summary>
+    /// （22000+）系列。不支持时禁用按钮并说明原因。</summary>
     private void ApplyCpuSetSupportUi()
     {
         bool supported = _topology?.CpuSetMasksSupported == true;
@@ -126,7 +126,7 @@ public sealed partial class ProcessPage : Page
     }
 
     /// <summary>用属性/控制方读视图回填明细与只读/开关状态。syncControls=false（轮询刷新当前
-    /// 进程）时只覆盖显示区，绝不重置用户正在编辑的下拉框/滑块（修复 #4）。</summary>
+    /// 进程）时只覆盖显示区，绝不重置用户正在编辑的下拉框/滑块。</summary>
     private async Task LoadDetailAsync(ProcessRowVm row, bool syncControls = false)
     {
         DetailPanel.Visibility = Visibility.Visible;
@@ -494,7 +494,7 @@ public sealed partial class ProcessPage : Page
     }
 
     /// <summary>手动应用改由 admin 拿 Session0 owner 立即应用（不写规则），经
-    /// BackendProcmanService.SetAsync（K4 契约）。</summary>
+    /// BackendProcmanService.SetAsync。</summary>
     private async Task ApplyCurrentSetAsync(ProcmanSetArgs args, string what)
     {
         OperationResultBar.Message = $"正在应用{what}…";
@@ -536,7 +536,7 @@ public sealed partial class ProcessPage : Page
                                     + (applied.Count > 0 ? $"（已生效 {applied.Count} 项）" : ""));
             if (_selected is not null) await LoadDetailAsync(_selected, syncControls: true);
             // Not awaited, so the list refresh runs after this method returns.
-            RefreshListAsync(true); // 立即回读当前态（修复"设置后隔几秒才显示"）
+            RefreshListAsync(true); // 立即回读当前态
         }
         catch (Exception ex) { ShowResult(false, $"{what}未完成：{ex.Message}"); }
     }

@@ -915,8 +915,8 @@ public sealed class CpuFrameEngine : IDisposable
             // An empty target means "lock the currently active plan".
             var lockGuid = string.IsNullOrWhiteSpace(requested) ? active.Guid : requested;
 
-            // The previous plan and the pending flag must reach disk before any switch. Line 835
-            // reads them back and aborts without touching the plan if the save did not stick.
+            // The previous plan and the pending flag must reach disk before any switch. The read-back
+            // below aborts without touching the plan if the save did not stick.
             AppSettingsStore.UpdateRequired(s =>
             {
                 s.FramePowerPreviousSchemeGuid = active.Guid;

@@ -265,7 +265,7 @@ public sealed partial class ProcmanEngine : IDisposable
             CapabilityEcoQos => ProcmanCapabilities.ReadEcoQos(identity.Pid),
             _ => null
         };
-        // The GPU preference branch is never reached here, because line 219 sends that capability
+        // The GPU preference branch is never reached here, because the check above sends that capability
         // to RestorePersistentGpu first.
         var recordedCurrent = record.Capability == CapabilityGpuPreference ? ProcmanCapabilities.GpuPreferenceName(ProcmanCapabilities.GpuPreferenceFromName(record.AppliedValue.Contains("=2") ? "高性能" : record.AppliedValue.Contains("=1") ? "省电" : "默认")) : record.AppliedValue;
         if (current is null || !current.Ok) return Outcome(record.Capability, "failed", "无法读取当前值，未恢复且记录保留。", "", true);

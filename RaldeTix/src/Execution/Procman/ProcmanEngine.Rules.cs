@@ -6,7 +6,7 @@ using RaldeTix.Services;
 namespace RaldeTix.Execution.Procman;
 
 /// <summary>
-/// 进程管理执行层（TM-III）：按用户已保存的规则调整目标进程的调度属性，修改前先记原值，支持核对与恢复。
+/// 进程管理执行层：按用户已保存的规则调整目标进程的调度属性，修改前先记原值，支持核对与恢复。
 /// </summary>
 public sealed partial class ProcmanEngine : IDisposable
 {
@@ -93,7 +93,7 @@ public sealed partial class ProcmanEngine : IDisposable
             _ => OperationResult.Fail("仅允许按完整日志恢复 all，不接收未知恢复范围。"),
         };
 
-    // ── 规则引擎（TM-III 规则保存后接管） ─────────────────────────────────
+    // ── 规则引擎（规则保存后接管） ─────────────────────────────────
 
     public OperationResult StartRulesEngine()
     {

@@ -6,7 +6,7 @@ using RaldeTix.Backends;
 
 namespace RaldeTix.Services.Backends;
 
-/// <summary>运行库防护 F2-B 操作逐一转入 runtime 官方通信。查询继续经本地检测套件。</summary>
+/// <summary>运行库防护操作逐一转入 runtime 官方通信。查询继续经本地检测套件。</summary>
 internal sealed class BackendRuntimeGuardService : IRuntimeGuardService
 {
     /// <summary>

@@ -47,7 +47,7 @@ internal static class BackendSessions
             // 必须把每个后端的停止超时告诉 QuiesceAsync：它默认走 5 秒，若放任默认，
             // cpuframe（停止上限为 request+30≈45s）与 system 暂缓切换（内部总上限 5 分钟）
             // 都会被强制判为【需核对】——这正是显式退出被卡住的直接原因——并清掉本会恢复
-            // 的进程记录（缺陷 I-A / I-B）。未指定超时的调用点（如撤销授权的停止）仍用默认值。
+            // 的进程记录。未指定超时的调用点（如撤销授权的停止）仍用默认值。
             try
             {
                 var stop = perBackendTimeout ?? StopTimeoutFor(client.ModuleId);

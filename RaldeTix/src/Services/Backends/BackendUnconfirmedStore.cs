@@ -74,7 +74,7 @@ internal static class BackendUnconfirmedStore
             throw new InvalidOperationException("该模块原后端仍在运行或身份无法确认，禁止启动新的执行者；请先人工核对：" + path);
     }
 
-    /// <summary>只读判断阻断记录是否仍指向运行中的后端；会话关闭策略使用，不触发 OA3 读侧归档副作用。</summary>
+    /// <summary>只读判断阻断记录是否仍指向运行中的后端；会话关闭策略使用，不触发读侧归档副作用。</summary>
     public static bool HasLiveBackend(string module)
     {
         var path = RecordPath(module);
@@ -141,7 +141,7 @@ internal static class BackendUnconfirmedStore
         WriteReplace(path, unconfirmed);
     }
 
-    // 只读已成功的旧记录；OA2 禁止复制原值，也禁止改写原始证据。归档可在维护会话内完成。
+    // 只读已成功的旧记录；禁止复制原值，也禁止改写原始证据。归档可在维护会话内完成。
     internal static bool ArchiveCompletedStaticBackup(string module)
     {
         var recordPath = RecordPath(module);
