@@ -271,8 +271,8 @@ public static class PendulumWin10DriverInspection
                     var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(8192);
                     try
                     {
-                        var ok2 = QueryServiceConfig(service, buffer, 8192, out _);
-                        if (!ok2) throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                        var configRead = QueryServiceConfig(service, buffer, 8192, out _);
+                        if (!configRead) throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
                         var config = System.Runtime.InteropServices.Marshal.PtrToStructure<ServiceConfig>(buffer);
                         // A mismatched service configuration leaves verified false without
                         // checking the files.

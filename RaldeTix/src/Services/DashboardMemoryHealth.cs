@@ -35,7 +35,7 @@ internal static class DashboardMemoryHealth
                 : available < 2UL * GB ? DashboardHealthState.Warning : DashboardHealthState.Normal;
         // Percentage of total in use; 16 GB total with 4 GB free gives 75%.
         double used = (double)(r.TotalBytes - available) / r.TotalBytes * 100;
-        string state2 = gameRunning == true ? "三角洲运行中" : gameRunning == false ? "三角洲未运行" : "游戏状态待确认";
+        string gameState = gameRunning == true ? "三角洲运行中" : gameRunning == false ? "三角洲未运行" : "游戏状态待确认";
         // The reason suffix mirrors the thresholds above and is empty for Normal.
         string reason = gameRunning switch { null => "；内存等级待确认", false => state switch
         {
@@ -48,7 +48,7 @@ internal static class DashboardMemoryHealth
             _ => "",
         } };
         return new(state,
-            state2 + " · 可用 " + Amount(available) + " GB / 总计 " + Amount(r.TotalBytes)
+            gameState + " · 可用 " + Amount(available) + " GB / 总计 " + Amount(r.TotalBytes)
             + " GB · 已用 " + used.ToString("0") + "%" + reason);
     }
 

@@ -558,10 +558,10 @@ public static class OptimalClockProbeHost
                 return true;
             }
             if (args[0] == SelfArgument && args.Length >= 3 &&
-                uint.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var resolution2) &&
-                int.TryParse(args[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var samples2))
+                uint.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var selfResolution) &&
+                int.TryParse(args[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var selfSamples))
             {
-                exitCode = Self(resolution2, samples2);
+                exitCode = Self(selfResolution, selfSamples);
                 return true;
             }
         }

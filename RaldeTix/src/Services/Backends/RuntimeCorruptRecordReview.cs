@@ -129,8 +129,8 @@ internal static class RuntimeCorruptRecordReview
         // comparison.
         using (FileStream source = new(Record, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
         {
-            byte[] current2 = new byte[(int)source.Length]; source.ReadExactly(current2);
-            if (!current2.SequenceEqual(bytes) || Busy()) throw new IOException("归档前条件已变化。");
+            byte[] currentBytes = new byte[(int)source.Length]; source.ReadExactly(currentBytes);
+            if (!currentBytes.SequenceEqual(bytes) || Busy()) throw new IOException("归档前条件已变化。");
             File.Move(Record, archive);
         }
         // Re-reads the archive after the move to confirm it holds the reviewed bytes.

@@ -162,13 +162,13 @@ internal sealed class RuntimeFullReinstall(IRuntimeFullReinstallEnvironment envi
 
             var after = await environment.ScanAsync(deadline.Token);
             diagnostics.Save("after-scan.json", after);
-            var result2 = RuntimeRepairDiagnostics.BuildResult(0, packages, issues, after,
+            var overall = RuntimeRepairDiagnostics.BuildResult(0, packages, issues, after,
                 reboot, diagnostics.DirectoryPath, diagnostics.CollectInstallerEvents());
             // Completing the pending install happens only on overall success, so a failed or
             // reboot-pending run leaves it open.
-            if (result2.Success) environment.CompletePendingInstall();
-            diagnostics.Save("summary.json", new { result = result2, packages, issues });
-            return result2;
+            if (overall.Success) environment.CompletePendingInstall();
+            diagnostics.Save("summary.json", new { result = overall, packages, issues });
+            return overall;
         }
         catch (OperationCanceledException)
         {
