@@ -507,9 +507,7 @@ public sealed partial class ProcmanEngine : IDisposable
         // The engine restarts if any rule, memory job, frame feature, timer feature or clock
         // feature still needs it. Otherwise it stays stopped but is unfrozen, so a manual
         // ApplyRulesOnceAsync can still run.
-        if (_rules.EnabledRules().Count > 0 || _automaticMemoryActive || FramePriorityRequested || FrameNvidiaGpuRequested
-            || FrameTimerIgnoreRequested || TimerIgnoreListRequested || OptimalClockRequested) StartRulesEngine();
-        else lock (_gate) { _frozen = false; }
+        ResumeRulesEngineIfNeeded();
         SetAction($"规则已保存：{rule.ExecutablePath} {rule.Capability}={rule.Value}" + (rule.Enabled ? "（启用）" : "（停用）"));
         return OperationResult.Ok("规则已保存。");
     }
